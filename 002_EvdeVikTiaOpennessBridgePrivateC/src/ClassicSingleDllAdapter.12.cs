@@ -4,11 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using EvdeVik.TiaOpennessBridge.Contracts;
 using EvdeVik.TiaOpennessBridge.Models;
-using EvdeVik.TiaOpennessBridge.Private.Common;
-using NewS7 = Sharp7.S7;
-using NewS7Client = Sharp7.S7Client;
 
 namespace EvdeVik.TiaOpennessBridge.Private.Classic
 {

@@ -367,7 +367,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic {
             skipped[string.Join("|", propertyNames)] = "No writable candidate property found.";
         }
 
-        private static bool SuppliedBindingLandedInSkipped(string suppliedValue, IDictionary<string, string> skipped, string[] candidateNames) {
+        private static bool SuppliedBindingLandedInSkipped(string suppliedValue, IDictionary<string, string> skipped, params string[] candidateNames) {
             if (string.IsNullOrWhiteSpace(suppliedValue)) return false;
             // The skip may be recorded under the joined "A|B" key from
             // SetOptionalStringFirstAvailable or under one candidate's own name from

@@ -555,15 +555,15 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     // objects lacking newer properties; SpecificMemoryUsagesAllowed stays an
                     // in-memory read because its saved-data flag always reads false.
                     string groupPath = CombinePath(new[] { softwareTarget.DeviceName, "WatchForceTables" });
-                    // include-entries applies to watch and force tables alike. Memory bits are
-                    // always read for groups.
+                    // include-entries applies to watch and force tables alike. The group list
+                    // always starts with its root entry.
                     devices.Add(new
                     {
                         deviceName = softwareTarget.DeviceName,
                         path = groupPath,
                         watchTables = EnumerateWatchTables(group, groupPath, ParseBool(request.Get("include-entries"))).ToArray(),
                         forceTables = EnumerateForceTables(group, groupPath, ParseBool(request.Get("include-entries"))).ToArray(),
-                        groups = EnumerateWatchForceGroups(group, groupPath, readMemoryBits: true).ToArray()
+                        groups = EnumerateWatchForceGroups(group, groupPath, includeRoot: true).ToArray()
                     });
                 }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using EvdeVik.TiaOpennessBridge.Contracts;
 using EvdeVik.TiaOpennessBridge.Models;
 
 namespace EvdeVik.TiaOpennessBridge.Private.Classic

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using EvdeVik.TiaOpennessBridge.Diagnostics;
 using EvdeVik.TiaOpennessBridge.Models;
 
 namespace EvdeVik.TiaOpennessBridge.Private.Classic

@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using EvdeVik.TiaOpennessBridge.Core;
 using EvdeVik.TiaOpennessBridge.Models;
 
 namespace EvdeVik.TiaOpennessBridge.Private.Classic

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Security;
 using System.Security.Cryptography;
 using EvdeVik.TiaOpennessBridge.Models;
-using Sharp7;
 
 namespace EvdeVik.TiaOpennessBridge.Private.Classic
 {
@@ -220,7 +219,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         reading = "Read the real network-interface ports (and existing topology " +
                                   "connections) from the open TIA project."
                     },
-                    resultStatus: "ok");
+                    status: "ok");
             }
             catch (Exception exception)
             {
@@ -370,7 +369,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         topologyApi = "NetworkInterface.Ports[portA].ConnectToPort(NetworkInterface.Ports[portB])",
                         effect = "Created a real port-to-port topology connection through Siemens TIA Openness."
                     },
-                    resultStatus: "ok");
+                    status: "ok");
             }
             catch (TargetInvocationException exception)
             {
@@ -621,7 +620,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                                 ? "Applied Siemens TIA Openness know-how Protect to one or more PLC blocks. Each block keeps its IsKnowHowProtected=true state until Unprotect is called with the same password."
                                 : "Removed Siemens TIA Openness know-how protection from one or more PLC blocks. Provided password must match the protect-time password."
                         },
-                        resultStatus: "ok");
+                        status: "ok");
                 }
             }
             catch (TargetInvocationException exception)
@@ -834,7 +833,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         "failed");
                 }
 
-                return BridgeResult.Success("compile", data, resultStatus: "ok");
+                return BridgeResult.Success("compile", data, status: "ok");
             }
             catch (TargetInvocationException exception)
             {
@@ -866,7 +865,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     project = ProjectSummary(context.Project),
                     api = "Project.Save()",
                     effect = "Project.Save was invoked through TIA Openness."
-                }, resultStatus: "ok");
+                }, status: "ok");
             }
             catch (TargetInvocationException exception)
             {

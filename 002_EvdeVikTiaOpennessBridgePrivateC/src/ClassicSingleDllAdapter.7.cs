@@ -8,8 +8,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Web.Script.Serialization;
 using EvdeVik.TiaOpennessBridge.Models;
-using EvdeVik.TiaOpennessBridge.Private.Classic.Support;
-using Sharp7;
 
 namespace EvdeVik.TiaOpennessBridge.Private.Classic
 {

@@ -86,7 +86,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         /// match carries both the tag path and the table path, so callers can report where the tag
         /// lives.
         /// </summary>
-        private IEnumerable<object> EnumerateTagsWithPath(object tagTableGroup, string path)
+        private IEnumerable<TagMatch> EnumerateTagsWithPath(object tagTableGroup, string path)
         {
             foreach (var table in DynamicEnumerable(tagTableGroup, "TagTables"))
             {
@@ -278,7 +278,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             var tagTableGroup = SafeGetObject(() => GetProperty(unit, "TagTableGroup"));
             var tables = tagTableGroup == null
                 ? new object[0]
-                : EnumerateTagTables(tagTableGroup, CombinePath(unitPath, "TagTables"), includeRoot: false).ToArray();
+                : EnumerateTagTables(tagTableGroup, CombinePath(unitPath, "TagTables"), includeTags: false).ToArray();
 
             // Relations may be absent on some units. Then an empty array is reported in place of
             // null.
@@ -504,7 +504,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // Without interface-owner, SelectNetworkInterface may pick an Ethernet interface
                 // or the only one available. The candidates come back in interfaces either way and
                 // are listed in both the failure and the success result.
-                var selectedInterface = SelectNetworkInterface(device, interfaceOwner, requireEthernet: false, out var interfaces);
+                var selectedInterface = SelectNetworkInterface(device, interfaceOwner, ethernetOnly: false, out var interfaces);
                 if (selectedInterface == null)
                     return BridgeResult.Failure("configure-network-device", "TIA_NETWORK_INTERFACE_NOT_FOUND",
                         string.IsNullOrWhiteSpace(interfaceOwner)

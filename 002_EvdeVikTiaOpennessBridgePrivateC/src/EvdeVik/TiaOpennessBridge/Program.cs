@@ -1148,7 +1148,7 @@ namespace EvdeVik.TiaOpennessBridge {
             var all = "--" + String.Join(" --", flags.Select(flag => $"{flag.flag}=true"));
             return BridgeResult.Failure(stage, code,
                 message + " Missing: " + String.Join(", ", missing.Select(flag => $"--{flag.flag} ({flag.reason})")) + $". Pass them all in one call: {all}.",
-                new { missing = String.Join(", ", flags.Select(flag => $"{flag.flag}=true")), missingFlags = missing.Select(flag => flag.flag).ToArray(), retry = all });
+                new { missing = String.Join(", ", missing.Select(flag => $"{flag.flag}=true")), missingFlags = missing.Select(flag => flag.flag).ToArray(), retry = all });
         }
 
         /// <summary>
