@@ -5,31 +5,42 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
     // The adapter methods IPrivateTiaAdapter names that no part holds yet; each area issue writes them.
     internal sealed partial class ClassicSingleDllAdapter
     {
-        public BridgeResult AssignIoAddresses(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ConnectDeviceToIoSystem(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ConnectDeviceToSubnet(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult CreateSubnet(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult CreateTag(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult CreateTagTable(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult CreateTags(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult CreateUserConstant(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult DeleteDeviceItem(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult DeleteTag(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult DeleteTagTable(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult DeleteUserConstant(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ExportBlockSd(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        // B10 blocks and PLC objects
         public BridgeResult ExportBlockXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ExportSafetyPrintout(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ExportTagTableXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ImportBlockSd(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         public BridgeResult ImportBlockXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ImportTagTableXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ListPlugLocations(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult PlugRackModule(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ReadHardwareIdentifier(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ReadSafetySignature(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult UpdateTag(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult UpdateUserConstant(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult ExportBlockSd(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult ImportBlockSd(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         public BridgeResult WriteSource(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        // end of B10
+
+        // B11 tag tables, tags and user constants
+        public BridgeResult CreateTagTable(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult DeleteTagTable(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult CreateTag(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult CreateTags(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult UpdateTag(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult DeleteTag(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult CreateUserConstant(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult UpdateUserConstant(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult DeleteUserConstant(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult ExportTagTableXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult ImportTagTableXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        // end of B11
+
+        // B12 hardware and network
+        public BridgeResult PlugRackModule(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult ListPlugLocations(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult ReadHardwareIdentifier(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult CreateSubnet(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult ConnectDeviceToSubnet(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult ConnectDeviceToIoSystem(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult DeleteDeviceItem(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult AssignIoAddresses(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        // end of B12
+
+        // B16 safety
+        public BridgeResult ExportSafetyPrintout(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        public BridgeResult ReadSafetySignature(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
+        // end of B16
     }
 }
