@@ -19,7 +19,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             var env = new Dictionary<string, string>
             {
                 ["PATH"] = Path.Combine(Stubs, "net") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"),
-                ["NET_LOCALGROUP_STATE"] = Path.Combine(Path.GetTempPath(), "b4-net-" + Guid.NewGuid().ToString("N")),
+                ["LOCALGROUPS_DIR"] = Path.Combine(Path.GetTempPath(), "b4-net-" + Guid.NewGuid().ToString("N")),
             };
             if (withGroup)
             {
