@@ -1,11 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web.Script.Serialization;
+using Microsoft.Win32;
 using EvdeVik.TiaOpennessBridge.Models;
 using EvdeVik.TiaOpennessBridge.Private;
 
 namespace EvdeVik.TiaOpennessBridge.Public {
-    // Declared here; written by its own issue.
+    /// <summary>
+    /// S7-PLCSIM Advanced instance control through its simulation runtime API, loaded by reflection
+    /// from --plcsim-advanced-path or the registered install path, so the bridge builds without it.
+    /// Each command is the runtime call its name says (power-on is IInstance.PowerOn()).
+    /// </summary>
     internal static class PlcsimAdvancedCommands {
+        private const String ApiFileName = "Siemens.Simatic.Simulation.Runtime.Api.x64.dll";
+        private const String RuntimeNamespace = "Siemens.Simatic.Simulation.Runtime.";
+        private const String RegistryKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Siemens\Shared Tools\PLCSIMADV_SimRT";
+        private const Int32 MaxBatchItems = 128;
+        private static readonly String[] Primitives = { "Bool", "Int8", "UInt8", "Int16", "UInt16", "Int32", "UInt32", "Int64", "UInt64", "Float", "Double", "Char", "WChar" };
+
+        // Commands that change the runtime or an instance. They check confirm=true here, because the
+        // private preflight never sees public commands.
+        private static readonly HashSet<String> Mutating = new HashSet<String>(StringComparer.Ordinal) {
+            "register-instance", "unregister-instance", "power-on", "power-off", "run", "stop", "set-operating-mode",
+            "set-cycle-time", "memory-reset", "write-tag", "write-tags", "write-area",
+        };
+
         public static BridgeResult Run(BridgeCommandRequest request) {
-            return PrivateCommandContract.NotImplemented(request);
+            var command = request.Command;
+            var name = command.Substring("plcsim-advanced-".Length);
+            if (Mutating.Contains(name) && !(Boolean.TryParse(request.Get("confirm"), out var confirmed) && confirmed)) {
+                return BridgeResult.Failure(command, "PLCSIM_ADVANCED_CONFIRMATION_REQUIRED", "This command changes the simulation runtime and requires confirm=true.", new { required = "confirm=true" });
+            }
+            try {
+                var apiPath = ResolveApiPath(request.Get("plcsim-advanced-path"));
+                if (apiPath == null) {
+                    return BridgeResult.Failure(command, "PLCSIM_ADVANCED_API_NOT_FOUND", "The simulation runtime API " + ApiFileName + " was not found; install S7-PLCSIM Advanced or pass --plcsim-advanced-path.", new { option = request.Get("plcsim-advanced-path"), registryValue = RegistryKey + @"\Path" });
+                }
+                var api = Assembly.LoadFrom(apiPath);
+                var data = Execute(name, request, api);
+                return data as BridgeResult ?? BridgeResult.Success(command, data);
+            } catch (Exception ex) {
+                var error = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
+                var code = error.GetType().FullName == RuntimeNamespace + "SimulationRuntimeException" ? "PLCSIM_ADVANCED_RUNTIME_REFUSED"
+                    : error is ArgumentException || error is FormatException || error is OverflowException ? "PLCSIM_ADVANCED_INVALID_ARGUMENT"
+                    : "PLCSIM_ADVANCED_FAILED";
+                return BridgeResult.Failure(command, code, error.Message, new { exception = error.GetType().FullName, echoedRequest = CommandLine.RedactForEcho(request) });
+            }
+        }
+
+        // The option names a file or a folder; a folder (as the registry value is) is searched for the
+        // API file, the last one by path winning so the newest API version folder is used.
+        private static String ResolveApiPath(String option) {
+            var root = String.IsNullOrWhiteSpace(option) ? Convert.ToString(Registry.GetValue(RegistryKey, "Path", null)) : option;
+            if (String.IsNullOrWhiteSpace(root)) {
+                return null;
+            }
+            if (File.Exists(root)) {
+                return Path.GetFullPath(root);
+            }
+            return Directory.Exists(root)
+                ? Directory.GetFiles(root, ApiFileName, SearchOption.AllDirectories).OrderBy(path => path, StringComparer.OrdinalIgnoreCase).LastOrDefault()
+                : null;
+        }
+
+        private static Object Execute(String name, BridgeCommandRequest request, Assembly api) {
+            var manager = api.GetType(RuntimeNamespace + "SimulationRuntimeManager", true);
+            switch (name) {
+                case "status":
+                    return new {
+                        apiPath = api.Location,
+                        isRuntimeManagerAvailable = Get(manager, "IsRuntimeManagerAvailable"),
+                        version = Convert.ToString(Get(manager, "Version"), CultureInfo.InvariantCulture),
+                        registeredInstances = Instances(manager),
+                        cpuTypes = Enum.GetNames(api.GetType(RuntimeNamespace + "ECPUType", true)),
+                    };
+                case "list-instances":
+                    return new { instances = Instances(manager) };
+                case "register-instance":
+                    var instanceName = Required(request, "instance-name");
+                    var cpuType = request.Get("cpu-type");
+                    return Describe(String.IsNullOrWhiteSpace(cpuType)
+                        ? Call(manager, "RegisterInstance", instanceName)
+                        : Call(manager, "RegisterInstance", ParseEnum(api, "ECPUType", cpuType), instanceName));
+            }
+
+            var id = request.Get("instance-id");
+            if (String.IsNullOrWhiteSpace(request.Get("instance-name")) && String.IsNullOrWhiteSpace(id)) {
+                throw new ArgumentException("--instance-name or --instance-id is required.");
+            }
+            var instance = String.IsNullOrWhiteSpace(request.Get("instance-name"))
+                ? Call(manager, "CreateInterface", Int32.Parse(id, CultureInfo.InvariantCulture))
+                : Call(manager, "CreateInterface", request.Get("instance-name"));
+            switch (name) {
+                case "unregister-instance":
+                    var described = Describe(instance);
+                    Call(instance, "UnregisterInstance");
+                    return new { instance = described, unregistered = true };
+                case "power-on":
+                case "power-off":
+                case "run":
+                case "stop":
+                case "memory-reset":
+                    Call(instance, MethodName(name));
+                    return Describe(instance);
+                case "scan-status":
+                    return Describe(instance);
+                case "set-operating-mode":
+                    Set(instance, "OperatingMode", ParseEnum(api, "EOperatingMode", Required(request, "mode")));
+                    return Describe(instance);
+                case "set-cycle-time":
+                    Call(instance, "SetCycleTime", Double.Parse(Required(request, "cycle-time-ms"), CultureInfo.InvariantCulture));
+                    return new { instanceName = Get(instance, "Name"), cycleTimeMs = Call(instance, "GetCycleTime") };
+                case "get-cycle-time":
+                    return new { instanceName = Get(instance, "Name"), cycleTimeMs = Call(instance, "GetCycleTime") };
+                case "read-tag":
+                case "write-tag":
+                    var item = Item(instance, Required(request, "tag"), request.Get("primitive"), name == "write-tag" ? Required(request, "value") : null, name == "write-tag", 0);
+                    return new { instanceName = Get(instance, "Name"), tag = item.Tag, primitive = item.Primitive, value = Access(instance, item) };
+                case "read-tags":
+                case "write-tags":
+                    return Batch(request, api, instance, name == "write-tags");
+                case "list-tags":
+                    Call(instance, "UpdateTagList", ParseEnum(api, "ETagListDetails", "IOMCTDB"), false);
+                    return new {
+                        instanceName = Get(instance, "Name"),
+                        tags = ((Array)Get(instance, "TagInfos")).Cast<Object>().Select(tag => new {
+                            name = Get(tag, "Name"),
+                            area = Convert.ToString(Get(tag, "Area")),
+                            offset = Get(tag, "Offset"),
+                            bit = Get(tag, "Bit"),
+                            dataType = Convert.ToString(Get(tag, "DataType")),
+                            primitiveDataType = Convert.ToString(Get(tag, "PrimitiveDataType")),
+                            size = Get(tag, "Size"),
+                        }).ToArray(),
+                    };
+                default:
+                    return PrivateCommandContract.NotImplemented(request);
+            }
+        }
+
+        private sealed class TagItem {
+            public Int32 Index;
+            public String Tag;
+            public String Primitive;
+            public Object Value;
+            public Boolean Write;
+        }
+
+        // Checks one item and converts its value to the Write* parameter type, so a batch is
+        // refused as a whole before its first write.
+        private static TagItem Item(Object instance, String tag, String primitive, String value, Boolean write, Int32 index) {
+            var canonical = String.IsNullOrWhiteSpace(primitive) ? "Int32" : Primitives.FirstOrDefault(candidate => candidate.Equals(primitive.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (String.IsNullOrWhiteSpace(tag) || canonical == null) {
+                throw new ArgumentException(String.Format("Item {0}: a tag and a primitive of {1} are required.", index, String.Join(", ", Primitives)));
+            }
+            var item = new TagItem { Index = index, Tag = tag, Primitive = canonical, Write = write };
+            if (write) {
+                var type = instance.GetType().GetMethod("Write" + canonical).GetParameters()[1].ParameterType;
+                try {
+                    item.Value = Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+                } catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is InvalidCastException || ex is ArgumentNullException) {
+                    throw new ArgumentException(String.Format("Item {0} ({1}): '{2}' is not a {3} value. {4}", index, tag, value, canonical, ex.Message));
+                }
+            }
+            return item;
+        }
+
+        private static Object Access(Object instance, TagItem item) {
+            if (!item.Write) {
+                return Call(instance, "Read" + item.Primitive, item.Tag);
+            }
+            Call(instance, "Write" + item.Primitive, item.Tag, item.Value);
+            return item.Value;
+        }
+
+        // --items is a JSON array of {tag, primitive, value}; each item gets its own result and the
+        // failed ones are listed in failedIndexes.
+        private static Object Batch(BridgeCommandRequest request, Assembly api, Object instance, Boolean write) {
+            var raw = new JavaScriptSerializer().DeserializeObject(Required(request, "items")) as Object[];
+            if (raw == null || raw.Length < 1 || raw.Length > MaxBatchItems) {
+                throw new ArgumentException("--items must be a JSON array of 1 to " + MaxBatchItems + " {tag, primitive, value} objects.");
+            }
+            var items = raw.Select((entry, index) => {
+                var map = entry as Dictionary<String, Object> ?? new Dictionary<String, Object>();
+                Func<String, String> field = key => map.TryGetValue(key, out var found) ? Convert.ToString(found, CultureInfo.InvariantCulture) : null;
+                return Item(instance, field("tag"), field("primitive"), field("value"), write, index);
+            }).ToList();
+            Call(instance, "UpdateTagList", ParseEnum(api, "ETagListDetails", "IOMCTDB"), false);
+            var results = items.Select(item => {
+                try {
+                    return new { index = item.Index, tag = item.Tag, primitive = item.Primitive, ok = true, value = Access(instance, item), error = (String)null };
+                } catch (TargetInvocationException ex) {
+                    return new { index = item.Index, tag = item.Tag, primitive = item.Primitive, ok = false, value = (Object)null, error = ex.InnerException.Message };
+                }
+            }).ToList();
+            var failedIndexes = results.Where(result => !result.ok).Select(result => result.index).ToArray();
+            var data = new { instanceName = Get(instance, "Name"), count = results.Count, items = results, failedIndexes = failedIndexes };
+            return failedIndexes.Length == 0
+                ? (Object)data
+                : BridgeResult.Failure(request.Command, "PLCSIM_ADVANCED_BATCH_ITEMS_FAILED", failedIndexes.Length + " of " + results.Count + " items failed; see failedIndexes.", data, "partial");
+        }
+
+        private static Object[] Instances(Type manager) {
+            return ((Array)Get(manager, "RegisteredInstanceInfo")).Cast<Object>()
+                .Select(info => (Object)new { id = Get(info, "ID"), name = Get(info, "Name") }).ToArray();
+        }
+
+        private static Object Describe(Object instance) {
+            return new {
+                id = Get(instance, "ID"),
+                name = Get(instance, "Name"),
+                cpuType = Convert.ToString(Get(instance, "CPUType")),
+                operatingState = Convert.ToString(Get(instance, "OperatingState")),
+                operatingMode = Convert.ToString(Get(instance, "OperatingMode")),
+            };
+        }
+
+        private static String Required(BridgeCommandRequest request, String option) {
+            var value = request.Get(option);
+            return String.IsNullOrWhiteSpace(value) ? throw new ArgumentException("--" + option + " is required.") : value;
+        }
+
+        private static String MethodName(String command) {
+            return String.Concat(command.Split('-').Select(part => Char.ToUpperInvariant(part[0]) + part.Substring(1)));
+        }
+
+        private static Object ParseEnum(Assembly api, String type, String value) {
+            return Enum.Parse(api.GetType(RuntimeNamespace + type, true), value.Trim(), true);
+        }
+
+        // Static members when target is a Type, instance members otherwise; overloads are chosen
+        // by the argument types.
+        private static Object Call(Object target, String method, params Object[] args) {
+            var type = target as Type ?? target.GetType();
+            var flags = BindingFlags.Public | (target is Type ? BindingFlags.Static : BindingFlags.Instance);
+            var found = type.GetMethod(method, flags, null, args.Select(arg => arg.GetType()).ToArray(), null)
+                ?? throw new MissingMethodException(type.FullName, method);
+            return found.Invoke(target is Type ? null : target, args);
+        }
+
+        private static Object Get(Object target, String member) {
+            var type = target as Type ?? target.GetType();
+            var flags = BindingFlags.Public | (target is Type ? BindingFlags.Static : BindingFlags.Instance);
+            var instance = target is Type ? null : target;
+            var property = type.GetProperty(member, flags);
+            if (property != null) {
+                return property.GetValue(instance, null);
+            }
+            return (type.GetField(member, flags) ?? throw new MissingMemberException(type.FullName, member)).GetValue(instance);
+        }
+
+        private static void Set(Object target, String member, Object value) {
+            (target.GetType().GetProperty(member) ?? throw new MissingMemberException(target.GetType().FullName, member)).SetValue(target, value, null);
         }
     }
 }
