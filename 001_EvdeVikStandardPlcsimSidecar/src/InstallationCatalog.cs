@@ -153,7 +153,7 @@ internal static class InstallationCatalog
         // drive letters for non-default installations.
         foreach (var installRootPath in new[] { InstallRoot })
         {
-            using var root = Registry.LocalMachine.OpenSubKey(installRootPath);
+            using var root = Registry.LocalMachine?.OpenSubKey(installRootPath);
             if (root is null)
             {
                 continue;

@@ -1,0 +1,4 @@
+namespace EvdeVik.StandardPlcsimSidecar;
+
+// Declared here so the sidecar builds; written by its own issue (S3).
+internal sealed record UnverifiableHolderRecord(HolderSessionFact Session, string Message);
