@@ -26,6 +26,8 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             return json;
         }
 
+        private static object Field(object items, int index, string key) => ((Dictionary<string, object>)((object[])items)[index])[key];
+
         // PLC_1 registered and powered on, with a downloaded program holding these tags.
         private void PoweredOn()
         {
@@ -136,7 +138,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             var read = Sim("read-tags", "--items", "[{\"tag\":\"\\\"Data\\\".Big\",\"primitive\":\"double\"},{\"tag\":\"Speed\",\"primitive\":\"int16\"}]");
             Assert.Equal(true, read.At("ok"));
             Assert.Equal(new object[0], (object[])read.At("data.failedIndexes"));
-            Assert.Equal(3.25m, ((Dictionary<string, object>)((object[])read.At("data.items"))[0])["value"]);
+            Assert.Equal(3.25m, Field(read.At("data.items"), 0, "value"));
         }
 
         [Fact]
@@ -155,11 +157,30 @@ namespace EvdeVik.TiaOpennessBridge.Tests
         public void ListTagsShowsTheProgramsTags()
         {
             PoweredOn();
-            var speed = (Dictionary<string, object>)((object[])Sim("list-tags").At("data.tags"))[0];
-            Assert.Equal("Speed", speed["name"]);
-            Assert.Equal("Marker", speed["area"]);
-            Assert.Equal(2, speed["offset"]);
-            Assert.Equal("Int16", speed["primitiveDataType"]);
+            var tags = Sim("list-tags").At("data.tags");
+            Assert.Equal("Speed", Field(tags, 0, "name"));
+            Assert.Equal("Marker", Field(tags, 0, "area"));
+            Assert.Equal(2, Field(tags, 0, "offset"));
+            Assert.Equal("Int16", Field(tags, 0, "primitiveDataType"));
+        }
+
+        [Fact]
+        public void WriteAreaThenReadAreaRouteAbsoluteAndSymbolicItems()
+        {
+            PoweredOn();
+            Assert.Equal(true, Sim("write-area", "--confirm", "true", "--items", "MB0=255,M0.1=false,QD4:REAL=1.5,Speed=-7").At("ok"));
+            var items = Sim("read-area", "--items", "MB0;QD4:REAL;MW2:INT;Speed").At("data.items");
+            Assert.Equal(new object[] { 253, 1.5m, -7, -7 }, Enumerable.Range(0, 4).Select(i => Field(items, i, "value")).ToArray());
+            Assert.Equal("symbolic", Field(items, 3, "channel"));
+        }
+
+        [Fact]
+        public void UnroutableAreaItemsFailAloneOnReadAndRefuseTheWholeWrite()
+        {
+            PoweredOn();
+            Assert.Equal(new object[] { 1, 2 }, (object[])Sim("read-area", "--items", "MB0,DB1.DBW0,Nope").At("error.details.failedIndexes"));
+            Assert.Equal("PLCSIM_ADVANCED_INVALID_ARGUMENT", Sim("write-area", "--confirm", "true", "--items", "MB1=9,DB1.DBW0=3").At("error.code"));
+            Assert.Equal(0, Field(Sim("read-area", "--items", "MB1").At("data.items"), 0, "value"));
         }
     }
 }

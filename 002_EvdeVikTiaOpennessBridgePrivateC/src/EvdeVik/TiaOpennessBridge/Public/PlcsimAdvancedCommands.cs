@@ -8,6 +8,7 @@ using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using EvdeVik.TiaOpennessBridge.Models;
 using EvdeVik.TiaOpennessBridge.Private;
+using EvdeVik.TiaOpennessBridge.S7;
 
 namespace EvdeVik.TiaOpennessBridge.Public {
     /// <summary>
@@ -124,6 +125,9 @@ namespace EvdeVik.TiaOpennessBridge.Public {
                 case "read-tags":
                 case "write-tags":
                     return Batch(request, api, instance, name == "write-tags");
+                case "read-area":
+                case "write-area":
+                    return AreaBatch(request, api, instance, name == "write-area");
                 case "list-tags":
                     Call(instance, "UpdateTagList", ParseEnum(api, "ETagListDetails", "IOMCTDB"), false);
                     return new {
@@ -205,6 +209,89 @@ namespace EvdeVik.TiaOpennessBridge.Public {
                 : BridgeResult.Failure(request.Command, "PLCSIM_ADVANCED_BATCH_ITEMS_FAILED", failedIndexes.Length + " of " + results.Count + " items failed; see failedIndexes.", data, "partial");
         }
 
+        private sealed class AreaItem {
+            public Int32 Index;
+            public String Item;
+            public String Channel;
+            public String Error;
+            public Func<Object> Access;
+        }
+
+        // --items (',' or ';' separated): absolute I/Q/M addresses in the grammar the s7-runtime
+        // commands share go through the instance's process-image areas; any other item is a symbolic
+        // tag, read or written with the primitive its STagInfo gives. A write-area item that cannot be
+        // parsed, routed or encoded refuses the whole batch before the first write.
+        private static Object AreaBatch(BridgeCommandRequest request, Assembly api, Object instance, Boolean write) {
+            var texts = S7Address.SplitItems(Required(request, "items"));
+            if (texts.Length < 1 || texts.Length > MaxBatchItems) {
+                throw new ArgumentException("--items takes 1 to " + MaxBatchItems + " items.");
+            }
+            Call(instance, "UpdateTagList", ParseEnum(api, "ETagListDetails", "IOMCTDB"), false);
+            var tags = ((Array)Get(instance, "TagInfos")).Cast<Object>().ToArray();
+            var items = texts.Select((text, index) => PlanAreaItem(instance, tags, text, index, write)).ToList();
+            var results = items.Select(item => {
+                Object value = null;
+                var error = item.Error;
+                if (error == null) {
+                    try {
+                        value = item.Access();
+                    } catch (TargetInvocationException ex) {
+                        error = ex.InnerException.Message;
+                    }
+                }
+                return new { index = item.Index, item = item.Item, channel = item.Channel, ok = error == null, value = value, error = error };
+            }).ToList();
+            var failedIndexes = results.Where(result => !result.ok).Select(result => result.index).ToArray();
+            var data = new { instanceName = Get(instance, "Name"), count = results.Count, items = results, failedIndexes = failedIndexes };
+            return failedIndexes.Length == 0
+                ? (Object)data
+                : BridgeResult.Failure(request.Command, "PLCSIM_ADVANCED_BATCH_ITEMS_FAILED", failedIndexes.Length + " of " + results.Count + " items failed; see failedIndexes.", data, "partial");
+        }
+
+        private static AreaItem PlanAreaItem(Object instance, Object[] tags, String text, Int32 index, Boolean write) {
+            var equals = text.IndexOf('=');
+            var target = (write && equals > 0 ? text.Substring(0, equals) : text).Trim();
+            var value = write && equals > 0 ? text.Substring(equals + 1).Trim() : null;
+            var item = new AreaItem { Index = index, Item = text, Channel = "process-image" };
+            if (write && equals <= 0) {
+                item.Error = "not an ADDRESS=VALUE assignment.";
+            } else if (S7Address.TryParse(target, out var address, out _)) {
+                Byte[] data = null;
+                if (address.Area == "DB") {
+                    item.Error = "absolute DB addresses have no process-image area in the runtime API; use the symbolic tag name or the s7-runtime commands.";
+                } else if (!write || address.TryEncode(value, out data, out item.Error)) {
+                    var area = Get(instance, address.Area == "I" ? "InputArea" : address.Area == "Q" ? "OutputArea" : "MarkerArea");
+                    item.Access = !write
+                        ? (address.IsBit ? () => Call(area, "ReadBit", address.ByteOffset, address.BitOffset) : (Func<Object>)(() => address.Decode((Byte[])Call(area, "ReadBytes", address.ByteOffset, address.Size))))
+                        : () => {
+                            // A bit write moves that one bit only, never its byte.
+                            if (address.IsBit) {
+                                Call(area, "WriteBit", address.ByteOffset, address.BitOffset, data[0] != 0);
+                            } else {
+                                Call(area, "WriteBytes", address.ByteOffset, data);
+                            }
+                            return address.Decode(data);
+                        };
+                }
+            } else {
+                item.Channel = "symbolic";
+                var tag = tags.FirstOrDefault(info => (String)Get(info, "Name") == target);
+                var primitive = tag == null ? null : Primitives.FirstOrDefault(candidate => candidate == Convert.ToString(Get(tag, "PrimitiveDataType")));
+                if (tag == null) {
+                    item.Error = "'" + target + "' is neither an absolute I/Q/M address nor a tag in the instance's tag list.";
+                } else if (primitive == null) {
+                    item.Error = "tag '" + target + "' is a " + Convert.ToString(Get(tag, "PrimitiveDataType")) + ", not a scalar.";
+                } else {
+                    var tagItem = Item(instance, target, primitive, value, write, index);
+                    item.Access = () => Access(instance, tagItem);
+                }
+            }
+            if (write && item.Error != null) {
+                throw new ArgumentException(String.Format("Item {0} ({1}): {2}", index, text, item.Error));
+            }
+            return item;
+        }
+
         private static Object[] Instances(Type manager) {
             return ((Array)Get(manager, "RegisteredInstanceInfo")).Cast<Object>()
                 .Select(info => (Object)new { id = Get(info, "ID"), name = Get(info, "Name") }).ToArray();
@@ -233,14 +320,16 @@ namespace EvdeVik.TiaOpennessBridge.Public {
             return Enum.Parse(api.GetType(RuntimeNamespace + type, true), value.Trim(), true);
         }
 
-        // Static members when target is a Type, instance members otherwise; overloads are chosen
-        // by the argument types.
+        // Static members when target is a Type, instance members otherwise. An overload is chosen by
+        // the argument types; a single candidate gets its arguments converted to its parameter types.
         private static Object Call(Object target, String method, params Object[] args) {
             var type = target as Type ?? target.GetType();
             var flags = BindingFlags.Public | (target is Type ? BindingFlags.Static : BindingFlags.Instance);
-            var found = type.GetMethod(method, flags, null, args.Select(arg => arg.GetType()).ToArray(), null)
-                ?? throw new MissingMethodException(type.FullName, method);
-            return found.Invoke(target is Type ? null : target, args);
+            var candidates = type.GetMethods(flags).Where(m => m.Name == method && m.GetParameters().Length == args.Length).ToArray();
+            var found = candidates.FirstOrDefault(m => m.GetParameters().Select((p, i) => p.ParameterType.IsInstanceOfType(args[i])).All(fits => fits))
+                ?? (candidates.Length == 1 ? candidates[0] : throw new MissingMethodException(type.FullName, method));
+            var converted = found.GetParameters().Select((p, i) => p.ParameterType.IsInstanceOfType(args[i]) ? args[i] : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            return found.Invoke(target is Type ? null : target, converted);
         }
 
         private static Object Get(Object target, String member) {
