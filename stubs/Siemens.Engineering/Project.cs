@@ -194,7 +194,7 @@ namespace Siemens.Engineering
             if (File.Exists(target) || Directory.Exists(target)) throw new IOException("The archive already exists: " + target);
             if (compressed)
             {
-                ZipFile.CreateFromDirectory(source, target);
+                ZipFile.CreateFromDirectory(source, target, CompressionLevel.Optimal, true);
                 return;
             }
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))

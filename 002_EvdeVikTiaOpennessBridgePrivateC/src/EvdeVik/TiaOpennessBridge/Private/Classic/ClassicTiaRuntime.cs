@@ -122,8 +122,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             {
                 return BridgeResult.Failure("runtime-resolve", "TIA_VERSION_NOT_INSTALLED",
                     string.IsNullOrWhiteSpace(requested)
-                        ? "No installed TIA Portal with a registered Siemens.Engineering API was found in the registry."
-                        : "TIA Portal " + requested + " with a registered Siemens.Engineering API was not found in the registry.",
+                        ? "No installed version with a registered Siemens.Engineering API was found in the registry."
+                        : "Version " + requested + " with a registered Siemens.Engineering API was not found in the registry.",
                     new { requested, installed = installed.Select(version => version.Version).ToArray(), registryKey = @"HKLM\" + OpennessKey });
             }
             if (!match.ApiFound)
@@ -189,8 +189,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 return ProjectContext.Failed(BridgeResult.Failure("attach",
                     projects.Count == 0 ? "TIA_NO_OPEN_PROJECT" : "TIA_PROJECT_MATCH_NOT_FOUND",
                     projects.Count == 0
-                        ? "The attached TIA Portal has no open project. Open or create one first (open-project, create-project, retrieve-project)."
-                        : "The project open in the attached TIA Portal does not match project-match.",
+                        ? "The attached portal has no open project. Open or create one first (open-project, create-project, retrieve-project)."
+                        : "The project open in the attached portal does not match project-match.",
                     new { processId = _cachedAttach.ProcessId, projectMatch = match, openProjects = projects.Select(candidate => Property(candidate, "Name")).ToArray() }));
             }
             return ProjectContext.Attached(_cachedAttach.Portal, _cachedAttach.ProcessId, _cachedAttach.Mode, project, Property(project, "Name") as string);
@@ -297,20 +297,20 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 if (candidates.Count == 0)
                 {
                     return BridgeResult.Failure("attach", "TIA_PORTAL_NOT_RUNNING",
-                        "No running TIA Portal " + Version + " was found to attach to. Start one with ensure-portal, open-project or create-project.",
+                        "No running " + Version + " portal was found to attach to. Start one with ensure-portal, open-project or create-project.",
                         new { version = Version });
                 }
                 var matching = candidates.Where(process => ProjectMatches(null, ProjectPathOf(process), match)).ToList();
                 if (matching.Count == 0)
                 {
-                    return BridgeResult.Failure("attach", "TIA_PROJECT_MATCH_NOT_FOUND", "No running TIA Portal has a project open that matches project-match.",
+                    return BridgeResult.Failure("attach", "TIA_PROJECT_MATCH_NOT_FOUND", "No running portal has a project open that matches project-match.",
                         new { projectMatch = match, processes = candidates.Select(Describe).ToArray() });
                 }
                 // With several portals the one holding a project is meant; more than one stays ambiguous.
                 var withProject = matching.Where(process => ProjectPathOf(process) != null).ToList();
                 if (matching.Count > 1 && withProject.Count != 1)
                 {
-                    return BridgeResult.Failure("attach", "TIA_PORTAL_AMBIGUOUS", "Several TIA Portal processes could be meant. Pass --pid or --project-match.",
+                    return BridgeResult.Failure("attach", "TIA_PORTAL_AMBIGUOUS", "Several portal processes could be meant. Pass --pid or --project-match.",
                         new { processes = matching.Select(Describe).ToArray() });
                 }
                 return AttachTo(matching.Count == 1 ? matching[0] : withProject[0], false);
@@ -342,7 +342,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 catch (TargetInvocationException ex) when (adoptBootingPortal && !IsAccessDenied(ex.InnerException))
                 {
                     return BridgeResult.Failure("portal-start", "TIA_PORTAL_VISIBLE_BUT_UNATTACHABLE",
-                        "A same-version TIA Portal is running but could not be attached; no second Portal is started. Close it or wait until it has finished starting.",
+                        "A same-version portal is running but could not be attached; no second portal is started. Close it or wait until it has finished starting.",
                         new { processId, reason = ex.InnerException?.Message });
                 }
                 catch (Exception ex)
@@ -366,7 +366,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
         private BridgeResult PidNotFound(string pid, List<object> processes)
         {
-            return BridgeResult.Failure("attach", "TIA_PORTAL_PID_NOT_FOUND", "No running TIA Portal " + Version + " has the requested pid.",
+            return BridgeResult.Failure("attach", "TIA_PORTAL_PID_NOT_FOUND", "No running " + Version + " portal has the requested pid.",
                 new { pid, processes = processes.Select(Describe).ToArray() });
         }
 
