@@ -12,6 +12,10 @@ namespace Siemens.Simatic.Simulation.Runtime
 
     public enum EOperatingMode { Default, SingleStep, TimespanSynchronized }
 
+    public enum EPullOrPlugEventType { Pull, Plug }
+
+    public enum ERackOrStationFaultType { Fault, Return }
+
     public enum EArea { InvalidArea, Input, Output, Marker, DataBlock }
 
     public enum EPrimitiveDataType { Unspecific, Bool, Int8, UInt8, Int16, UInt16, Int32, UInt32, Int64, UInt64, Float, Double, Char, WChar }
@@ -110,6 +114,14 @@ namespace Siemens.Simatic.Simulation.Runtime
         void WriteDouble(string tag, double value);
         void WriteChar(string tag, char value);
         void WriteWChar(string tag, char value);
+        void ProcessEvent(ushort hardwareIdentifier, ushort channel);
+        void PullOrPlugEvent(ushort hardwareIdentifier, EPullOrPlugEventType eventType);
+        void RackOrStationFaultEvent(ushort hardwareIdentifier, ERackOrStationFaultType eventType);
+        double RunToNextSyncPoint();
+        double StartProcessing(double milliseconds);
+        void ArchiveStorage(string fileName);
+        void RetrieveStorage(string fileName);
+        void CleanupStoragePath();
     }
 
     public static class SimulationRuntimeManager

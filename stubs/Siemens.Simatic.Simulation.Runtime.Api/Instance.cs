@@ -2,11 +2,13 @@
 // State folder: $SIMULATION_RUNTIME_STATE, else <temp>/SimulationRuntimeStandIn. It holds
 // instances/<name>.txt (key=value registration record) and, per instance, a storage folder
 // (default storage/<name>) with the memory (I.bin, Q.bin, M.bin, DB<n>.bin, big-endian like the
-// CPU) and the downloaded program's tag table tags.txt, one tag a line: Name;I|Q|M|DB<n>;Byte[.Bit];DataType.
+// CPU), the downloaded program's tag table tags.txt, one tag a line: Name;I|Q|M|DB<n>;Byte[.Bit];DataType,
+// and its hardware configuration hardware.txt, one module a line: HardwareIdentifier;Channels.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 
 namespace Siemens.Simatic.Simulation.Runtime
@@ -310,6 +312,117 @@ namespace Siemens.Simatic.Simulation.Runtime
         public void WriteDouble(string tag, double value) => WriteRaw(tag, EPrimitiveDataType.Double, (ulong)BitConverter.DoubleToInt64Bits(value));
         public void WriteChar(string tag, char value) => WriteRaw(tag, EPrimitiveDataType.Char, value <= 0xFF ? value : throw Store.Fail(ERuntimeErrorCode.WrongArgument));
         public void WriteWChar(string tag, char value) => WriteRaw(tag, EPrimitiveDataType.WChar, value);
+
+        // Events reach only modules of the downloaded hardware configuration, in RUN.
+        private int Channels(ushort hardwareIdentifier)
+        {
+            RequireOn();
+            if (OperatingState != EOperatingState.Run)
+            {
+                throw Store.Fail(ERuntimeErrorCode.InvalidOperatingState);
+            }
+            var path = Path.Combine(StoragePath, "hardware.txt");
+            var module = (File.Exists(path) ? File.ReadAllLines(path) : new string[0]).Select(line => line.Split(';'))
+                .FirstOrDefault(fields => fields[0].Trim() == hardwareIdentifier.ToString(CultureInfo.InvariantCulture));
+            return module == null ? throw Store.Fail(ERuntimeErrorCode.DoesNotExist) : module.Length > 1 ? int.Parse(module[1], CultureInfo.InvariantCulture) : 0;
+        }
+
+        private List<string> Listed(string key) =>
+            (Record.TryGetValue(key, out var value) ? value : string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+
+        // Pulled modules and faulted racks/stations are kept in the record; an event that would set
+        // what is already set (pull a pulled module) is refused.
+        private void Toggle(string key, ushort hardwareIdentifier, bool set)
+        {
+            var listed = Listed(key);
+            var id = hardwareIdentifier.ToString(CultureInfo.InvariantCulture);
+            if (listed.Contains(id) == set)
+            {
+                throw Store.Fail(ERuntimeErrorCode.AlreadyExists);
+            }
+            if (set)
+            {
+                listed.Add(id);
+            }
+            else
+            {
+                listed.Remove(id);
+            }
+            Update(key, string.Join(",", listed));
+        }
+
+        public void ProcessEvent(ushort hardwareIdentifier, ushort channel)
+        {
+            if (channel >= Channels(hardwareIdentifier))
+            {
+                throw Store.Fail(ERuntimeErrorCode.IndexOutOfRange);
+            }
+            if (Listed("Pulled").Contains(hardwareIdentifier.ToString(CultureInfo.InvariantCulture)))
+            {
+                throw Store.Fail(ERuntimeErrorCode.DoesNotExist);
+            }
+            Update("ProcessEvents", (Record.TryGetValue("ProcessEvents", out var count) ? int.Parse(count, CultureInfo.InvariantCulture) : 0) + 1);
+        }
+
+        public void PullOrPlugEvent(ushort hardwareIdentifier, EPullOrPlugEventType eventType)
+        {
+            Channels(hardwareIdentifier);
+            Toggle("Pulled", hardwareIdentifier, eventType == EPullOrPlugEventType.Pull);
+        }
+
+        public void RackOrStationFaultEvent(ushort hardwareIdentifier, ERackOrStationFaultType eventType)
+        {
+            Channels(hardwareIdentifier);
+            Toggle("Faulted", hardwareIdentifier, eventType == ERackOrStationFaultType.Fault);
+        }
+
+        // The synchronized modes hold the CPU at sync points; both calls advance the simulated time
+        // (ms) and return it: one cycle, or the given span in the timespan-synchronized mode.
+        public double RunToNextSyncPoint() => Advance(OperatingMode != EOperatingMode.Default, GetCycleTime());
+
+        public double StartProcessing(double milliseconds) =>
+            Advance(OperatingMode == EOperatingMode.TimespanSynchronized, milliseconds > 0 ? milliseconds : throw Store.Fail(ERuntimeErrorCode.WrongArgument));
+
+        private double Advance(bool allowed, double milliseconds)
+        {
+            RequireOn();
+            if (!allowed || OperatingState != EOperatingState.Run)
+            {
+                throw Store.Fail(ERuntimeErrorCode.InvalidOperatingState);
+            }
+            var time = (Record.TryGetValue("SimulationTime", out var value) ? double.Parse(value, CultureInfo.InvariantCulture) : 0) + milliseconds;
+            Update("SimulationTime", time);
+            return time;
+        }
+
+        public void ArchiveStorage(string fileName)
+        {
+            Directory.CreateDirectory(StoragePath);
+            File.Delete(fileName);
+            ZipFile.CreateFromDirectory(StoragePath, fileName);
+        }
+
+        public void RetrieveStorage(string fileName)
+        {
+            if (!File.Exists(fileName))
+            {
+                throw Store.Fail(ERuntimeErrorCode.DoesNotExist);
+            }
+            CleanupStoragePath();
+            ZipFile.ExtractToDirectory(fileName, StoragePath);
+        }
+
+        public void CleanupStoragePath()
+        {
+            if (OperatingState != EOperatingState.Off)
+            {
+                throw Store.Fail(ERuntimeErrorCode.InvalidOperatingState);
+            }
+            if (Directory.Exists(StoragePath))
+            {
+                Directory.Delete(StoragePath, true);
+            }
+        }
     }
 
     internal sealed class Area : IIOArea

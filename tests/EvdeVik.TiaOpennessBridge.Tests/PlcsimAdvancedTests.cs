@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EvdeVik.TiaOpennessBridge.Tests
 {
-    /// <summary>plcsim-advanced-* against the simulation runtime stand-in, each test in its own state folder.</summary>
+    /// <summary>plcsim-advanced-* (sessions included) against the simulation runtime stand-in, each test in its own state folder.</summary>
     public class PlcsimAdvancedTests : IDisposable
     {
         private static readonly string Api = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Siemens.Simatic.Simulation.Runtime.Api.x64.dll");
@@ -21,7 +21,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
         {
             var args = new[] { "plcsim-advanced-" + command, "--plcsim-advanced-path", Api }.Concat(options);
             if (!options.Contains("--instance-name") && !options.Contains("--instance-id")) args = args.Concat(new[] { "--instance-name", "PLC_1" });
-            var (exit, json) = Bridge.RunWith(new Dictionary<string, string> { ["SIMULATION_RUNTIME_STATE"] = state }, args.ToArray());
+            var (exit, json) = Bridge.RunWith(new Dictionary<string, string> { ["SIMULATION_RUNTIME_STATE"] = state, ["TMPDIR"] = state }, args.ToArray());
             Assert.Equal(0, exit);
             return json;
         }
@@ -35,6 +35,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Sim("power-on", "--confirm", "true");
             Directory.CreateDirectory(Path.Combine(state, "storage", "PLC_1"));
             File.WriteAllText(Path.Combine(state, "storage", "PLC_1", "tags.txt"), "Speed;M;2;Int\nMotor_On;Q;0.1;Bool\n\"Data\".Big;DB1;0;LReal\n");
+            File.WriteAllText(Path.Combine(state, "storage", "PLC_1", "hardware.txt"), "257;16\n");
         }
 
         [Fact]
@@ -181,6 +182,74 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Assert.Equal(new object[] { 1, 2 }, (object[])Sim("read-area", "--items", "MB0,DB1.DBW0,Nope").At("error.details.failedIndexes"));
             Assert.Equal("PLCSIM_ADVANCED_INVALID_ARGUMENT", Sim("write-area", "--confirm", "true", "--items", "MB1=9,DB1.DBW0=3").At("error.code"));
             Assert.Equal(0, Field(Sim("read-area", "--items", "MB1").At("data.items"), 0, "value"));
+        }
+
+        [Fact]
+        public void SessionStartHoldsTheInstanceUntilSessionStop()
+        {
+            var started = Sim("session-start", "--cpu-type", "CPU1515", "--confirm", "true");
+            Assert.Equal("started", started.At("status"));
+            Assert.Equal("Stop", started.At("data.instance.operatingState"));
+            Assert.Equal("already-running", Sim("session-start", "--confirm", "true").At("status"));
+            Assert.Equal("CPU1515", Sim("scan-status").At("data.cpuType"));
+
+            var stopped = Sim("session-stop", "--confirm", "true");
+            Assert.Equal(true, stopped.At("data.daemonAcknowledged"));
+            Assert.Equal("Off", stopped.At("data.instance.operatingState"));
+            Assert.Empty((object[])Sim("list-instances").At("data.instances"));
+            Assert.Equal("PLCSIM_ADVANCED_SESSION_NOT_FOUND", Sim("session-stop", "--confirm", "true").At("error.code"));
+        }
+
+        [Fact]
+        public void SessionDaemonReleasesTheInstanceOnExpiryAndReportsARefusedRegistration()
+        {
+            Sim("session-start", "--expiry-minutes", "0.01", "--confirm", "true");
+            for (var i = 0; i < 50 && ((object[])Sim("list-instances").At("data.instances")).Length > 0; i++) System.Threading.Thread.Sleep(200);
+            Assert.Empty((object[])Sim("list-instances").At("data.instances"));
+
+            Sim("register-instance", "--confirm", "true");
+            var json = Sim("session-start", "--confirm", "true");
+            Assert.Equal("PLCSIM_ADVANCED_SESSION_FAILED", json.At("error.code"));
+            Assert.Equal("Error Code: -5, AlreadyExists", json.At("error.message"));
+        }
+
+        [Theory]
+        [InlineData("process-event", "--channel", "3")]
+        [InlineData("pull-or-plug-event", "--event-type", "pull")]
+        [InlineData("rack-or-station-fault-event", "--event-type", "Fault")]
+        public void EventsReachOnlyKnownHardwareIdentifiers(string command, string option, string value)
+        {
+            PoweredOn();
+            Sim("run", "--confirm", "true");
+            Assert.Equal(true, Sim(command, "--hardware-identifier", "257", option, value, "--confirm", "true").At("ok"));
+            Assert.Equal("Error Code: -4, DoesNotExist", Sim(command, "--hardware-identifier", "999", option, value, "--confirm", "true").At("error.message"));
+        }
+
+        [Fact]
+        public void SynchronizedModeRunsToTheNextSyncPointAndProcessesATimespan()
+        {
+            PoweredOn();
+            Sim("run", "--confirm", "true");
+            Sim("set-operating-mode", "--mode", "TimespanSynchronized", "--confirm", "true");
+            Assert.Equal(100, Sim("run-to-next-sync-point", "--confirm", "true").At("data.result"));
+            Assert.Equal(350, Sim("start-processing", "--milliseconds", "250", "--confirm", "true").At("data.result"));
+        }
+
+        [Fact]
+        public void ArchivedStorageIsRetrievedIntoAnotherInstanceAndCleanedUp()
+        {
+            PoweredOn();
+            Sim("write-tag", "--tag", "Speed", "--primitive", "int16", "--value", "42", "--confirm", "true");
+            Sim("power-off", "--confirm", "true");
+            var archive = Path.Combine(state, "plc_1.zip");
+            Sim("archive-storage", "--file", archive);
+            Sim("register-instance", "--instance-name", "PLC_2", "--confirm", "true");
+            Assert.Equal("RetrieveStorage", Sim("retrieve-storage", "--instance-name", "PLC_2", "--file", archive, "--confirm", "true").At("data.call"));
+            Sim("power-on", "--instance-name", "PLC_2", "--confirm", "true");
+            Assert.Equal(42, Sim("read-tag", "--instance-name", "PLC_2", "--tag", "Speed", "--primitive", "int16").At("data.value"));
+
+            Sim("cleanup-storage-path", "--confirm", "true");
+            Assert.False(Directory.Exists(Path.Combine(state, "storage", "PLC_1")));
         }
     }
 }

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using EvdeVik.TiaOpennessBridge.Models;
@@ -27,7 +29,9 @@ namespace EvdeVik.TiaOpennessBridge.Public {
         // private preflight never sees public commands.
         private static readonly HashSet<String> Mutating = new HashSet<String>(StringComparer.Ordinal) {
             "register-instance", "unregister-instance", "power-on", "power-off", "run", "stop", "set-operating-mode",
-            "set-cycle-time", "memory-reset", "write-tag", "write-tags", "write-area",
+            "set-cycle-time", "memory-reset", "write-tag", "write-tags", "write-area", "session-start", "session-stop",
+            "process-event", "pull-or-plug-event", "rack-or-station-fault-event", "run-to-next-sync-point", "start-processing",
+            "retrieve-storage", "cleanup-storage-path",
         };
 
         public static BridgeResult Run(BridgeCommandRequest request) {
@@ -82,11 +86,13 @@ namespace EvdeVik.TiaOpennessBridge.Public {
                 case "list-instances":
                     return new { instances = Instances(manager) };
                 case "register-instance":
-                    var instanceName = Required(request, "instance-name");
-                    var cpuType = request.Get("cpu-type");
-                    return Describe(String.IsNullOrWhiteSpace(cpuType)
-                        ? Call(manager, "RegisterInstance", instanceName)
-                        : Call(manager, "RegisterInstance", ParseEnum(api, "ECPUType", cpuType), instanceName));
+                    return Describe(Register(request, api, manager));
+                case "session-start":
+                    return SessionStart(request, api);
+                case "session-hold":
+                    return SessionHold(request, api, manager);
+                case "session-stop":
+                    return SessionStop(request, manager);
             }
 
             var id = request.Get("instance-id");
@@ -142,9 +148,164 @@ namespace EvdeVik.TiaOpennessBridge.Public {
                             size = Get(tag, "Size"),
                         }).ToArray(),
                     };
+                case "process-event":
+                    return Invoke(instance, name, Required(request, "hardware-identifier"), request.Get("channel") ?? "0");
+                case "pull-or-plug-event":
+                case "rack-or-station-fault-event":
+                    return Invoke(instance, name, Required(request, "hardware-identifier"), Required(request, "event-type"));
+                case "run-to-next-sync-point":
+                case "cleanup-storage-path":
+                    return Invoke(instance, name);
+                case "start-processing":
+                    return Invoke(instance, name, Required(request, "milliseconds"));
+                case "archive-storage":
+                case "retrieve-storage":
+                    return Invoke(instance, name, Path.GetFullPath(Required(request, "file")));
                 default:
                     return PrivateCommandContract.NotImplemented(request);
             }
+        }
+
+        private static Object Register(BridgeCommandRequest request, Assembly api, Type manager) {
+            var instanceName = Required(request, "instance-name");
+            var cpuType = request.Get("cpu-type");
+            return String.IsNullOrWhiteSpace(cpuType)
+                ? Call(manager, "RegisterInstance", instanceName)
+                : Call(manager, "RegisterInstance", ParseEnum(api, "ECPUType", cpuType), instanceName);
+        }
+
+        // The one runtime call the command names, its options converted to the call's parameters.
+        private static Object Invoke(Object instance, String name, params Object[] args) {
+            var result = Call(instance, MethodName(name), args);
+            return new { instance = Describe(instance), call = MethodName(name), result = result };
+        }
+
+        // Session daemons keep a record <instance>.json and are stopped through <instance>.stop, both in
+        // a folder under the temp path: plain files work the same under Mono, where named kernel
+        // objects are private to each process.
+        private static String SessionFile(String instanceName, String extension) {
+            return Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evdevik-plcsim-advanced-sessions")).FullName, instanceName + extension);
+        }
+
+        private static Dictionary<String, Object> ReadSession(String instanceName) {
+            var path = SessionFile(instanceName, ".json");
+            return File.Exists(path) ? new JavaScriptSerializer().Deserialize<Dictionary<String, Object>>(File.ReadAllText(path)) : null;
+        }
+
+        // Written aside and moved into place, so a reader never sees half a record.
+        private static void WriteSession(String instanceName, Object record) {
+            var path = SessionFile(instanceName, ".json");
+            File.WriteAllText(path + ".tmp", JsonConsole.Serialize(record));
+            File.Delete(path);
+            File.Move(path + ".tmp", path);
+        }
+
+        private static Boolean IsAlive(Object pid) {
+            try {
+                return !Process.GetProcessById(Convert.ToInt32(pid, CultureInfo.InvariantCulture)).HasExited;
+            } catch (ArgumentException) {
+                return false;
+            }
+        }
+
+        private static Object SessionStart(BridgeCommandRequest request, Assembly api) {
+            var instanceName = Required(request, "instance-name");
+            var minutes = Double.Parse(request.Get("expiry-minutes") ?? "60", CultureInfo.InvariantCulture);
+            var existing = ReadSession(instanceName);
+            if (existing != null && IsAlive(existing["pid"])) {
+                return BridgeResult.Success(request.Command, existing, "already-running");
+            }
+            File.Delete(SessionFile(instanceName, ".json"));
+            File.Delete(SessionFile(instanceName, ".stop"));
+            var args = new List<String> { "plcsim-advanced-session-hold", "--instance-name", instanceName, "--plcsim-advanced-path", api.Location, "--expiry-minutes", minutes.ToString(CultureInfo.InvariantCulture) };
+            if (!String.IsNullOrWhiteSpace(request.Get("cpu-type"))) {
+                args.AddRange(new[] { "--cpu-type", request.Get("cpu-type") });
+            }
+            var daemon = StartDetached(args);
+            var clock = Stopwatch.StartNew();
+            while (clock.ElapsedMilliseconds < 30000) {
+                var record = ReadSession(instanceName);
+                if (record != null && "failed".Equals(record["state"])) {
+                    File.Delete(SessionFile(instanceName, ".json"));
+                    return BridgeResult.Failure(request.Command, "PLCSIM_ADVANCED_SESSION_FAILED", Convert.ToString(record["error"]), record);
+                }
+                if (record != null) {
+                    return BridgeResult.Success(request.Command, record, "started");
+                }
+                if (daemon.HasExited) {
+                    break;
+                }
+                Thread.Sleep(100);
+            }
+            return BridgeResult.Failure(request.Command, "PLCSIM_ADVANCED_SESSION_NOT_STARTED", "The session daemon did not report the instance as held.", new { pid = daemon.Id, exited = daemon.HasExited });
+        }
+
+        // Off Windows the bridge runs under mono and a child would inherit the caller's stdout pipe,
+        // so a caller reading this command's output to its end would wait for the daemon; sh points
+        // the daemon's stdio at /dev/null and execs it (same pid). On Windows Program has already
+        // made the std handles non-inheritable.
+        private static Process StartDetached(IEnumerable<String> args) {
+            var exe = Assembly.GetEntryAssembly().Location;
+            Func<String, String> quote = arg => "\"" + arg.Replace("\"", "\\\"") + "\"";
+            var arguments = String.Join(" ", args.Select(quote));
+            var info = Path.DirectorySeparatorChar == '\\'
+                ? new ProcessStartInfo(exe, arguments)
+                : new ProcessStartInfo("/bin/sh", "-c \"exec \\\"$0\\\" \\\"$@\\\" </dev/null >/dev/null 2>&1\" " + quote(Process.GetCurrentProcess().MainModule.FileName) + " " + quote(exe) + " " + arguments);
+            info.UseShellExecute = false;
+            info.CreateNoWindow = true;
+            return Process.Start(info);
+        }
+
+        // The daemon: registers and powers on the instance, records itself, then waits for the stop
+        // file or expiry. On stop it acknowledges by deleting the stop file and leaves power-off and
+        // unregistration to session-stop; on expiry nobody else is there, so it does both itself.
+        private static Object SessionHold(BridgeCommandRequest request, Assembly api, Type manager) {
+            var instanceName = Required(request, "instance-name");
+            var expires = DateTime.UtcNow.AddMinutes(Double.Parse(request.Get("expiry-minutes") ?? "60", CultureInfo.InvariantCulture));
+            var pid = Process.GetCurrentProcess().Id;
+            Object instance;
+            try {
+                instance = Register(request, api, manager);
+                Call(instance, "PowerOn");
+            } catch (Exception ex) {
+                WriteSession(instanceName, new { pid = pid, instanceName = instanceName, state = "failed", error = (ex is TargetInvocationException ? ex.InnerException : ex).Message });
+                throw;
+            }
+            WriteSession(instanceName, new { pid = pid, instanceName = instanceName, state = "holding", apiPath = api.Location, expiresUtc = expires.ToString("o"), instance = Describe(instance) });
+            var stop = SessionFile(instanceName, ".stop");
+            while (!File.Exists(stop) && DateTime.UtcNow < expires) {
+                Thread.Sleep(200);
+            }
+            if (File.Exists(stop)) {
+                File.Delete(stop);
+                return new { instanceName = instanceName, ended = "stopped" };
+            }
+            File.Delete(SessionFile(instanceName, ".json"));
+            Call(instance, "PowerOff");
+            Call(instance, "UnregisterInstance");
+            return new { instanceName = instanceName, ended = "expired" };
+        }
+
+        private static Object SessionStop(BridgeCommandRequest request, Type manager) {
+            var instanceName = Required(request, "instance-name");
+            var record = ReadSession(instanceName);
+            if (record == null) {
+                return BridgeResult.Failure(request.Command, "PLCSIM_ADVANCED_SESSION_NOT_FOUND", "No session daemon holds instance '" + instanceName + "'.", new { instanceName = instanceName });
+            }
+            var stop = SessionFile(instanceName, ".stop");
+            File.WriteAllText(stop, "stop");
+            var clock = Stopwatch.StartNew();
+            while (File.Exists(stop) && IsAlive(record["pid"]) && clock.ElapsedMilliseconds < 15000) {
+                Thread.Sleep(100);
+            }
+            var acknowledged = !File.Exists(stop);
+            File.Delete(stop);
+            File.Delete(SessionFile(instanceName, ".json"));
+            var instance = Call(manager, "CreateInterface", instanceName);
+            Call(instance, "PowerOff");
+            var described = Describe(instance);
+            Call(instance, "UnregisterInstance");
+            return new { instanceName = instanceName, pid = record["pid"], daemonAcknowledged = acknowledged, instance = described, unregistered = true };
         }
 
         private sealed class TagItem {
@@ -321,14 +482,17 @@ namespace EvdeVik.TiaOpennessBridge.Public {
         }
 
         // Static members when target is a Type, instance members otherwise. An overload is chosen by
-        // the argument types; a single candidate gets its arguments converted to its parameter types.
+        // the argument types; a single candidate gets its arguments (such as option strings) converted
+        // to its parameter types, enums by name.
         private static Object Call(Object target, String method, params Object[] args) {
             var type = target as Type ?? target.GetType();
             var flags = BindingFlags.Public | (target is Type ? BindingFlags.Static : BindingFlags.Instance);
             var candidates = type.GetMethods(flags).Where(m => m.Name == method && m.GetParameters().Length == args.Length).ToArray();
             var found = candidates.FirstOrDefault(m => m.GetParameters().Select((p, i) => p.ParameterType.IsInstanceOfType(args[i])).All(fits => fits))
                 ?? (candidates.Length == 1 ? candidates[0] : throw new MissingMethodException(type.FullName, method));
-            var converted = found.GetParameters().Select((p, i) => p.ParameterType.IsInstanceOfType(args[i]) ? args[i] : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+            var converted = found.GetParameters().Select((p, i) => p.ParameterType.IsInstanceOfType(args[i]) ? args[i]
+                : p.ParameterType.IsEnum ? Enum.Parse(p.ParameterType, Convert.ToString(args[i], CultureInfo.InvariantCulture), true)
+                : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
             return found.Invoke(target is Type ? null : target, converted);
         }
 
