@@ -404,12 +404,12 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         }
 
         /// <summary>
-        /// False when the report lacks hasProDiagObjects or it does not parse as a boolean.
+        /// False when the report lacks hasProDiagInfo or it does not parse as a boolean.
         /// </summary>
         private static bool HasProDiagObjects(object report)
         {
             bool value;
-            return bool.TryParse(SafeGet(() => Convert.ToString(GetProperty(report, "hasProDiagObjects"))), out value) && value;
+            return bool.TryParse(SafeGet(() => Convert.ToString(GetProperty(report, "hasProDiagInfo"))), out value) && value;
         }
 
         private static bool IsOkAttribute(object value)

@@ -29,6 +29,7 @@ namespace Siemens.Engineering.HW
             var device = new Device { Name = name, TypeIdentifier = typeIdentifier };
             var item = new DeviceItem { Owner = device, Name = deviceItemName, TypeIdentifier = typeIdentifier };
             device.items.Add(item);
+            item.EquipSoftware();
             return Add(device);
         }
     }
