@@ -1,9 +1,9 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S3); no subcommand is a holder until then.
+/// <summary>The subcommands that are this executable re-launched as a holder.</summary>
 internal static class HolderCommands
 {
-    public static bool IsHolder(string? command) => false;
+    public static bool IsHolder(string? command) => string.Equals(command, OfficialRuntimeHolder.HolderCommand, StringComparison.OrdinalIgnoreCase);
 
-    public static Task<int> RunAsync(CommandRequest request) => throw new NotImplementedException();
+    public static Task<int> RunAsync(CommandRequest request) => OfficialRuntimeHolder.HoldAsync(request);
 }

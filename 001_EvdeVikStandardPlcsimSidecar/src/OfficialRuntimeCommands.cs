@@ -77,6 +77,7 @@ internal static class OfficialRuntimeCommands
             "read-process-value" => existing is null ? MissingSession("read-process-value", version, family) : ReadProcessValue(request, existing),
             "set-ip" => existing is null ? MissingSession("set-ip", version, family) : SetIp(request, existing),
             "set-process-value" => existing is null ? MissingSession("set-process-value", version, family) : SetProcessValue(request, existing),
+            "trigger-fault" => existing is null ? MissingSession("trigger-fault", version, family) : TriggerFault(request, existing),
             _ => null
         };
     }
@@ -189,7 +190,7 @@ internal static class OfficialRuntimeCommands
             "official-runtime",
             0,
             hostProcess.Id,
-            DateTimeOffset.UtcNow,
+            new DateTimeOffset(hostProcess.StartTime.ToUniversalTime()),
             instanceName,
             hostProcess.Id);
         SessionStore.Save(session);
@@ -509,6 +510,36 @@ internal static class OfficialRuntimeCommands
         catch (Exception ex)
         {
             return Write(Envelope.Failure("set-process-value", "SIDECAR_OFFICIAL_WRITE_FAILED", Unwrap(ex).Message, new { Session = session }));
+        }
+    }
+
+    public static int TriggerFault(CommandRequest request, SimulationSession session)
+    {
+        if (!request.Confirmed)
+        {
+            return Write(Envelope.Failure("trigger-fault", "SIDECAR_CONFIRMATION_REQUIRED", "Injecting a hardware event changes simulator state; pass confirm=true."));
+        }
+
+        var kind = request.Get("kind")?.Trim().ToLowerInvariant();
+        if (kind is not ("pull" or "plug" or "fault" or "return"))
+        {
+            return Write(Envelope.Failure("trigger-fault", "SIDECAR_FAULT_KIND_INVALID", "kind must be pull, plug, fault or return."));
+        }
+
+        if (!ushort.TryParse(request.Get("hardware-identifier"), out var hardwareIdentifier))
+        {
+            return Write(Envelope.Failure("hardware-identifier", "SIDECAR_NUMBER_INVALID", "hardware-identifier must be an integer from 0 to 65535."));
+        }
+
+        try
+        {
+            OfficialRuntimeHolder.Connect(session).TriggerFault(kind, hardwareIdentifier);
+            return Write(Envelope.Success("trigger-fault", new { Session = session, InjectionRoute = "official-runtime", Kind = kind, HardwareIdentifier = hardwareIdentifier }, "ok"));
+        }
+        catch (Exception ex)
+        {
+            return Write(OfficialRuntimeFault.Describe(ex, kind, hardwareIdentifier)
+                ?? Envelope.Failure("trigger-fault", "SIDECAR_FAULT_FAILED", Unwrap(ex).Message, new { Session = session }));
         }
     }
 

@@ -1,6 +1,6 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S2).
+/// <summary>The holder's one Ready line: what it registered and powered on, or why it could not.</summary>
 internal sealed record OfficialRuntimeReady(
     bool Ok,
     string InstanceName,

@@ -79,6 +79,8 @@ namespace Siemens.Simatic.Simulation.Runtime
         IIOArea OutputArea { get; }
         IIOArea MarkerArea { get; }
         STagInfo[] TagInfos { get; }
+        string[] ControllerIP { get; }
+        void SetIPSuite(uint interfaceId, string ipAddress);
         void PowerOn();
         void PowerOff();
         void Run();
@@ -136,6 +138,8 @@ namespace Siemens.Simatic.Simulation.Runtime
         public static IInstance RegisterInstance(string instanceName) => RegisterInstance(ECPUType.CPU1500_Unspecified, instanceName);
 
         public static IInstance RegisterInstance(ECPUType cpuType, string instanceName) => Store.Register(cpuType, instanceName, null);
+
+        public static IInstance RegisterInstance(string instanceName, string storagePath) => Store.Register(ECPUType.CPU1500_Unspecified, instanceName, storagePath);
 
         public static IInstance CreateInterface(string instanceName) => Store.Load(instanceName) != null ? new Instance(instanceName) : throw Store.Fail(ERuntimeErrorCode.DoesNotExist);
 

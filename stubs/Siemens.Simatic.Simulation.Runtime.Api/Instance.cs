@@ -108,6 +108,28 @@ namespace Siemens.Simatic.Simulation.Runtime
         public IIOArea MarkerArea => new Area(this, "M");
         public STagInfo[] TagInfos => tagInfos;
 
+        // One IPv4 address per interface, kept in the record; an interface is set in order.
+        public string[] ControllerIP => Listed("ControllerIP").ToArray();
+
+        public void SetIPSuite(uint interfaceId, string ipAddress)
+        {
+            var addresses = Listed("ControllerIP");
+            if (!System.Net.IPAddress.TryParse(ipAddress, out var parsed) || parsed.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+            {
+                throw Store.Fail(ERuntimeErrorCode.WrongArgument);
+            }
+            if (interfaceId > addresses.Count)
+            {
+                throw Store.Fail(ERuntimeErrorCode.IndexOutOfRange);
+            }
+            if (interfaceId == addresses.Count)
+            {
+                addresses.Add(ipAddress);
+            }
+            addresses[(int)interfaceId] = ipAddress;
+            Update("ControllerIP", string.Join(",", addresses));
+        }
+
         internal void RequireOn()
         {
             if (OperatingState == EOperatingState.Off)

@@ -21,6 +21,7 @@ internal static class Sidecar
         foreach (var arg in args) info.ArgumentList.Add(arg);
         info.Environment["XDG_DATA_HOME"] = stateHome;
         info.Environment["LOCALAPPDATA"] = stateHome;
+        info.Environment["SIMULATION_RUNTIME_STATE"] = Path.Combine(stateHome, "runtime");
         using var process = Process.Start(info)!;
         var stdout = process.StandardOutput.ReadToEnd();
         process.StandardError.ReadToEnd();
