@@ -1,4 +1,4 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S3).
+/// <summary>A session record and the live holder it addresses.</summary>
 internal sealed record HolderPairing(HolderSessionFact Session, HolderProcessFact Process);

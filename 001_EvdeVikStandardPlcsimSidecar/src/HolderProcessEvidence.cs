@@ -229,7 +229,8 @@ internal static class WindowsProcessImage
     {
         if (!OperatingSystem.IsWindows())
         {
-            return null;
+            // Off Windows the main module's path is the image path read from /proc.
+            return MainModulePath(processId);
         }
         // Limited-information access is requested because it is the least access that
         // QueryFullProcessImageName needs.

@@ -1,6 +1,6 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S3).
+/// <summary>One sidecar-named process as the inventory saw it; IdentityGap says why it cannot count as a product holder.</summary>
 internal sealed record HolderProcessFact(
     int Pid,
     string ExecutablePath,

@@ -1,6 +1,6 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S3).
+/// <summary>One session record as the inventory saw it, with the holder PIDs it names.</summary>
 internal sealed record HolderSessionFact(
     string Store,
     string Key,

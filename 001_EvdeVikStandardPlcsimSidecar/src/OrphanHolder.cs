@@ -1,4 +1,4 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S3).
+/// <summary>A live product holder that no session record can address.</summary>
 internal sealed record OrphanHolder(HolderProcessFact Process, string Code, string Message);

@@ -18,6 +18,11 @@ internal static class Program
                 return await HolderCommands.RunAsync(request);
             }
 
+            if (HolderCommands.Maintain(request) is { } maintained)
+            {
+                return Write(maintained);
+            }
+
             var resolution = InstallationCatalog.Resolve(request.Get("tia-version"), request.Get("install-bin"));
             return await OfficialRuntimeCommands.TryDispatchAsync(request, resolution)
                 ?? Write(resolution.Ok

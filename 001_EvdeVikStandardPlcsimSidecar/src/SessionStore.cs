@@ -9,7 +9,7 @@ namespace EvdeVik.StandardPlcsimSidecar;
 internal static class StoreFiles
 {
     public static string Root => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "EvdeVik",
         "StandardPlcsimSidecar");
 

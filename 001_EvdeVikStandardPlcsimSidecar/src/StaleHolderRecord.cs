@@ -1,4 +1,4 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S3).
+/// <summary>A session record whose named holder is gone or is now another holder.</summary>
 internal sealed record StaleHolderRecord(HolderSessionFact Session, string Code, string Message);

@@ -1,4 +1,4 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S3).
+/// <summary>A session record that names no holder PID, so holder evidence cannot decide it.</summary>
 internal sealed record UnverifiableHolderRecord(HolderSessionFact Session, string Message);

@@ -1,7 +1,26 @@
+using System.Diagnostics;
+
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S3).
 internal static class WindowsProcessInventory
 {
-    public static (int ProcessId, string? ExecutablePath)[] Capture() => throw new NotImplementedException();
+    /// <summary>
+    /// Every process id with its image name (untruncated off Windows, where it comes from /proc); the
+    /// name is only a cheap first filter. A process that exits meanwhile keeps a null name.
+    /// </summary>
+    public static (int ProcessId, string? ExecutablePath)[] Capture() =>
+        Process.GetProcesses().Select(process =>
+        {
+            using (process)
+            {
+                try
+                {
+                    return (process.Id, (string?)process.ProcessName);
+                }
+                catch (InvalidOperationException)
+                {
+                    return (process.Id, null);
+                }
+            }
+        }).ToArray();
 }

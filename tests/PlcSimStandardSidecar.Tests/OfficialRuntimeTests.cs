@@ -3,6 +3,13 @@ using System.Text.Json;
 
 namespace PlcSimStandardSidecar.Tests;
 
+/// <summary>
+/// Every class that starts holders is in this collection: holder-reclaim ends any orphan holder of
+/// the test executable's folder, so no other test's holder may run meanwhile.
+/// </summary>
+[CollectionDefinition("holders")]
+public class HolderCollection;
+
 /// <summary>One state folder, an install folder holding the runtime API stand-in, and the session's holder, ended on Dispose.</summary>
 public sealed class OfficialSession : IDisposable
 {
@@ -26,6 +33,8 @@ public sealed class OfficialSession : IDisposable
         (_, Started) = Run("start", "instance-name=PLC_1", "storage-directory=" + Storage, "confirm=true");
     }
 
+    public string Record => Path.Combine(State, "EvdeVik", "StandardPlcsimSidecar", "sessions", "V21_s7-1500.json");
+
     public int HolderPid => Started.GetProperty("data").GetProperty("session").GetProperty("hostPid").GetInt32();
 
     public (int ExitCode, JsonElement Json) Run(string command, params string[] options) =>
@@ -45,6 +54,7 @@ public sealed class OfficialSession : IDisposable
     }
 }
 
+[Collection("holders")]
 public class OfficialRuntimeTests(OfficialSession session) : IClassFixture<OfficialSession>
 {
     private static JsonElement Data(JsonElement json) => json.GetProperty("data");
@@ -136,6 +146,7 @@ public class OfficialRuntimeTests(OfficialSession session) : IClassFixture<Offic
     }
 }
 
+[Collection("holders")]
 public class OfficialRuntimeLifecycleTests
 {
     [Fact]
@@ -158,7 +169,7 @@ public class OfficialRuntimeLifecycleTests
     {
         using var session = new OfficialSession(program: false);
         using var other = Process.Start(new ProcessStartInfo("sleep", "30"))!;
-        var record = Path.Combine(session.State, "EvdeVik", "StandardPlcsimSidecar", "sessions", "V21_s7-1500.json");
+        var record = session.Record;
         var real = File.ReadAllText(record);
         File.WriteAllText(record, real.Replace($"\"hostPid\":{session.HolderPid}", $"\"hostPid\":{other.Id}").Replace($"\"officialRuntimePid\":{session.HolderPid}", $"\"officialRuntimePid\":{other.Id}"));
 
