@@ -127,8 +127,17 @@ namespace Siemens.Engineering
             var exe = Path.Combine(StandInStore.InstallRoot, "Bin", "Siemens.Automation.Portal.exe");
             var arguments = "--state \"" + StandInStore.StateFolder + "\" --version " + StandInStore.Version + " --mode " + mode + " --boot-ms 0";
             var onMono = Type.GetType("Mono.Runtime") != null;
+            // Mono names a process after its runtime image, so the portal runs on a copy of the runtime named
+            // Siemens.Automation.Portal: the process list shows it under the host's process name.
+            var host = Path.Combine(StandInStore.StateFolder, "Siemens.Automation.Portal");
+            if (onMono && !File.Exists(host))
+            {
+                var copy = Directory.CreateDirectory(StandInStore.StateFolder).FullName + "/Siemens.Automation.Portal." + Process.GetCurrentProcess().Id;
+                File.Copy(Process.GetCurrentProcess().MainModule.FileName, copy, true);
+                try { File.Move(copy, host); } catch (IOException) { File.Delete(copy); }
+            }
             // The portal's standard streams are its own, so a caller reading this process's output is not held open by it.
-            var info = new ProcessStartInfo(onMono ? "mono" : exe, onMono ? "\"" + exe + "\" " + arguments : arguments)
+            var info = new ProcessStartInfo(onMono ? host : exe, onMono ? "\"" + exe + "\" " + arguments : arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
