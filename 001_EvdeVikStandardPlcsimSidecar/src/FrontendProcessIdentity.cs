@@ -1,4 +1,4 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S4).
+/// <summary>A process id together with its start time, so a reused id is not taken for the same process.</summary>
 internal sealed record FrontendProcessIdentity(int Pid, DateTimeOffset StartedUtc);

@@ -1,6 +1,9 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S4).
+/// <summary>
+/// A session the desktop front end presents in the frontend-sessions store: its holder process, the
+/// loopback port of the holder listener and the token every request to it carries.
+/// </summary>
 internal sealed record FrontendSession(
     string Key,
     string TiaVersion,

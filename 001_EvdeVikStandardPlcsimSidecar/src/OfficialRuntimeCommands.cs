@@ -735,7 +735,7 @@ internal static class OfficialRuntimeCommands
         }
     }
 
-    private static (uint Value, Envelope? Error) ParseUInt(string? value, string name)
+    internal static (uint Value, Envelope? Error) ParseUInt(string? value, string name)
     {
         // Null, a sign, or text outside 0..4294967295 all fail. The failure uses the parameter
         // name as its stage.
@@ -744,7 +744,7 @@ internal static class OfficialRuntimeCommands
             : (0, Envelope.Failure(name, "SIDECAR_NUMBER_INVALID", $"{name} must be a non-negative integer."));
     }
 
-    private static (byte[]? Value, Envelope? Error) ParseHex(string? value)
+    internal static (byte[]? Value, Envelope? Error) ParseHex(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {
@@ -782,7 +782,7 @@ internal static class OfficialRuntimeCommands
     private static int MissingSession(string stage, string version, string family)
         => Write(Envelope.Failure(stage, "SIDECAR_SESSION_NOT_FOUND", "No active EvdeVik-managed standard PLCSIM session was found. Start one first.", new { Version = version, Family = family }));
 
-    private static int Write(Envelope envelope)
+    internal static int Write(Envelope envelope)
     {
         Console.WriteLine(JsonSerializer.Serialize(envelope, JsonOptions.Default));
         return envelope.Ok ? 0 : 2;

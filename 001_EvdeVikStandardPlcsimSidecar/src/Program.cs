@@ -23,6 +23,11 @@ internal static class Program
                 return Write(maintained);
             }
 
+            if (await FrontendCommands.TryDispatchAsync(request) is { } frontend)
+            {
+                return frontend;
+            }
+
             var resolution = InstallationCatalog.Resolve(request.Get("tia-version"), request.Get("install-bin"));
             return await OfficialRuntimeCommands.TryDispatchAsync(request, resolution)
                 ?? Write(resolution.Ok

@@ -60,6 +60,9 @@ internal static class SessionStore
 /// <summary>Records presented by the desktop front end; the sidecar only reads them.</summary>
 internal static class FrontendSessionStore
 {
+    public static FrontendSession? Load(string key) =>
+        StoreFiles.Load<FrontendSession>(StoreFiles.PathFor(HolderSessionFacts.FrontendStore, key));
+
     public static (FrontendSession Session, string File)[] LoadAll() =>
         StoreFiles.LoadAll<FrontendSession>(HolderSessionFacts.FrontendStore);
 }

@@ -1,7 +1,8 @@
 namespace EvdeVik.StandardPlcsimSidecar;
 
-// Declared here so the sidecar builds; written by its own issue (S4).
 internal static class VplcBitWritePolicy
 {
-    public static bool ResultsAllSuccess(string[] results) => throw new NotImplementedException();
+    /// <summary>A bit write counts as applied only when there is a result and every one is Success or Ok.</summary>
+    public static bool ResultsAllSuccess(string[] results) =>
+        results.Length > 0 && results.All(result => result.Equals("Success", StringComparison.OrdinalIgnoreCase) || result.Equals("Ok", StringComparison.OrdinalIgnoreCase));
 }
