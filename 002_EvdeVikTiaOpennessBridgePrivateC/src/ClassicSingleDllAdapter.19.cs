@@ -463,7 +463,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // Clamped to 0..50, and the default is 5 when the value is missing or unparsable.
                 // For example, "100" becomes 50 and "-3" becomes 0. A cap of 0 still counts every
                 // object but records no samples.
-                var sampleCap = ParseInt(request.Get("samples-per-type"), 5);
+                var sampleCap = int.TryParse(request.Get("samples-per-type"), out var requestedCap) ? requestedCap : 5;
                 if (sampleCap < 0) sampleCap = 0;
                 if (sampleCap > 50) sampleCap = 50;
 
