@@ -37,13 +37,13 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         if (netIfContainer == null)
                             continue;
 
-                        foreach (object netIf in DynamicEnumerable(netIfContainer, string.Empty))
+                        foreach (object netIf in SafeEnumerable(netIfContainer))
                         {
                             object nodesContainer = SafeGetObject(() => GetProperty(netIf, "Nodes"));
                             if (nodesContainer == null)
                                 continue;
 
-                            foreach (object node in DynamicEnumerable(nodesContainer, string.Empty))
+                            foreach (object node in SafeEnumerable(nodesContainer))
                             {
                                 // Read failures are contained by SafeGet here, so one unreadable
                                 // node does not abort the whole scan. Nodes with no address or a

@@ -27,17 +27,6 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         public BridgeResult ImportTagTableXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         // end of B11
 
-        // B12 hardware and network
-        public BridgeResult PlugRackModule(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ListPlugLocations(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ReadHardwareIdentifier(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult CreateSubnet(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ConnectDeviceToSubnet(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ConnectDeviceToIoSystem(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult DeleteDeviceItem(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult AssignIoAddresses(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        // end of B12
-
         // B16 safety
         public BridgeResult ExportSafetyPrintout(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         public BridgeResult ReadSafetySignature(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
