@@ -18,6 +18,16 @@ internal static class Program
                 return await HolderCommands.RunAsync(request);
             }
 
+            if (HolderCommands.Maintain(request) is { } maintained)
+            {
+                return Write(maintained);
+            }
+
+            if (await FrontendCommands.TryDispatchAsync(request) is { } frontend)
+            {
+                return frontend;
+            }
+
             var resolution = InstallationCatalog.Resolve(request.Get("tia-version"), request.Get("install-bin"));
             return await OfficialRuntimeCommands.TryDispatchAsync(request, resolution)
                 ?? Write(resolution.Ok

@@ -128,7 +128,7 @@ namespace Siemens.Engineering.HW
                     owner.items.Add(portItem);
                 }
             }
-            foreach (var created in DeviceItem.Walk(new List<DeviceItem> { item })) created.Created();
+            foreach (var created in DeviceItem.Walk(new List<DeviceItem> { item })) created.EquipSoftware();
             return item;
         }
 
@@ -156,13 +156,13 @@ namespace Siemens.Engineering.HW
         /// <summary>Built with its device or module (a CPU, an interface, a port); only plugged modules can be deleted or moved.</summary>
         internal bool BuiltIn;
 
-        internal int HardwareIdentifier;
-
         public string Name { get; internal set; }
 
         public string TypeIdentifier { get; internal set; }
 
         public int PositionNumber { get; internal set; }
+
+        public int HardwareIdentifier { get; internal set; }
 
         public DeviceItemComposition DeviceItems => new DeviceItemComposition(this, items);
 
@@ -172,24 +172,7 @@ namespace Siemens.Engineering.HW
 
         internal Device Device => Owner as Device ?? ((DeviceItem)Owner).Device;
 
-        /// <summary>Called for each device item once it is built (with its device or plugged); other areas add their services here.</summary>
-        partial void OnCreated();
-
-        internal void Created() => OnCreated();
-
         internal static IEnumerable<DeviceItem> Walk(IEnumerable<DeviceItem> items) => items.SelectMany(item => new[] { item }.Concat(Walk(item.items)));
-
-        public object GetAttribute(string name)
-        {
-            switch (name)
-            {
-                case "Name": return Name;
-                case "TypeIdentifier": return TypeIdentifier;
-                case "PositionNumber": return PositionNumber;
-                case "HardwareIdentifier": return HardwareIdentifier;
-                default: throw new NotSupportedException("The attribute '" + name + "' is not supported by the device item '" + Name + "'.");
-            }
-        }
 
         public void Delete()
         {

@@ -51,9 +51,10 @@ namespace Siemens.Engineering.HW
     public sealed partial class Subnet : EngineeringObject
     {
         internal List<IoSystem> ioSystems = new List<IoSystem>();
-        internal string TypeIdentifier;
 
         public string Name { get; internal set; }
+
+        public string TypeIdentifier { get; internal set; }
 
         public NetType NetType { get; internal set; }
 
@@ -61,13 +62,6 @@ namespace Siemens.Engineering.HW
         public NodeComposition Nodes => new NodeComposition(this, OwningProject.Nodes(null).Where(node => node.ConnectedSubnet == this).ToList());
 
         public IoSystemComposition IoSystems => new IoSystemComposition(this, ioSystems);
-
-        public object GetAttribute(string name)
-        {
-            if (name == "TypeIdentifier") return TypeIdentifier;
-            if (name == "Name") return Name;
-            throw new NotSupportedException("The attribute '" + name + "' is not supported by the subnet '" + Name + "'.");
-        }
     }
 
     [Serializable]
@@ -96,19 +90,11 @@ namespace Siemens.Engineering.HW
 
         public string Address => address;
 
-        public Subnet ConnectedSubnet { get; private set; }
+        public string SubnetMask => subnetMask;
 
-        public object GetAttribute(string name)
-        {
-            switch (name)
-            {
-                case "Name": return Name;
-                case "Address": return address;
-                case "SubnetMask": return EthernetOnly(name, subnetMask);
-                case "PnDeviceName": return EthernetOnly(name, pnDeviceName);
-                default: throw new NotSupportedException("The attribute '" + name + "' is not supported by a network node.");
-            }
-        }
+        public string PnDeviceName => pnDeviceName;
+
+        public Subnet ConnectedSubnet { get; private set; }
 
         public void SetAttribute(string name, object value)
         {
@@ -121,14 +107,14 @@ namespace Siemens.Engineering.HW
                     address = text;
                     break;
                 case "SubnetMask":
-                    EthernetOnly(name, null);
+                    EthernetOnly(name);
                     var mask = Octets(text);
                     var bits = mask == null ? 0u : mask.Aggregate(0u, (sum, octet) => sum << 8 | octet);
                     if (bits == 0 || (~bits & (~bits + 1)) != 0) throw new ArgumentException("'" + text + "' is not a valid subnet mask.");
                     subnetMask = text;
                     break;
                 case "PnDeviceName":
-                    EthernetOnly(name, null);
+                    EthernetOnly(name);
                     if (!Regex.IsMatch(text, "^[a-z0-9]([a-z0-9.-]{0,238}[a-z0-9])?$")) throw new ArgumentException("'" + text + "' is not a valid PROFINET device name (lower-case letters, digits, '-' and '.').");
                     pnDeviceName = text;
                     break;
@@ -153,10 +139,9 @@ namespace Siemens.Engineering.HW
             return subnet;
         }
 
-        private string EthernetOnly(string name, string value)
+        private void EthernetOnly(string name)
         {
             if (netType != NetType.Ethernet) throw new NotSupportedException("The attribute '" + name + "' is not supported by a " + netType + " node.");
-            return value;
         }
 
         private static byte[] Octets(string text)
