@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Siemens.Engineering.Compiler;
 using Siemens.Engineering.CrossReference;
 using Siemens.Engineering.HW;
@@ -21,14 +20,10 @@ namespace Siemens.Engineering.HW
 {
     public sealed partial class DeviceItem
     {
-        // A CPU is known by its article number: S7-1200 (6ES7 21x), S7-300 (6ES7 31x), S7-400 (6ES7 41x),
-        // S7-1500 and ET 200SP CPUs (6ES7 51x), as in "OrderNumber:6ES7 511-1AK02-0AB0/V2.8".
-        private static readonly Regex CpuArticle = new Regex(@"^OrderNumber:6ES7 [2345]1\d-", RegexOptions.IgnoreCase);
-
-        /// <summary>Called for every created device item: a CPU gets a SoftwareContainer holding its PlcSoftware, named after the item.</summary>
+        /// <summary>Called for every created device item: a CPU (catalog kind CPU) gets a SoftwareContainer holding its PlcSoftware, named after the item.</summary>
         internal void EquipSoftware()
         {
-            if (TypeIdentifier != null && CpuArticle.IsMatch(TypeIdentifier) && GetService<SoftwareContainer>() == null)
+            if (Kind == "CPU" && GetService<SoftwareContainer>() == null)
             {
                 Services.Add(Own(new SoftwareContainer(Own(new PlcSoftware(Name)))));
             }
