@@ -28,7 +28,7 @@ namespace Siemens.Engineering.SW.Blocks
         internal List<PlcBlock> blocks = new List<PlcBlock>();
         internal List<PlcBlockUserGroup> groups = new List<PlcBlockUserGroup>();
 
-        public string Name { get; internal set; }
+        public string Name { get => name; set => SetName(value); }
 
         public PlcBlockComposition Blocks => new PlcBlockComposition(this, blocks);
 
@@ -106,7 +106,7 @@ namespace Siemens.Engineering.SW.Blocks
             block.IsAutoNumbered = isAutoNumbered;
             block.Services.Add(new Compilation(block));
             block.Services.Add(new FingerprintProvider(block));
-            block.Services.Add(new PlcBlockProtectionProvider());
+            block.Services.Add(new PlcBlockProtectionProvider { Block = block });
             return (T)Add(block);
         }
     }
@@ -146,7 +146,7 @@ namespace Siemens.Engineering.SW.Blocks
         internal string Code;
         private ProgrammingLanguage language;
 
-        public string Name { get; internal set; }
+        public string Name { get => name; set => SetName(value); }
 
         public int Number { get; internal set; }
 
@@ -268,7 +268,7 @@ namespace Siemens.Engineering.SW.Blocks
         }
     }
 
-    /// <summary>Service of every block; know-how protection itself is not modelled yet (IsKnowHowProtected stays false).</summary>
+    /// <summary>Service of every block: its know-how protection (SW/Blocks/BlockEditing.cs).</summary>
     [Serializable]
     public sealed partial class PlcBlockProtectionProvider
     {

@@ -15,7 +15,7 @@ namespace Siemens.Engineering.SW.Types
         internal List<PlcType> types = new List<PlcType>();
         internal List<PlcTypeUserGroup> groups = new List<PlcTypeUserGroup>();
 
-        public string Name { get; internal set; }
+        public string Name { get => name; set => SetName(value); }
 
         public PlcTypeComposition Types => new PlcTypeComposition(this, types);
 
@@ -77,7 +77,7 @@ namespace Siemens.Engineering.SW.Types
     {
         internal List<PlcBlockMember> members = new List<PlcBlockMember>();
 
-        public string Name { get; internal set; }
+        public string Name { get => name; set => SetName(value); }
 
         public bool IsConsistent { get; internal set; }
 

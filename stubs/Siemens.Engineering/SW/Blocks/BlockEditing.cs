@@ -1,0 +1,152 @@
+// Stand-in for the engineering host's editing of program blocks, PLC data types and their groups: writable
+// names (unique among the software's blocks and types, or among a group's sibling groups), Delete(),
+// SetAttribute on any engineering object (its writable attributes) and know-how protection of blocks.
+using System;
+using System.Linq;
+using System.Net;
+using System.Security;
+using System.Security.Cryptography;
+using System.Text;
+using Siemens.Engineering.SW;
+using Siemens.Engineering.SW.Blocks;
+using Siemens.Engineering.SW.Types;
+
+namespace Siemens.Engineering
+{
+    public abstract partial class EngineeringObject
+    {
+        /// <summary>Writes one attribute; attributes without a public setter are read-only.</summary>
+        public void SetAttribute(string name, object value)
+        {
+            var property = AttributeProperties().FirstOrDefault(p => p.Name == name);
+            if (property == null) throw new EngineeringNotSupportedException("The attribute '" + name + "' is not supported by " + GetType().Name + ".");
+            if (property.GetSetMethod() == null) throw new EngineeringNotSupportedException("The attribute '" + name + "' of " + GetType().Name + " is read-only.");
+            property.SetValue(this, value is string text && property.PropertyType.IsEnum ? Enum.Parse(property.PropertyType, text) : Convert.ChangeType(value, property.PropertyType), null);
+        }
+
+        /// <summary>Names a block or type: free among the software's blocks and types once the object is in a program.</summary>
+        internal void RenameSymbol(ref string field, string value)
+        {
+            if (Owner != null && !PlcSoftware.SameName(field, value)) OwningSoftware.RefuseTakenBlockName(value);
+            field = value;
+            if (Owner != null) Changed();
+        }
+
+        /// <summary>Names a user group: unique among its sibling groups; system groups keep their names.</summary>
+        internal void RenameGroup<T>(ref string field, string value, System.Collections.Generic.IEnumerable<T> siblings) where T : EngineeringObject
+        {
+            if (Owner != null)
+            {
+                if (siblings == null) throw new NotSupportedException("The system group '" + field + "' cannot be renamed.");
+                if (string.IsNullOrWhiteSpace(value) || siblings.Any(group => group != this && PlcSoftware.SameName(NameOf(group), value))) throw new InvalidOperationException("A group named '" + value + "' already exists here or the name is empty.");
+            }
+            field = value;
+            if (Owner != null) Changed();
+        }
+    }
+}
+
+namespace Siemens.Engineering.SW.Blocks
+{
+    public abstract partial class PlcBlockGroup
+    {
+        private string name;
+
+        private void SetName(string value) => RenameGroup(ref name, value, (Owner as PlcBlockGroup)?.groups);
+    }
+
+    public sealed partial class PlcBlockUserGroup
+    {
+        /// <summary>Deletes the group with its blocks and subgroups.</summary>
+        public void Delete()
+        {
+            var parent = (PlcBlockGroup)Owner;
+            parent.groups.Remove(this);
+            parent.Changed();
+        }
+    }
+
+    public abstract partial class PlcBlock
+    {
+        private string name;
+
+        private void SetName(string value) => RenameSymbol(ref name, value);
+
+        /// <summary>Removes the block from its group; a block an import already replaced is gone already.</summary>
+        public void Delete()
+        {
+            var group = Owner as PlcBlockGroup;
+            if (group == null || !group.blocks.Remove(this)) return;
+            Owner = null;
+            group.Changed();
+        }
+    }
+
+    /// <summary>Know-how protection: the block keeps a hash of the password it was protected with.</summary>
+    public sealed partial class PlcBlockProtectionProvider
+    {
+        internal PlcBlock Block;
+        private string passwordHash;
+
+        public void Protect(SecureString password)
+        {
+            var text = Plain(password);
+            if (Block.IsKnowHowProtected) throw new InvalidOperationException("The block '" + Block.Name + "' is already know-how protected.");
+            if (text.Length == 0) throw new ArgumentException("A know-how protection password must not be empty.");
+            passwordHash = Hash(text);
+            Block.IsKnowHowProtected = true;
+            Block.Changed();
+        }
+
+        public void Unprotect(SecureString password)
+        {
+            if (!Block.IsKnowHowProtected) throw new InvalidOperationException("The block '" + Block.Name + "' is not know-how protected.");
+            if (Hash(Plain(password)) != passwordHash) throw new UnauthorizedAccessException("The password does not match the know-how protection of '" + Block.Name + "'.");
+            passwordHash = null;
+            Block.IsKnowHowProtected = false;
+            Block.Changed();
+        }
+
+        private static string Plain(SecureString password) => new NetworkCredential(string.Empty, password).Password ?? string.Empty;
+
+        private static string Hash(string text)
+        {
+            using (var sha = SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
+        }
+    }
+}
+
+namespace Siemens.Engineering.SW.Types
+{
+    public abstract partial class PlcTypeGroup
+    {
+        private string name;
+
+        private void SetName(string value) => RenameGroup(ref name, value, (Owner as PlcTypeGroup)?.groups);
+    }
+
+    public sealed partial class PlcTypeUserGroup
+    {
+        public void Delete()
+        {
+            var parent = (PlcTypeGroup)Owner;
+            parent.groups.Remove(this);
+            parent.Changed();
+        }
+    }
+
+    public sealed partial class PlcType
+    {
+        private string name;
+
+        private void SetName(string value) => RenameSymbol(ref name, value);
+
+        public void Delete()
+        {
+            var group = Owner as PlcTypeGroup;
+            if (group == null || !group.types.Remove(this)) return;
+            Owner = null;
+            group.Changed();
+        }
+    }
+}
