@@ -80,6 +80,13 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         {
             var kind = HmiKind(hmiSoftware);
             var parts = relativePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            // "<screen>/Items/<item>" is the screen item path create-hmi-screen-item reports.
+            if (parts.Length > 2 && PathEquals(parts[parts.Length - 2], "Items"))
+            {
+                var screen = ResolveHmiScreenObject(hmiSoftware, string.Join("/", parts.Take(parts.Length - 2)), currentPath);
+                var item = screen.Ok && screen.Kind == "hmi_screen" ? FindByName(SafeDynamicEnumerable(screen.Object, "ScreenItems"), parts[parts.Length - 1]) : null;
+                if (item != null) return ResolvedObject.Success(item, CombinePath(screen.Path, "Items", GetStringProperty(item, "Name")), "hmi_screen_item");
+            }
             if (parts.Length == 0)
             {
                 // An empty remainder returns the screen root as a group rather than failing.
