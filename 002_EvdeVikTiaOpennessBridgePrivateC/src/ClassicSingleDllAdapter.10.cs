@@ -471,7 +471,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // The XML is returned inline when include-content is true or when no output-path
                 // was given, since the caller did not choose the temp file's location. It is null
                 // if the export produced no file.
-                string content = (ParseBool(request.Get("include-content")) || string.IsNullOrWhiteSpace(outputPath)) && target.Exists ? File.ReadAllText(target.FullName) : null;
+                string content = (ParseBool(request.Get("include-content")) || string.IsNullOrWhiteSpace(outputPath)) && File.Exists(target.FullName) ? File.ReadAllText(target.FullName) : null;
                 return Models.BridgeResult.Success("export-hmi-xml", new
                 {
                     schemaVersion = "evdevik.tia-openness-bridge.export-hmi-xml.v1",
