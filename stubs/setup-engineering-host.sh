@@ -2,6 +2,7 @@
 # Stand-in setup for the engineering host (stubs/Siemens.Engineering): builds it and installs it for each
 # version given (default V18) the way the host's installer lays itself out:
 #   <root>/Portal Vnn/PublicAPI/Vnn/Siemens.Engineering.dll and <root>/Portal Vnn/Bin/Siemens.Automation.Portal.exe
+#   (with the safety option package stubs/Siemens.Simatic.Safety.Openness beside it: Bin/Siemens.Simatic.Safety.Openness.dll)
 #   HKLM\SOFTWARE\Siemens\Automation\Openness\nn.0\PublicAPI\nn.0.0.0, value Siemens.Engineering = the dll's path
 # (Mono's registry: $MONO_REGISTRY_PATH, else /etc/mono/registry, so run it as root or set MONO_REGISTRY_PATH),
 # and creates the local group "Siemens TIA Openness" in the local-group store ($LOCALGROUPS_DIR, default
@@ -15,6 +16,7 @@ groups="${LOCALGROUPS_DIR:-/var/lib/localgroups}"
 
 dotnet build stubs/Siemens.Engineering/Siemens.Engineering.csproj -nologo -v q
 dotnet build stubs/Siemens.Engineering/Portal/Siemens.Automation.Portal.csproj -nologo -v q
+dotnet build stubs/Siemens.Simatic.Safety.Openness/Siemens.Simatic.Safety.Openness.csproj -nologo -v q
 built=stubs/Siemens.Engineering/bin/Debug/net48
 
 registry=""
@@ -24,6 +26,7 @@ for version in "$@"; do
     mkdir -p "$install/PublicAPI/V$n" "$install/Bin"
     cp "$built/Siemens.Engineering.dll" "$install/PublicAPI/V$n/"
     cp "$built/Siemens.Automation.Portal.exe" "$install/Bin/"
+    cp stubs/Siemens.Simatic.Safety.Openness/bin/Debug/net48/Siemens.Simatic.Safety.Openness.dll "$install/Bin/"
     registry+='Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Siemens\Automation\Openness\'"$n"'.0\PublicAPI\'"$n"'.0.0.0").SetValue("Siemens.Engineering", @"'"$install/PublicAPI/V$n/Siemens.Engineering.dll"'");'
     echo "installed V$n: $install"
 done

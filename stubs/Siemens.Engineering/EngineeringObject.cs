@@ -16,7 +16,7 @@ namespace Siemens.Engineering
 
         public T GetService<T>() where T : class
         {
-            return Services.OfType<T>().FirstOrDefault();
+            return Services.OfType<T>().FirstOrDefault() ?? (T)OptionService(typeof(T));
         }
 
         internal Project OwningProject

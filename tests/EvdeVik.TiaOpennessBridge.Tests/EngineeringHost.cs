@@ -9,8 +9,9 @@ namespace EvdeVik.TiaOpennessBridge.Tests
 {
     /// <summary>
     /// The engineering-host stand-in installed the way stubs/setup-engineering-host.sh installs it (V17 and
-    /// V18), but into a temporary folder of its own: install layout, Mono registry, local groups. Each
-    /// test takes a fresh state folder from it, so its portals and projects are its own.
+    /// V18, with the safety option package in Bin), but into a temporary folder of its own: install layout,
+    /// Mono registry, local groups. Each test takes a fresh state folder from it, so its portals and projects
+    /// are its own.
     /// </summary>
     public sealed class EngineeringHost : IDisposable
     {
@@ -32,6 +33,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
                 Directory.CreateDirectory(Path.Combine(install, "Bin"));
                 File.Copy(Path.Combine(built, "Siemens.Engineering.dll"), Path.Combine(install, "PublicAPI", "V" + n, "Siemens.Engineering.dll"));
                 File.Copy(Path.Combine(built, "Siemens.Automation.Portal.exe"), Path.Combine(install, "Bin", "Siemens.Automation.Portal.exe"));
+                File.Copy(Path.Combine(repo.FullName, "stubs", "Siemens.Simatic.Safety.Openness", "bin", configuration, "net48", "Siemens.Simatic.Safety.Openness.dll"), Path.Combine(install, "Bin", "Siemens.Simatic.Safety.Openness.dll"));
                 registry += $"Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\\Siemens\\Automation\\Openness\\{n}.0\\PublicAPI\\{n}.0.0.0\").SetValue(\"Siemens.Engineering\", @\"{install}/PublicAPI/V{n}/Siemens.Engineering.dll\");";
             }
             File.WriteAllText(Path.Combine(Root, "registry.cs"), registry);

@@ -96,7 +96,7 @@ namespace Siemens.Engineering.HW
 
         public Subnet ConnectedSubnet { get; private set; }
 
-        public void SetAttribute(string name, object value)
+        public override void SetAttribute(string name, object value)
         {
             var text = Convert.ToString(value, CultureInfo.InvariantCulture);
             switch (name)

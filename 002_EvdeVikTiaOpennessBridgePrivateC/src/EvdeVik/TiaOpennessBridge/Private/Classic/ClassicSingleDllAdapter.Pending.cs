@@ -26,10 +26,5 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         public BridgeResult ExportTagTableXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         public BridgeResult ImportTagTableXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         // end of B11
-
-        // B16 safety
-        public BridgeResult ExportSafetyPrintout(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ReadSafetySignature(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        // end of B16
     }
 }
