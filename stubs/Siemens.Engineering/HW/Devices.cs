@@ -128,7 +128,11 @@ namespace Siemens.Engineering.HW
                     owner.items.Add(portItem);
                 }
             }
-            foreach (var created in DeviceItem.Walk(new List<DeviceItem> { item })) created.EquipSoftware();
+            foreach (var created in DeviceItem.Walk(new List<DeviceItem> { item }))
+            {
+                created.EquipSoftware();
+                created.EquipOnline();
+            }
             return item;
         }
 
