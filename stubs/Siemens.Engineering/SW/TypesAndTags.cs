@@ -177,7 +177,7 @@ namespace Siemens.Engineering.SW.Tags
         public PlcTag Create(string name, string dataTypeName, string logicalAddress)
         {
             if (string.IsNullOrWhiteSpace(name) || name.Contains("\"") || string.IsNullOrWhiteSpace(dataTypeName)) throw new ArgumentException("A tag needs a name and a data type.");
-            if (Owner.OwningSoftware.AllTags().Any(tag => PlcSoftware.SameName(tag.Name, name))) throw new InvalidOperationException("A tag named '" + name + "' already exists.");
+            if (TagRules.Taken(Owner.OwningSoftware, name, null)) throw new InvalidOperationException("A tag or user constant named '" + name + "' already exists.");
             return Add(new PlcTag { Name = name, DataTypeName = dataTypeName, LogicalAddress = logicalAddress, ExternalAccessible = true, ExternalVisible = true, ExternalWritable = true });
         }
     }
@@ -186,15 +186,5 @@ namespace Siemens.Engineering.SW.Tags
     public sealed partial class PlcTag : EngineeringObject
     {
         public string Name { get; internal set; }
-
-        public string DataTypeName { get; internal set; }
-
-        public string LogicalAddress { get; internal set; }
-
-        public bool ExternalAccessible { get; internal set; }
-
-        public bool ExternalVisible { get; internal set; }
-
-        public bool ExternalWritable { get; internal set; }
     }
 }

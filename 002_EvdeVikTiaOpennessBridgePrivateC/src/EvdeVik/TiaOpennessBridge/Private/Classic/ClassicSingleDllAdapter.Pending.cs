@@ -13,20 +13,6 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         public BridgeResult WriteSource(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         // end of B10
 
-        // B11 tag tables, tags and user constants
-        public BridgeResult CreateTagTable(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult DeleteTagTable(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult CreateTag(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult CreateTags(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult UpdateTag(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult DeleteTag(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult CreateUserConstant(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult UpdateUserConstant(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult DeleteUserConstant(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ExportTagTableXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ImportTagTableXml(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        // end of B11
-
         // B16 safety
         public BridgeResult ExportSafetyPrintout(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         public BridgeResult ReadSafetySignature(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
