@@ -128,7 +128,12 @@ namespace Siemens.Engineering.HW
                     owner.items.Add(portItem);
                 }
             }
-            foreach (var created in DeviceItem.Walk(new List<DeviceItem> { item })) { created.EquipSoftware(); created.EquipFeatures(); }
+            foreach (var created in DeviceItem.Walk(new List<DeviceItem> { item }))
+            {
+                created.EquipSoftware();
+                created.EquipOnline();
+                created.EquipFeatures();
+            }
             return item;
         }
 
