@@ -131,6 +131,8 @@ namespace Siemens.Engineering.HW
             foreach (var created in DeviceItem.Walk(new List<DeviceItem> { item }))
             {
                 created.EquipSoftware();
+                created.EquipOnline();
+                created.EquipFeatures();
                 created.EquipHmi();
             }
             return item;
