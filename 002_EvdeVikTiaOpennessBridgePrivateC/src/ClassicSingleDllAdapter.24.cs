@@ -362,6 +362,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             if (fileInfo.Directory != null) fileInfo.Directory.Create();
             if (fileInfo.Exists) fileInfo.Delete();
             ExportEngineeringObject(table, fileInfo);
+            fileInfo.Refresh();
             return fileInfo;
         }
 

@@ -29,7 +29,7 @@ namespace Siemens.Engineering.HW
         Profibus,
     }
 
-    public sealed class SubnetComposition : Composition<Subnet>
+    public sealed partial class SubnetComposition : Composition<Subnet>
     {
         internal SubnetComposition(EngineeringObject owner, List<Subnet> items) : base(owner, items)
         {
