@@ -68,15 +68,17 @@ namespace EvdeVik.TiaOpennessBridge.Tests
         public void ListWatchForceTablesShowsEachPlcsTablesAndEntries()
         {
             var state = Plant("PLC_1=" + Cpu, "PLC_2=" + Cpu);
-            Ok(state, "import-watch-table-xml", "--xml-path", Document(state, "PlcWatchTable", "Levels", "<Name>\"Tank\".Level</Name><DisplayFormat>DEC</DisplayFormat>", "<Name>\"Pump\".Speed</Name>", "<Address>%MW10</Address>"), "--confirm", "true");
+            Ok(state, "create-tag", "--tag-name", "Start", "--logical-address", "I0.0", "--confirm", "true");
+            Ok(state, "import-watch-table-xml", "--xml-path", Document(state, "PlcWatchTable", "Levels", "<Name>\"Tank\".Level</Name><DisplayFormat>DEC</DisplayFormat>", "<Name>\"Start\"</Name>", "<Name>\"Pump\".Speed</Name>", "<Address>%MW10</Address>"), "--confirm", "true");
 
             var json = Ok(state, "list-watch-force-tables", "--include-entries", "true");
 
             var plc1 = Named(List(json, "data.devices"), "deviceName", "PLC_1");
             var table = List(plc1, "watchTables").Single();
             Assert.Equal(new object[] { "PLC_1/WatchForceTables/Levels", "False" }, new[] { table["path"], table["isConsistent"] });
-            Assert.Equal(new[] { "\"Tank\".Level", "\"Pump\".Speed", "" }, List(table, "entries").Select(e => e["name"]));
-            Assert.Equal(new[] { "DEC", "", "" }, List(table, "entries").Select(e => e["displayFormat"]));
+            Assert.Equal(new[] { "\"Tank\".Level", "\"Start\"", "\"Pump\".Speed", "" }, List(table, "entries").Select(e => e["name"]));
+            Assert.Equal(new[] { "", "%I0.0", "", "%MW10" }, List(table, "entries").Select(e => e["address"]));
+            Assert.Equal(new[] { "DEC", "", "", "" }, List(table, "entries").Select(e => e["displayFormat"]));
             Assert.Equal("PLC_1/WatchForceTables/Force table", List(plc1, "forceTables").Single()["path"]);
             var plc2 = Named(List(Ok(state, "list-watch-force-tables", "--device-name", "PLC_2"), "data.devices"), "deviceName", "PLC_2");
             Assert.Empty(List(plc2, "watchTables"));
@@ -215,7 +217,8 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             var state = Plant("PLC_1=" + Cpu, "PLC_C=" + CompactCpu);
             Ok(state, "plug-rack-module", "--target-path", "PLC_1", "--type-identifier", Di16, "--module-name", "DI_1", "--position-number", "2", "--confirm", "true");
             Ok(state, "connect-device-to-subnet", "--device-name", "PLC_1", "--create-subnet-name", "PN_1", "--confirm", "true");
-            foreach (var path in new[] { "PLC_1", "PLC_1/Blocks/Tank", "PLC_1/DI_1", "Subnets/PN_1" })
+            Ok(state, "create-tag", "--tag-name", "Start", "--logical-address", "I0.0", "--confirm", "true");
+            foreach (var path in new[] { "PLC_1", "PLC_1/Blocks/Tank", "PLC_1/DI_1", "Subnets/PN_1", "PLC_1/TagTables/Default tag table/Start" })
             {
                 Ok(state, "create-project-master-copy", "--object-path", path, "--confirm", "true");
             }
@@ -225,6 +228,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Ok(state, "create-from-master-copy", "--master-copy-path", "Tank", "--target-kind", "block", "--device-name", "PLC_C", "--confirm", "true");
             Ok(state, "create-from-master-copy", "--master-copy-path", "DI_1", "--target-kind", "device_item", "--target-device-item-path", "PLC_2/PLC_1", "--confirm", "true");
             Assert.Equal("PN_2", Ok(state, "create-from-master-copy", "--master-copy-path", "PN_1", "--target-kind", "subnet", "--confirm", "true").At("data.createdObject.name"));
+            Assert.Equal("Start_1", Ok(state, "create-from-master-copy", "--master-copy-path", "Start", "--target-kind", "tag", "--confirm", "true").At("data.createdObject.name"));
 
             Assert.Equal(new object[] { "PLC_2", "Siemens.Engineering.HW.Device" }, new[] { json.At("data.createdObject.name"), json.At("data.createdObject.type") });
             var blocks = List(Ok(state, "list-blocks"), "data.blocks");

@@ -1,6 +1,6 @@
 // Stand-in for the engineering host's libraries: the project library, global libraries opened from their files
 // (<name>.al<NN>, the serialized library), master-copy folders and master copies. A master copy holds a copy of
-// the object it was made from (a device, module, subnet, block, PLC data type, tag table or tag) without its
+// the object it was made from (a device, module, subnet, block, PLC data type, tag table, tag or user constant) without its
 // links to objects outside it; CreateFrom(MasterCopy) puts a further copy into the target composition, giving it
 // a free name (PLC_1 -> PLC_2, Main -> Main_1) and a free number where those are taken.
 using System;
@@ -442,16 +442,22 @@ namespace Siemens.Engineering.SW.Tags
     {
     }
 
+    public sealed partial class PlcUserConstant : IMasterCopySource
+    {
+        internal void TakeFreeName(PlcSoftware software) => name = MasterCopyContent.FreeName(name, taken => TagRules.Taken(software, taken, null));
+    }
+
     public sealed partial class PlcTagTableComposition
     {
-        /// <summary>The copy is a plain tag table; its tags get free names among the program's tags.</summary>
+        /// <summary>The copy is a plain tag table; its tags and constants get free names among the program's symbols.</summary>
         public PlcTagTable CreateFrom(MasterCopy masterCopy)
         {
             var table = masterCopy.Take<PlcTagTable>();
             var software = Owner.OwningSoftware;
             table.Name = MasterCopyContent.FreeName(table.Name, name => software.AllTagTables().Any(other => PlcSoftware.SameName(other.Name, name)));
             table.IsDefault = false;
-            foreach (var tag in table.tags) tag.Name = MasterCopyContent.FreeName(tag.Name, name => software.AllTags().Any(other => PlcSoftware.SameName(other.Name, name)));
+            foreach (var tag in table.tags) tag.Name = MasterCopyContent.FreeName(tag.Name, name => TagRules.Taken(software, name, null));
+            foreach (var constant in table.constants) constant.TakeFreeName(software);
             return Add(table);
         }
     }
@@ -461,8 +467,18 @@ namespace Siemens.Engineering.SW.Tags
         public PlcTag CreateFrom(MasterCopy masterCopy)
         {
             var tag = masterCopy.Take<PlcTag>();
-            tag.Name = MasterCopyContent.FreeName(tag.Name, name => Owner.OwningSoftware.AllTags().Any(other => PlcSoftware.SameName(other.Name, name)));
+            tag.Name = MasterCopyContent.FreeName(tag.Name, name => TagRules.Taken(Owner.OwningSoftware, name, null));
             return Add(tag);
+        }
+    }
+
+    public sealed partial class PlcUserConstantComposition
+    {
+        public PlcUserConstant CreateFrom(MasterCopy masterCopy)
+        {
+            var constant = masterCopy.Take<PlcUserConstant>();
+            constant.TakeFreeName(Owner.OwningSoftware);
+            return Add(constant);
         }
     }
 }
