@@ -132,6 +132,7 @@ namespace Siemens.Engineering.HW
             {
                 created.EquipSoftware();
                 created.EquipOnline();
+                created.EquipFeatures();
             }
             return item;
         }

@@ -12,10 +12,5 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         public BridgeResult ImportBlockSd(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         public BridgeResult WriteSource(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
         // end of B10
-
-        // B16 safety
-        public BridgeResult ExportSafetyPrintout(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        public BridgeResult ReadSafetySignature(BridgeCommandRequest request) => PrivateCommandContract.NotImplemented(request);
-        // end of B16
     }
 }
