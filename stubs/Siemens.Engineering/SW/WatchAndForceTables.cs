@@ -154,7 +154,7 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
         {
             if (path.Exists) throw new IOException("The export file already exists: " + path.FullName);
             var rows = entries.Select((entry, index) => new XElement("SW.WatchAndForceTables." + entry.GetType().Name, new XAttribute("ID", index + 1),
-                new XElement("AttributeList", entry.GetType().GetProperties().Where(p => p.CanWrite).Select(p => new XElement(p.Name, Convert.ToString(p.GetValue(entry, null))))
+                new XElement("AttributeList", entry.GetType().GetProperties().Where(p => p.CanWrite).OrderBy(p => p.DeclaringType == entry.GetType()).Select(p => new XElement(p.Name, Convert.ToString(p.GetValue(entry, null))))
                     .Where(attribute => exportOptions == ExportOptions.WithDefaults || attribute.Value.Length > 0))));
             new XDocument(new XElement("Document", new XElement("Engineering", new XAttribute("version", StandInStore.Version)),
                 new XElement("SW.WatchAndForceTables." + GetType().Name, new XAttribute("ID", 0), new XElement("AttributeList", new XElement("Name", Name)), new XElement("ObjectList", rows)))).Save(path.FullName);
