@@ -29,7 +29,7 @@ namespace Siemens.Engineering.HW
         Profibus,
     }
 
-    public sealed class SubnetComposition : Composition<Subnet>
+    public sealed partial class SubnetComposition : Composition<Subnet>
     {
         internal SubnetComposition(EngineeringObject owner, List<Subnet> items) : base(owner, items)
         {
@@ -96,7 +96,7 @@ namespace Siemens.Engineering.HW
 
         public Subnet ConnectedSubnet { get; private set; }
 
-        public void SetAttribute(string name, object value)
+        public override void SetAttribute(string name, object value)
         {
             var text = Convert.ToString(value, CultureInfo.InvariantCulture);
             switch (name)
