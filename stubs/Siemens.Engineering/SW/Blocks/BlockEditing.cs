@@ -1,12 +1,9 @@
 // Stand-in for the engineering host's editing of program blocks, PLC data types and their groups: writable
-// names (unique among the software's blocks and types, or among a group's sibling groups), Delete(),
-// SetAttribute on any engineering object (its writable attributes) and know-how protection of blocks.
+// names (unique among the software's blocks and types, or among a group's sibling groups), Delete() and
+// know-how protection of blocks.
 using System;
 using System.Linq;
-using System.Net;
 using System.Security;
-using System.Security.Cryptography;
-using System.Text;
 using Siemens.Engineering.SW;
 using Siemens.Engineering.SW.Blocks;
 using Siemens.Engineering.SW.Types;
@@ -15,15 +12,6 @@ namespace Siemens.Engineering
 {
     public abstract partial class EngineeringObject
     {
-        /// <summary>Writes one attribute; attributes without a public setter are read-only.</summary>
-        public void SetAttribute(string name, object value)
-        {
-            var property = AttributeProperties().FirstOrDefault(p => p.Name == name);
-            if (property == null) throw new EngineeringNotSupportedException("The attribute '" + name + "' is not supported by " + GetType().Name + ".");
-            if (property.GetSetMethod() == null) throw new EngineeringNotSupportedException("The attribute '" + name + "' of " + GetType().Name + " is read-only.");
-            property.SetValue(this, value is string text && property.PropertyType.IsEnum ? Enum.Parse(property.PropertyType, text) : Convert.ChangeType(value, property.PropertyType), null);
-        }
-
         /// <summary>Names a block or type: free among the software's blocks and types once the object is in a program.</summary>
         internal void RenameSymbol(ref string field, string value)
         {
@@ -85,15 +73,14 @@ namespace Siemens.Engineering.SW.Blocks
     /// <summary>Know-how protection: the block keeps a hash of the password it was protected with.</summary>
     public sealed partial class PlcBlockProtectionProvider
     {
+        private const string Salt = "know-how";
         internal PlcBlock Block;
         private string passwordHash;
 
         public void Protect(SecureString password)
         {
-            var text = Plain(password);
             if (Block.IsKnowHowProtected) throw new InvalidOperationException("The block '" + Block.Name + "' is already know-how protected.");
-            if (text.Length == 0) throw new ArgumentException("A know-how protection password must not be empty.");
-            passwordHash = Hash(text);
+            passwordHash = Secret.Hash(password, Salt);
             Block.IsKnowHowProtected = true;
             Block.Changed();
         }
@@ -101,18 +88,12 @@ namespace Siemens.Engineering.SW.Blocks
         public void Unprotect(SecureString password)
         {
             if (!Block.IsKnowHowProtected) throw new InvalidOperationException("The block '" + Block.Name + "' is not know-how protected.");
-            if (Hash(Plain(password)) != passwordHash) throw new UnauthorizedAccessException("The password does not match the know-how protection of '" + Block.Name + "'.");
+            if (Secret.Hash(password, Salt) != passwordHash) throw new UnauthorizedAccessException("The password does not match the know-how protection of '" + Block.Name + "'.");
             passwordHash = null;
             Block.IsKnowHowProtected = false;
             Block.Changed();
         }
 
-        private static string Plain(SecureString password) => new NetworkCredential(string.Empty, password).Password ?? string.Empty;
-
-        private static string Hash(string text)
-        {
-            using (var sha = SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
-        }
     }
 }
 
