@@ -298,6 +298,9 @@ END_DATA_BLOCK
             Assert.Equal("The name 'PumpState' is already used by a PLC data type.", Fails("TIA_RENAME_OBJECT_INVOCATION_FAILED", "rename-object", "--object-path", "PLC_1/Blocks/NewName", "--new-name", "PumpState", "--confirm", "true").At("error.message"));
             Ok("create-block-group", "--group-path", "G1", "--device-name", "PLC_1", "--confirm", "true");
             Assert.Equal("PLC_1/Blocks/G2", Ok("rename-object", "--object-path", "PLC_1/Blocks/G1", "--new-name", "G2", "--confirm", "true").At("data.after.path"));
+            Ok("create-tag-table", "--table-name", "Lamps", "--device-name", "PLC_1", "--confirm", "true");
+            Ok("rename-object", "--object-path", "PLC_1/TagTables/Lamps", "--new-name", "Lights", "--confirm", "true");
+            Assert.Contains("PLC_1/TagTables/Lights", Rows(Ok("list-tags", "--device-name", "PLC_1"), "data.tags").Select(row => row["Path"]));
             Fails("BRIDGE_REQUIRED_OPTION_MISSING", "rename-object", "--object-path", "PLC_1/Blocks/G2", "--confirm", "true");
         }
 

@@ -95,7 +95,7 @@ namespace Siemens.Engineering.SW.Tags
         internal List<PlcTagTable> tables = new List<PlcTagTable>();
         internal List<PlcTagTableUserGroup> groups = new List<PlcTagTableUserGroup>();
 
-        public string Name { get; internal set; }
+        public string Name { get => name; set => SetName(value); }
 
         public PlcTagTableComposition TagTables => new PlcTagTableComposition(this, tables);
 
@@ -156,7 +156,7 @@ namespace Siemens.Engineering.SW.Tags
     {
         internal List<PlcTag> tags = new List<PlcTag>();
 
-        public string Name { get; internal set; }
+        public string Name { get => name; set => SetName(value); }
 
         public bool IsDefault { get; internal set; }
 
@@ -185,6 +185,6 @@ namespace Siemens.Engineering.SW.Tags
     [Serializable]
     public sealed partial class PlcTag : EngineeringObject
     {
-        public string Name { get; internal set; }
+        public string Name { get => name; set => SetName(value); }
     }
 }

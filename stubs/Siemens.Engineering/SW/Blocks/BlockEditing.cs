@@ -1,11 +1,12 @@
-// Stand-in for the engineering host's editing of program blocks, PLC data types and their groups: writable
-// names (unique among the software's blocks and types, or among a group's sibling groups), Delete() and
-// know-how protection of blocks.
+// Stand-in for the engineering host's editing of program blocks, PLC data types, tag tables, tags and their
+// groups: writable names (unique in the software for blocks and types, tag tables, tags; among sibling groups
+// for groups), Delete() of blocks, types and their groups, and know-how protection of blocks.
 using System;
 using System.Linq;
 using System.Security;
 using Siemens.Engineering.SW;
 using Siemens.Engineering.SW.Blocks;
+using Siemens.Engineering.SW.Tags;
 using Siemens.Engineering.SW.Types;
 
 namespace Siemens.Engineering
@@ -13,24 +14,23 @@ namespace Siemens.Engineering
     public abstract partial class EngineeringObject
     {
         /// <summary>Names a block or type: free among the software's blocks and types once the object is in a program.</summary>
-        internal void RenameSymbol(ref string field, string value)
+        internal void RenameSymbol(ref string field, string value) => Rename(ref field, value, software => software.RefuseTakenBlockName(value));
+
+        /// <summary>Names an object; a change of name is checked once the object is in a program (a copy being made is not).</summary>
+        internal void Rename(ref string field, string value, Action<PlcSoftware> check)
         {
-            if (Owner != null && !PlcSoftware.SameName(field, value)) OwningSoftware.RefuseTakenBlockName(value);
+            var software = Owner == null ? null : OwningSoftware;
+            if (software != null && !PlcSoftware.SameName(field, value)) check(software);
             field = value;
-            if (Owner != null) Changed();
+            Changed();
         }
 
         /// <summary>Names a user group: unique among its sibling groups; system groups keep their names.</summary>
-        internal void RenameGroup<T>(ref string field, string value, System.Collections.Generic.IEnumerable<T> siblings) where T : EngineeringObject
+        internal void RenameGroup<T>(ref string field, string value, System.Collections.Generic.IEnumerable<T> siblings) where T : EngineeringObject => Rename(ref field, value, software =>
         {
-            if (Owner != null)
-            {
-                if (siblings == null) throw new NotSupportedException("The system group '" + field + "' cannot be renamed.");
-                if (string.IsNullOrWhiteSpace(value) || siblings.Any(group => group != this && PlcSoftware.SameName(NameOf(group), value))) throw new InvalidOperationException("A group named '" + value + "' already exists here or the name is empty.");
-            }
-            field = value;
-            if (Owner != null) Changed();
-        }
+            if (siblings == null) throw new NotSupportedException("The system group '" + NameOf(this) + "' cannot be renamed.");
+            if (string.IsNullOrWhiteSpace(value) || siblings.Any(group => group != this && PlcSoftware.SameName(NameOf(group), value))) throw new InvalidOperationException("A group named '" + value + "' already exists here or the name is empty.");
+        });
     }
 }
 
@@ -129,5 +129,38 @@ namespace Siemens.Engineering.SW.Types
             Owner = null;
             group.Changed();
         }
+    }
+}
+
+namespace Siemens.Engineering.SW.Tags
+{
+    public abstract partial class PlcTagTableGroup
+    {
+        private string name;
+
+        private void SetName(string value) => RenameGroup(ref name, value, (Owner as PlcTagTableGroup)?.groups);
+    }
+
+    public sealed partial class PlcTagTable
+    {
+        private string name;
+
+        private void SetName(string value) => Rename(ref name, value, software =>
+        {
+            if (string.IsNullOrWhiteSpace(value) || software.AllTagTables().Any(table => PlcSoftware.SameName(table.Name, value))) throw new InvalidOperationException("A tag table named '" + value + "' already exists or the name is empty.");
+        });
+    }
+
+    public sealed partial class PlcTag
+    {
+        private string name;
+
+        /// <summary>A tag still being read into its table (not in its list yet) is not checked against itself.</summary>
+        private void SetName(string value) => Rename(ref name, value, software =>
+        {
+            if (!((PlcTagTable)Owner).tags.Contains(this)) return;
+            if (string.IsNullOrWhiteSpace(value) || value.Contains("\"")) throw new ArgumentException("Invalid tag name '" + value + "'.");
+            if (TagRules.Taken(software, value, null)) throw new InvalidOperationException("A tag or user constant named '" + value + "' already exists.");
+        });
     }
 }
