@@ -185,6 +185,6 @@ namespace Siemens.Engineering.SW.Tags
     [Serializable]
     public sealed partial class PlcTag : EngineeringObject
     {
-        public string Name { get => name; set => SetName(value); }
+        public string Name { get => name; internal set => SetName(value); }
     }
 }

@@ -155,7 +155,10 @@ namespace Siemens.Engineering.SW.Tags
     {
         private string name;
 
-        /// <summary>A tag still being read into its table (not in its list yet) is not checked against itself.</summary>
+        /// <summary>
+        /// The setter is not public (update-tag refuses a rename); a name set anyway is checked and kept. A tag still
+        /// being read into its table (not in its list yet) is not checked against itself.
+        /// </summary>
         private void SetName(string value) => Rename(ref name, value, software =>
         {
             if (!((PlcTagTable)Owner).tags.Contains(this)) return;
