@@ -43,7 +43,10 @@ namespace Siemens.Engineering.HW
         internal List<DeviceItem> items = new List<DeviceItem>();
         private int lastHardwareIdentifier = 256;
 
-        public string Name { get; internal set; }
+        private string name;
+
+        // Writable as on the host; a rename is kept with the project.
+        public string Name { get => name; set { name = value; Changed(); } }
 
         public string TypeIdentifier { get; internal set; }
 
@@ -162,7 +165,10 @@ namespace Siemens.Engineering.HW
         /// <summary>Built with its device or module (a CPU, an interface, a port); only plugged modules can be deleted or moved.</summary>
         internal bool BuiltIn;
 
-        public string Name { get; internal set; }
+        private string name;
+
+        // Writable as on the host; a rename is kept with the project.
+        public string Name { get => name; set { name = value; Changed(); } }
 
         public string TypeIdentifier { get; internal set; }
 

@@ -52,7 +52,10 @@ namespace Siemens.Engineering.HW
     {
         internal List<IoSystem> ioSystems = new List<IoSystem>();
 
-        public string Name { get; internal set; }
+        private string name;
+
+        // Writable as on the host; a rename is kept with the project.
+        public string Name { get => name; set { name = value; Changed(); } }
 
         public string TypeIdentifier { get; internal set; }
 
@@ -161,7 +164,10 @@ namespace Siemens.Engineering.HW
     [Serializable]
     public sealed partial class IoSystem : EngineeringObject
     {
-        public string Name { get; internal set; }
+        private string name;
+
+        // Writable as on the host; a rename is kept with the project.
+        public string Name { get => name; set { name = value; Changed(); } }
 
         public int Number { get; internal set; }
     }
