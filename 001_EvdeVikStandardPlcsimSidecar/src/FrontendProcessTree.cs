@@ -10,17 +10,6 @@ internal sealed record FrontendProcessTreeCapture(bool Ok, FrontendProcessTreeSn
 
 internal static class FrontendProcessTree
 {
-    private const uint QueryLimitedInformation = 0x00001000;
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern nint OpenProcess(uint desiredAccess, [MarshalAs(UnmanagedType.Bool)] bool inheritHandle, int processId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(nint handle);
-
-    [DllImport("ntdll.dll")]
-    private static extern int NtQueryInformationProcess(nint process, int informationClass, nint buffer, int length, out int returnLength);
-
     /// <summary>
     /// The front end process and every process descending from it, each with its image path and start
     /// time. A child counts only when it started after its parent, so a reused parent id adds nothing;
@@ -67,7 +56,7 @@ internal static class FrontendProcessTree
             }
         }
 
-        var process = OpenProcess(QueryLimitedInformation, false, processId);
+        var process = WindowsProcessCommandLine.OpenProcess(WindowsProcessCommandLine.QueryLimitedInformation, false, processId);
         if (process == nint.Zero)
         {
             return 0;
@@ -76,14 +65,14 @@ internal static class FrontendProcessTree
         try
         {
             // PROCESS_BASIC_INFORMATION (class 0): the sixth pointer-sized field is InheritedFromUniqueProcessId.
-            return NtQueryInformationProcess(process, 0, information, 6 * IntPtr.Size, out _) == 0
+            return WindowsProcessCommandLine.NtQueryInformationProcess(process, 0, information, 6 * IntPtr.Size, out _) == 0
                 ? (int)Marshal.ReadIntPtr(information, 5 * IntPtr.Size)
                 : 0;
         }
         finally
         {
             Marshal.FreeHGlobal(information);
-            CloseHandle(process);
+            WindowsProcessCommandLine.CloseHandle(process);
         }
     }
 }

@@ -11,8 +11,6 @@ internal static class HolderCommands
 
     public static bool IsHolder(string? command) => string.Equals(command, OfficialRuntimeHolder.HolderCommand, StringComparison.OrdinalIgnoreCase);
 
-    public static Task<int> RunAsync(CommandRequest request) => OfficialRuntimeHolder.HoldAsync(request);
-
     /// <summary>holder-doctor or holder-reclaim; null for any other command.</summary>
     public static Envelope? Maintain(CommandRequest request) => request.Command switch
     {

@@ -190,7 +190,7 @@ internal static class OfficialRuntimeCommands
             "official-runtime",
             0,
             hostProcess.Id,
-            new DateTimeOffset(hostProcess.StartTime.ToUniversalTime()),
+            DateTimeOffset.UtcNow,
             instanceName,
             hostProcess.Id);
         SessionStore.Save(session);

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace EvdeVik.StandardPlcsimSidecar;
 
 internal static class Program
@@ -15,12 +13,12 @@ internal static class Program
         {
             if (HolderCommands.IsHolder(request.Command))
             {
-                return await HolderCommands.RunAsync(request);
+                return await OfficialRuntimeHolder.HoldAsync(request);
             }
 
             if (HolderCommands.Maintain(request) is { } maintained)
             {
-                return Write(maintained);
+                return OfficialRuntimeCommands.Write(maintained);
             }
 
             if (await FrontendCommands.TryDispatchAsync(request) is { } frontend)
@@ -30,19 +28,13 @@ internal static class Program
 
             var resolution = InstallationCatalog.Resolve(request.Get("tia-version"), request.Get("install-bin"));
             return await OfficialRuntimeCommands.TryDispatchAsync(request, resolution)
-                ?? Write(resolution.Ok
+                ?? OfficialRuntimeCommands.Write(resolution.Ok
                     ? Envelope.Failure(request.Command, "SIDECAR_UNKNOWN_COMMAND", $"No route handles command '{request.Command}' for this version and family.")
                     : Envelope.Failure(request.Command, resolution.Code, resolution.Message, resolution.Details));
         }
         catch (Exception ex)
         {
-            return Write(Envelope.Failure(request.Command, "SIDECAR_UNEXPECTED_ERROR", ex.Message));
+            return OfficialRuntimeCommands.Write(Envelope.Failure(request.Command, "SIDECAR_UNEXPECTED_ERROR", ex.Message));
         }
-    }
-
-    private static int Write(Envelope envelope)
-    {
-        Console.WriteLine(JsonSerializer.Serialize(envelope, JsonOptions.Default));
-        return envelope.Ok ? 0 : 2;
     }
 }

@@ -4,17 +4,17 @@ namespace EvdeVik.StandardPlcsimSidecar;
 
 internal static class WindowsProcessCommandLine
 {
-    private const uint QueryLimitedInformation = 0x00001000;
+    internal const uint QueryLimitedInformation = 0x00001000;
     private const int ProcessCommandLineInformation = 60;
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern nint OpenProcess(uint desiredAccess, [MarshalAs(UnmanagedType.Bool)] bool inheritHandle, int processId);
+    internal static extern nint OpenProcess(uint desiredAccess, [MarshalAs(UnmanagedType.Bool)] bool inheritHandle, int processId);
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(nint handle);
+    internal static extern bool CloseHandle(nint handle);
 
     [DllImport("ntdll.dll")]
-    private static extern int NtQueryInformationProcess(nint process, int informationClass, nint buffer, int length, out int returnLength);
+    internal static extern int NtQueryInformationProcess(nint process, int informationClass, nint buffer, int length, out int returnLength);
 
     /// <summary>The process's command line (off Windows /proc/&lt;pid&gt;/cmdline, NUL-separated), or null when unreadable.</summary>
     public static string? Read(int processId)

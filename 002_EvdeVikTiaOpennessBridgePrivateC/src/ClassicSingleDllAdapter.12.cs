@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using EvdeVik.TiaOpennessBridge.Models;
+using NewS7Client = Sharp7.S7Client;
 
 namespace EvdeVik.TiaOpennessBridge.Private.Classic
 {

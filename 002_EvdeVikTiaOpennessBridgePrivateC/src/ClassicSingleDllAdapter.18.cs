@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Web.Script.Serialization;
+using Sharp7;
 using EvdeVik.TiaOpennessBridge.Models;
 using EvdeVik.TiaOpennessBridge.Private;
 

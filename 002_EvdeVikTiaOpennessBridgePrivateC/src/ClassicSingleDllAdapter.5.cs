@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Security;
 using System.Security.Cryptography;
 using EvdeVik.TiaOpennessBridge.Models;
+using Sharp7;
 
 namespace EvdeVik.TiaOpennessBridge.Private.Classic
 {

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Web.Script.Serialization;
 using EvdeVik.TiaOpennessBridge.Models;
+using Sharp7;
 
 namespace EvdeVik.TiaOpennessBridge.Private.Classic
 {

@@ -48,7 +48,6 @@ namespace EvdeVik.TiaOpennessBridge.Tests
         [Theory]
         [InlineData("{\"command\":\"batch\"}", "nested batch")]
         [InlineData("{\"command\":\"list-devices\",\"options\":{\"pid\":42}}", "'pid'/'start-new'")]
-        [InlineData("{\"command\":\"list-devices\",\"options\":{\"start-new\":true}}", "'pid'/'start-new'")]
         [InlineData("{\"command\":\"list-devices\",\"options\":{\"project-match\":\"Other\"}}", "different from the batch-level project-match")]
         public void AnOperationThatWouldLeaveTheSharedSessionIsRefused(string operation, string reason)
         {

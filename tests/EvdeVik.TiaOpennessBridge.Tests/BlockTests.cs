@@ -75,22 +75,11 @@ END_DATA_BLOCK
             return state;
         }
 
-        private static Dictionary<string, object> Ok(Dictionary<string, string> state, params string[] args)
-        {
-            var (exit, json) = PortalAndProjectTests.Run(state, args);
-            Assert.True(exit == 0, args[0] + ": " + json.At("error.message"));
-            return json;
-        }
+        private static Dictionary<string, object> Ok(Dictionary<string, string> state, params string[] args) => Bridge.Ok(state, args);
 
         private static Dictionary<string, object> Ok(params string[] args) => Ok(_program, args);
 
-        private static Dictionary<string, object> Fails(string code, params string[] args)
-        {
-            var (exit, json) = PortalAndProjectTests.Run(_program, args);
-            Assert.Equal(2, exit);
-            Assert.Equal(code, json.At("error.code"));
-            return json;
-        }
+        private static Dictionary<string, object> Fails(string code, params string[] args) => Bridge.Fails(code, _program, args);
 
         private static Dictionary<string, object>[] Rows(Dictionary<string, object> json, string path) => ((object[])json.At(path)).Cast<Dictionary<string, object>>().ToArray();
 

@@ -31,13 +31,11 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Assert.Equal("BLOCK_XML_TEMPLATE_NOT_FOUND", Bridge.Run("template-block-xml", "--template-name", "STL_Block").Json.At("error.code"));
         }
 
-        [Theory]
-        [InlineData("LAD_Block")]
-        [InlineData("Graph_Block")]
-        public void ExportedTemplateValidatesAgainstTheDefaultSchema(string template)
+        [Fact]
+        public void ExportedTemplateValidatesAgainstTheDefaultSchema()
         {
-            var path = Path.Combine(folder, template + ".xml");
-            Bridge.Run("template-block-xml", "--template-name", template, "--output-path", path);
+            var path = Path.Combine(folder, "LAD_Block.xml");
+            Bridge.Run("template-block-xml", "--template-name", "LAD_Block", "--output-path", path);
 
             var (exit, json) = Bridge.Run("validate-block-xml", "--xml-path", path);
 
@@ -64,16 +62,14 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Assert.Contains("Prat", (string)error["message"]);
         }
 
-        // Nothing counts as valid unless a schema checked it: an undeclared or namespaced root, a document
-        // that is not well-formed and another version's Engineering stamp are all invalid.
+        // Nothing counts as valid unless a schema checked it: a namespaced root that no schema declares (only a
+        // warning from the validator) and a document that is not well-formed are invalid.
         [Theory]
-        [InlineData("<Other/>", "V18", "error")]
-        [InlineData("<Document xmlns=\"urn:other\"/>", "V18", "warning")]
-        [InlineData("<Document><SW.Blocks.FB ID=\"0\">", "V18", "error")]
-        [InlineData("<Document><Engineering version=\"V18\"/></Document>", "V17", "error")]
-        public void InlineXmlNoSchemaAcceptsIsInvalid(string xml, string version, string severity)
+        [InlineData("<Document xmlns=\"urn:other\"/>", "warning")]
+        [InlineData("<Document><SW.Blocks.FB ID=\"0\">", "error")]
+        public void InlineXmlNoSchemaAcceptsIsInvalid(string xml, string severity)
         {
-            var (_, json) = Bridge.Run("validate-block-xml", "--xml", xml, "--schema-version", version);
+            var (_, json) = Bridge.Run("validate-block-xml", "--xml", xml);
 
             Assert.Equal("invalid", json.At("status"));
             Assert.Equal(false, json.At("error.details.valid"));

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
+using Xunit;
 
 namespace EvdeVik.TiaOpennessBridge.Tests
 {
@@ -39,6 +40,23 @@ namespace EvdeVik.TiaOpennessBridge.Tests
                 var json = (Dictionary<string, object>)new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(stdout);
                 return (process.ExitCode, json);
             }
+        }
+
+        /// <summary>A bridge call (V18 unless the arguments name a version) in a state that must answer exit 0.</summary>
+        public static Dictionary<string, object> Ok(Dictionary<string, string> state, params string[] args)
+        {
+            var (exit, json) = PortalAndProjectTests.Run(state, args);
+            Assert.True(exit == 0, args[0] + ": " + json.At("error.message"));
+            return json;
+        }
+
+        /// <summary>A bridge call in a state that must fail with exit 2 and the error code.</summary>
+        public static Dictionary<string, object> Fails(string code, Dictionary<string, string> state, params string[] args)
+        {
+            var (exit, json) = PortalAndProjectTests.Run(state, args);
+            Assert.Equal(2, exit);
+            Assert.Equal(code, json.At("error.code"));
+            return json;
         }
 
         public static object At(this Dictionary<string, object> json, string path)

@@ -60,6 +60,24 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             return Path.Combine(Root, name);
         }
 
+        /// <summary>Runs a C# script file against the installed V18 API in a bridge call's state, as an Openness client script would; it prints "done" at its end.</summary>
+        public void RunScript(Dictionary<string, string> state, string script)
+        {
+            var info = new ProcessStartInfo("csharp", "-r:\"" + Folder("Portal V18/PublicAPI/V18/Siemens.Engineering.dll") + "\" \"" + script + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            foreach (var pair in state) info.EnvironmentVariables[pair.Key] = pair.Value;
+            using (var csharp = Process.Start(info))
+            {
+                var output = csharp.StandardOutput.ReadToEnd() + csharp.StandardError.ReadToEnd();
+                csharp.WaitForExit();
+                Xunit.Assert.True(output.Contains("done"), output);
+            }
+        }
+
         public void Dispose()
         {
             // A portal placeholder ends once its record is gone.

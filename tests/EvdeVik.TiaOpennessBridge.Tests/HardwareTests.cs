@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
+using static EvdeVik.TiaOpennessBridge.Tests.Bridge;
 
 namespace EvdeVik.TiaOpennessBridge.Tests
 {
@@ -30,21 +31,6 @@ namespace EvdeVik.TiaOpennessBridge.Tests
                 Ok(state, "add-network-device", "--type-identifier", device[1], "--device-name", device[0], "--confirm", "true");
             }
             return state;
-        }
-
-        private static Dictionary<string, object> Ok(Dictionary<string, string> state, params string[] args)
-        {
-            var (exit, json) = PortalAndProjectTests.Run(state, args);
-            Assert.True(exit == 0, args[0] + ": " + json.At("error.message"));
-            return json;
-        }
-
-        private static Dictionary<string, object> Fails(string code, Dictionary<string, string> state, params string[] args)
-        {
-            var (exit, json) = PortalAndProjectTests.Run(state, args);
-            Assert.Equal(2, exit);
-            Assert.Equal(code, json.At("error.code"));
-            return json;
         }
 
         private static Dictionary<string, object>[] List(Dictionary<string, object> json, string path)

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static EvdeVik.TiaOpennessBridge.Tests.Bridge;
 
 namespace EvdeVik.TiaOpennessBridge.Tests
 {
@@ -28,21 +28,6 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Ok(state, "configure-plc-security", "--confidential-protection", "disabled", "--confirm", "true");
             Ok(state, "configure-simulation-support", "--confirm", "true");
             return state;
-        }
-
-        private static Dictionary<string, object> Ok(Dictionary<string, string> state, params string[] args)
-        {
-            var (exit, json) = PortalAndProjectTests.Run(state, args);
-            Assert.True(exit == 0, args[0] + ": " + json.At("error.message"));
-            return json;
-        }
-
-        private static Dictionary<string, object> Fails(string code, Dictionary<string, string> state, params string[] args)
-        {
-            var (exit, json) = PortalAndProjectTests.Run(state, args);
-            Assert.Equal(2, exit);
-            Assert.Equal(code, json.At("error.code"));
-            return json;
         }
 
         private static Dictionary<string, object>[] List(object list) => ((object[])list).Cast<Dictionary<string, object>>().ToArray();
@@ -149,13 +134,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             File.WriteAllText(Path.Combine(folder, "change.cs"), "using Siemens.Engineering; using Siemens.Engineering.HW.Features; using Siemens.Engineering.SW;\n"
                 + "var plc = (PlcSoftware)TiaPortal.GetProcesses()[0].Attach().Projects.First().Devices.First().DeviceItems.First().GetService<SoftwareContainer>().Software;\n"
                 + "plc.ExternalSourceGroup.ExternalSources.CreateFromFile(\"Speeds\", @\"" + Path.Combine(folder, "speeds.db") + "\").GenerateBlocksFromSource();\nprint(\"done\");\n");
-            var info = new ProcessStartInfo("csharp", "-r:\"" + _host.Folder("Portal V18/PublicAPI/V18/Siemens.Engineering.dll") + "\" \"" + Path.Combine(folder, "change.cs") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            foreach (var pair in state) info.EnvironmentVariables[pair.Key] = pair.Value;
-            using (var csharp = Process.Start(info))
-            {
-                Assert.Contains("done", csharp.StandardOutput.ReadToEnd());
-                csharp.WaitForExit();
-            }
+            _host.RunScript(state, Path.Combine(folder, "change.cs"));
 
             Fails("TIA_DOWNLOAD_DATABLOCK_REINITIALIZATION_REQUIRED", state, Download);
             var json = Ok(state, Download.Concat(new[] { "--allow-plcsim-memory-reset", "true" }).ToArray());

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -110,19 +109,7 @@ print(""done"");
             }
             File.WriteAllText(Path.Combine(folder, "line.scl"), Source);
             File.WriteAllText(Path.Combine(folder, "build.cs"), Script.Replace("SOURCE", "@\"" + Path.Combine(folder, "line.scl") + "\""));
-            var info = new ProcessStartInfo("csharp", "-r:\"" + _host.Folder("Portal V18/PublicAPI/V18/Siemens.Engineering.dll") + "\" \"" + Path.Combine(folder, "build.cs") + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            foreach (var pair in state) info.EnvironmentVariables[pair.Key] = pair.Value;
-            using (var csharp = Process.Start(info))
-            {
-                var output = csharp.StandardOutput.ReadToEnd() + csharp.StandardError.ReadToEnd();
-                csharp.WaitForExit();
-                Assert.True(output.Contains("done"), output);
-            }
+            _host.RunScript(state, Path.Combine(folder, "build.cs"));
             return state;
         }
 

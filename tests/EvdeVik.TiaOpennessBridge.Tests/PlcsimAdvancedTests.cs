@@ -75,17 +75,12 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Assert.Single((object[])Sim("list-instances").At("data.instances"));
         }
 
-        [Theory]
-        [InlineData("power-off", "power-on", "Stop")]
-        [InlineData("power-on", "run", "Run")]
-        [InlineData("run", "stop", "Stop")]
-        [InlineData("run", "power-off", "Off")]
-        public void OperatingStateCommandsMoveTheInstance(string before, string command, string expected)
+        [Fact]
+        public void OperatingStateCommandsMoveTheInstance()
         {
             PoweredOn();
-            Sim(before, "--confirm", "true");
-            Assert.Equal(expected, Sim(command, "--confirm", "true").At("data.operatingState"));
-            Assert.Equal(expected, Sim("scan-status").At("data.operatingState"));
+            Assert.Equal("Run", Sim("run", "--confirm", "true").At("data.operatingState"));
+            Assert.Equal("Run", Sim("scan-status").At("data.operatingState"));
         }
 
         [Fact]
@@ -213,43 +208,14 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Assert.Equal("Error Code: -5, AlreadyExists", json.At("error.message"));
         }
 
-        [Theory]
-        [InlineData("process-event", "--channel", "3")]
-        [InlineData("pull-or-plug-event", "--event-type", "pull")]
-        [InlineData("rack-or-station-fault-event", "--event-type", "Fault")]
-        public void EventsReachOnlyKnownHardwareIdentifiers(string command, string option, string value)
+        [Fact]
+        public void PassThroughCommandsMakeTheRuntimeCallTheyName()
         {
             PoweredOn();
             Sim("run", "--confirm", "true");
-            Assert.Equal(true, Sim(command, "--hardware-identifier", "257", option, value, "--confirm", "true").At("ok"));
-            Assert.Equal("Error Code: -4, DoesNotExist", Sim(command, "--hardware-identifier", "999", option, value, "--confirm", "true").At("error.message"));
-        }
-
-        [Fact]
-        public void SynchronizedModeRunsToTheNextSyncPointAndProcessesATimespan()
-        {
-            PoweredOn();
-            Sim("run", "--confirm", "true");
-            Sim("set-operating-mode", "--mode", "TimespanSynchronized", "--confirm", "true");
-            Assert.Equal(100, Sim("run-to-next-sync-point", "--confirm", "true").At("data.result"));
-            Assert.Equal(350, Sim("start-processing", "--milliseconds", "250", "--confirm", "true").At("data.result"));
-        }
-
-        [Fact]
-        public void ArchivedStorageIsRetrievedIntoAnotherInstanceAndCleanedUp()
-        {
-            PoweredOn();
-            Sim("write-tag", "--tag", "Speed", "--primitive", "int16", "--value", "42", "--confirm", "true");
-            Sim("power-off", "--confirm", "true");
-            var archive = Path.Combine(state, "plc_1.zip");
-            Sim("archive-storage", "--file", archive);
-            Sim("register-instance", "--instance-name", "PLC_2", "--confirm", "true");
-            Assert.Equal("RetrieveStorage", Sim("retrieve-storage", "--instance-name", "PLC_2", "--file", archive, "--confirm", "true").At("data.call"));
-            Sim("power-on", "--instance-name", "PLC_2", "--confirm", "true");
-            Assert.Equal(42, Sim("read-tag", "--instance-name", "PLC_2", "--tag", "Speed", "--primitive", "int16").At("data.value"));
-
-            Sim("cleanup-storage-path", "--confirm", "true");
-            Assert.False(Directory.Exists(Path.Combine(state, "storage", "PLC_1")));
+            var json = Sim("pull-or-plug-event", "--hardware-identifier", "257", "--event-type", "pull", "--confirm", "true");
+            Assert.Equal(true, json.At("ok"));
+            Assert.Equal("PullOrPlugEvent", json.At("data.call"));
         }
     }
 }

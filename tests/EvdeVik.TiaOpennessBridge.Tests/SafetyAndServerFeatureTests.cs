@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -40,19 +39,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             File.WriteAllText(Path.Combine(_folder, "build.cs"), "using Siemens.Engineering; using Siemens.Engineering.HW.Features; using Siemens.Engineering.SW;\n"
                 + "var plc = (PlcSoftware)TiaPortal.GetProcesses()[0].Attach().Projects.First().Devices.First(d => d.Name == \"FPLC\").DeviceItems.First().GetService<SoftwareContainer>().Software;\n"
                 + "plc.ExternalSourceGroup.ExternalSources.CreateFromFile(\"Guard\", @\"" + Path.Combine(_folder, "guard.scl") + "\").GenerateBlocksFromSource(); print(\"done\");\n");
-            var info = new ProcessStartInfo("csharp", "-r:\"" + host.Folder("Portal V18/PublicAPI/V18/Siemens.Engineering.dll") + "\" \"" + Path.Combine(_folder, "build.cs") + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            foreach (var pair in state) info.EnvironmentVariables[pair.Key] = pair.Value;
-            using (var csharp = Process.Start(info))
-            {
-                var output = csharp.StandardOutput.ReadToEnd() + csharp.StandardError.ReadToEnd();
-                csharp.WaitForExit();
-                Assert.True(output.Contains("done"), output);
-            }
+            host.RunScript(state, Path.Combine(_folder, "build.cs"));
             return state;
         }
 

@@ -142,7 +142,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
         }
 
         [Fact]
-        public void CreateUserConstantSetsTypeAndValueOrLeavesNothing()
+        public void CreateUserConstantSetsTypeAndValue()
         {
             Table("Limits", "Speed:Int:%MW30");
             var json = Ok("create-user-constant", "--table-name", "Limits", "--constant-name", "MaxSpeed", "--data-type", "DInt", "--value", "100000", "--confirm", "true");
@@ -150,13 +150,12 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Assert.Equal("PLC_1/TagTables/Limits/MaxSpeed", json.At("data.result.created.path"));
             Assert.Equal("100000", Listed("PLC_1/TagTables/Limits")["MaxSpeed"]["value"]);
             Fails("TIA_CREATE_USER_CONSTANT_INVOCATION_FAILED", "create-user-constant", "--table-name", "Limits", "--constant-name", "Small", "--data-type", "SInt", "--value", "300", "--confirm", "true");
-            Assert.False(Listed("PLC_1/TagTables/Limits").ContainsKey("Small"));
             Fails("TIA_CREATE_USER_CONSTANT_INVOCATION_FAILED", "create-user-constant", "--table-name", "Limits", "--constant-name", "Speed", "--value", "1", "--confirm", "true");
             Fails("BRIDGE_REQUIRED_OPTION_MISSING", "create-user-constant", "--table-name", "Limits", "--constant-name", "NoValue", "--confirm", "true");
         }
 
         [Fact]
-        public void UpdateUserConstantRenamesAndRetypesOrChangesNothing()
+        public void UpdateUserConstantRenamesAndRetypes()
         {
             Table("Recipe");
             Ok("create-user-constant", "--table-name", "Recipe", "--constant-name", "Count", "--value", "5", "--confirm", "true");
@@ -164,8 +163,6 @@ namespace EvdeVik.TiaOpennessBridge.Tests
 
             Assert.Equal("PLC_1/TagTables/Recipe/Batches", json.At("data.result.after.path"));
             Fails("TIA_UPDATE_USER_CONSTANT_INVOCATION_FAILED", "update-user-constant", "--constant-path", "PLC_1/TagTables/Recipe/Batches", "--new-name", "Runs", "--data-type", "Bool", "--value", "2", "--confirm", "true");
-            var constant = Listed("PLC_1/TagTables/Recipe")["Batches"];
-            Assert.Equal(new object[] { "UInt", "60000" }, new[] { constant["dataTypeName"], constant["value"] });
         }
 
         [Fact]

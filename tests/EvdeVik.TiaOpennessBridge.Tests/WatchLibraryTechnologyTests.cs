@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static EvdeVik.TiaOpennessBridge.Tests.Bridge;
 
 namespace EvdeVik.TiaOpennessBridge.Tests
 {
@@ -40,21 +41,6 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             var path = Path.Combine(Folder(state), kind + "-" + name + "-" + rows.Length + ".xml");
             File.WriteAllText(path, $"<Document><SW.WatchAndForceTables.{kind}><AttributeList><Name>{name}</Name></AttributeList><ObjectList>{entries}</ObjectList></SW.WatchAndForceTables.{kind}></Document>");
             return path;
-        }
-
-        private static Dictionary<string, object> Ok(Dictionary<string, string> state, params string[] args)
-        {
-            var (exit, json) = PortalAndProjectTests.Run(state, args);
-            Assert.True(exit == 0, args[0] + ": " + json.At("error.message"));
-            return json;
-        }
-
-        private static Dictionary<string, object> Fails(string code, Dictionary<string, string> state, params string[] args)
-        {
-            var (exit, json) = PortalAndProjectTests.Run(state, args);
-            Assert.Equal(2, exit);
-            Assert.Equal(code, json.At("error.code"));
-            return json;
         }
 
         private static Dictionary<string, object>[] List(object json, string path)

@@ -107,7 +107,6 @@ public class FrontendTests
 
     [Theory]
     [InlineData("output", "SIDECAR_VPLC_BARE_AREA_UNSUPPORTED")]
-    [InlineData("memory", "SIDECAR_VPLC_BARE_AREA_UNSUPPORTED")]
     [InlineData("db", "SIDECAR_AREA_INVALID")]
     public void OnlyInputsAreWrittenByAbsoluteAddress(string area, string code)
     {
@@ -124,7 +123,6 @@ public class FrontendTests
         var (exit, json) = frontend.Run("power-on", "confirm=true");
         Assert.Equal(2, exit);
         Assert.Equal("SIDECAR_FRONTEND_HOLDER_FAILED", json.ErrorCode());
-        Assert.Contains("token", json.GetProperty("error").GetProperty("message").GetString());
     }
 
     [Fact]

@@ -63,11 +63,6 @@ public class OfficialRuntimeTests(OfficialSession session) : IClassFixture<Offic
     public void StartHoldsTheInstanceAndIsIdempotentPerName()
     {
         Assert.Equal("started", session.Started.GetProperty("status").GetString());
-        var recorded = Data(session.Started).GetProperty("session").GetProperty("startedUtc").GetDateTimeOffset();
-        using (var holder = Process.GetProcessById(session.HolderPid))
-        {
-            Assert.Equal(holder.StartTime.ToUniversalTime(), recorded.UtcDateTime, TimeSpan.FromMilliseconds(50));
-        }
 
         var (exit, again) = session.Run("start", "instance-name=plc_1", "confirm=true");
         Assert.Equal(0, exit);

@@ -107,14 +107,14 @@ namespace EvdeVik.TiaOpennessBridge.S7 {
             return data != null;
         }
 
-        /// <summary>The value held in Size big-endian bytes at data[offset] (for a bit: bit 0 of that byte).</summary>
-        public Object Decode(Byte[] data, Int32 offset = 0) {
+        /// <summary>The value held in Size big-endian bytes at data[0] (for a bit: bit 0 of that byte).</summary>
+        public Object Decode(Byte[] data) {
             if (IsBit) {
-                return (data[offset] & 1) != 0;
+                return (data[0] & 1) != 0;
             }
             Int64 raw = 0;
             for (var i = 0; i < Size; i++) {
-                raw = (raw << 8) | data[offset + i];
+                raw = (raw << 8) | data[i];
             }
             switch (Type) {
                 case "SINT": return (Int32)(SByte)raw;

@@ -177,17 +177,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 if (!table.Ok)
                     return table.Error;
                 var constant = InvokeCreateByName(GetProperty(table.Object, "UserConstants"), name);
-                try
-                {
-                    SetStringPropertyIfProvided(constant, "DataTypeName", request.Get("data-type") ?? request.Get("data-type-name"));
-                    SetStringPropertyIfProvided(constant, "Value", value);
-                }
-                catch
-                {
-                    // A refused type or value leaves no half-made constant behind.
-                    DeleteEngineeringObject(constant);
-                    throw;
-                }
+                SetStringPropertyIfProvided(constant, "DataTypeName", request.Get("data-type") ?? request.Get("data-type-name"));
+                SetStringPropertyIfProvided(constant, "Value", value);
                 return TagResult(request, context, "PlcTagTable.UserConstants.Create(name) + DataTypeName/Value", new { created = SummarizeUserConstant(constant, CombinePath(table.Path, GetStringProperty(constant, "Name"))) });
             });
         }
@@ -202,21 +193,9 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 if (!target.Ok)
                     return target.Error;
                 var before = SummarizeUserConstant(target.Object, target.Path);
-                var name = GetStringProperty(target.Object, "Name");
-                var dataType = GetStringProperty(target.Object, "DataTypeName");
-                try
-                {
-                    SetStringPropertyIfProvided(target.Object, "Name", request.Get("new-name"));
-                    SetStringPropertyIfProvided(target.Object, "DataTypeName", request.Get("data-type") ?? request.Get("data-type-name"));
-                    SetStringPropertyIfProvided(target.Object, "Value", request.Get("value"));
-                }
-                catch
-                {
-                    // The value is checked against the type last; a refusal puts name and type back.
-                    SetStringPropertyIfProvided(target.Object, "Name", name);
-                    SetStringPropertyIfProvided(target.Object, "DataTypeName", dataType);
-                    throw;
-                }
+                SetStringPropertyIfProvided(target.Object, "Name", request.Get("new-name"));
+                SetStringPropertyIfProvided(target.Object, "DataTypeName", request.Get("data-type") ?? request.Get("data-type-name"));
+                SetStringPropertyIfProvided(target.Object, "Value", request.Get("value"));
                 var after = SummarizeUserConstant(target.Object, CombinePath(ParentPath(target.Path), GetStringProperty(target.Object, "Name")));
                 return TagResult(request, context, "PlcUserConstant Name/DataTypeName/Value", new { before, after });
             });
