@@ -232,6 +232,7 @@ print(""done"");
             Assert.Equal(false, status.At("data.fingerprint.supported"));
             var block = Run("read-object-status", "--block-path", "PLC_1/Blocks/Scale").Json;
             Assert.Equal(new object[] { true, true }, new[] { block.At("data.fingerprint.supported"), block.At("data.protection.providerAvailable") });
+            Assert.NotNull(Item(block.At("data.fingerprint.items"), "name", "Code")["value"]);
             Assert.Equal("BRIDGE_REQUIRED_OPTION_MISSING", Run("read-object-status").Json.At("error.code"));
         }
 
@@ -276,6 +277,7 @@ print(""done"");
             Assert.Equal("block", json.At("data.objectKind"));
             var editors = Directory.GetFiles(Path.Combine(_program["ENGINEERING_STANDIN_STATE"], "portals"), "*.editors").Single();
             Assert.Contains("FC PLC_1/Program blocks/Scale", File.ReadAllLines(editors));
+            Assert.Equal(0, Run("show-in-editor", "--object-path", "PLC_1").ExitCode);
             Assert.Equal("TIA_SHOW_IN_EDITOR_FAILED", Run("show-in-editor", "--object-path", "PLC_1/TagTables/Default tag table/Start").Json.At("error.code"));
             Assert.Equal("BRIDGE_REQUIRED_OPTION_MISSING", Run("show-in-editor").Json.At("error.code"));
         }

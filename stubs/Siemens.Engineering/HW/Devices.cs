@@ -101,6 +101,8 @@ namespace Siemens.Engineering.HW
 
         internal int NextHardwareIdentifier() => ++lastHardwareIdentifier;
 
+        public void ShowInEditor() => Editors.Show(this);
+
         /// <summary>Makes a device item of the entry under `parent` (this device or one of its items): its network
         /// interfaces with their ports, its I/O addresses (first free per I/O type in the device) and its GSD data.</summary>
         internal DeviceItem Build(EngineeringObject parent, CatalogEntry entry, string name, int positionNumber, bool builtIn)

@@ -248,6 +248,8 @@ namespace Siemens.Engineering.SW
     {
         public FingerprintId Id { get; internal set; }
 
+        public string Name => Id.ToString();
+
         public string Value { get; internal set; }
     }
 
