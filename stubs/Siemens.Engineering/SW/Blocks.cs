@@ -92,6 +92,7 @@ namespace Siemens.Engineering.SW.Blocks
             var software = Owner.OwningSoftware;
             software.RefuseTakenBlockName(name);
             var taken = software.AllBlocks().Where(other => other.NumberKind == block.NumberKind).ToDictionary(other => other.Number, other => other.Name);
+            if (block is DataBlock) foreach (var to in software.TechnologicalObjectGroup.objects) taken[to.Number] = to.Name;
             if (isAutoNumbered)
             {
                 number = block is OB ? 123 : 1;
