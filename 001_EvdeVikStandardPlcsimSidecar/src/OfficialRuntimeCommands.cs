@@ -165,7 +165,7 @@ internal static class OfficialRuntimeCommands
             // Default storage is per key and instance name, so two CPUs or two versions never
             // share a storage directory.
             storageDirectory = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
                 "PLCSIM",
                 "EvdeVik",
                 key,
