@@ -182,7 +182,7 @@ namespace Siemens.Engineering.SW.Blocks
             var sections = Sections.Select(section => members.Where(member => member.Section == section).ToList()).Where(list => list.Count > 0).ToList();
             return new XElement("AttributeList",
                 sections.Count == 0 ? null : new XElement("Interface", new XElement("Sections", sections.Select(list => new XElement("Section", new XAttribute("Name", list[0].Section),
-                    list.Select(member => new XElement("Member", new XAttribute("Name", member.Name), new XAttribute("Datatype", member.DataTypeName))))))),
+                    list.Select(member => new XElement("Member", new XAttribute("Name", member.Name), new XAttribute("Datatype", member.DataTypeName), member.StartValue == null ? null : new XElement("StartValue", member.StartValue))))))),
                 new XElement("Name", name));
         }
 
@@ -214,6 +214,7 @@ namespace Siemens.Engineering.SW.Blocks
                 Section = (string)section.Attribute("Name"),
                 Name = (string)member.Attribute("Name") ?? throw new InvalidDataException("A Member lacks its Name."),
                 DataTypeName = (string)member.Attribute("Datatype") ?? throw new InvalidDataException("The member '" + (string)member.Attribute("Name") + "' lacks its Datatype."),
+                StartValue = (string)member.Element("StartValue"),
             })).ToList();
         }
 
