@@ -58,7 +58,12 @@ namespace Siemens.Engineering.SW.Blocks
     {
         private string name;
 
-        private void SetName(string value) => RenameSymbol(ref name, value);
+        /// <summary>A function block's instance DBs follow its new name.</summary>
+        private void SetName(string value) => Rename(ref name, value, software =>
+        {
+            software.RefuseTakenBlockName(value);
+            foreach (var instance in software.AllBlocks().OfType<InstanceDB>().Where(db => this is FB && PlcSoftware.SameName(db.InstanceOfName, name))) instance.InstanceOfName = value;
+        });
 
         /// <summary>Removes the block from its group; a block an import already replaced is gone already.</summary>
         public void Delete()
