@@ -203,7 +203,8 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Assert.Equal("Imported", ((Dictionary<string, object>)((object[])Ok("import-tag-table-xml", "--xml-path", file, "--confirm", "true").At("data.result.tables")).Single())["name"]);
             Assert.Equal(new[] { "Pump", "Flow" }, Listed("PLC_1/TagTables/Imported").Keys);
             Ok("create-tag-table-group", "--group-path", "Elsewhere", "--confirm", "true");
-            Fails("TIA_IMPORT_TAG_TABLE_INVOCATION_FAILED", "import-tag-table-xml", "--xml-path", file, "--group-path", "Elsewhere", "--confirm", "true");
+            Ok("import-tag-table-xml", "--xml-path", file, "--group-path", "Elsewhere", "--confirm", "true");
+            Assert.Equal(new object[] { null, 2 }, new object[] { Listed("PLC_1/TagTables/Imported"), Listed("PLC_1/TagTables/Elsewhere/Imported").Count });
         }
 
         [Fact]

@@ -43,8 +43,8 @@ namespace Siemens.Engineering.SW.Tags
     public sealed partial class PlcTagTableComposition
     {
         /// <summary>
-        /// Reads a document Export wrote. A table of the same name in this group is replaced (Override) or refused
-        /// (None); one elsewhere in the software is refused. Names must stay unique in the software; the whole
+        /// Reads a document Export wrote. A table of the same name is replaced (Override) or refused (None); one in
+        /// another group is deleted and the table made in this one. Names must stay unique in the software; the whole
         /// document is checked before anything changes.
         /// </summary>
         public IList<PlcTagTable> Import(FileInfo path, ImportOptions options)
@@ -54,8 +54,8 @@ namespace Siemens.Engineering.SW.Tags
             if (root.Name != "TagTable" || string.IsNullOrWhiteSpace(name)) throw new InvalidDataException("'" + path.Name + "' is not a tag table document.");
             var software = Owner.OwningSoftware;
             var existing = software.AllTagTables().FirstOrDefault(table => PlcSoftware.SameName(table.Name, name));
-            if (existing != null && (options != ImportOptions.Override || !Items.Contains(existing))) throw new InvalidOperationException("A tag table named '" + name + "' already exists" + (Items.Contains(existing) ? "." : " in another group."));
-            var table = existing ?? new PlcTagTable { Name = name };
+            if (existing != null && options != ImportOptions.Override) throw new InvalidOperationException("A tag table named '" + name + "' already exists" + (Items.Contains(existing) ? "." : " in another group."));
+            var table = existing != null && Items.Contains(existing) ? existing : new PlcTagTable { Name = name };
             var tags = root.Elements("Tag").Select(element => new PlcTag
             {
                 Owner = table,
@@ -71,11 +71,15 @@ namespace Siemens.Engineering.SW.Tags
             var names = tags.Select(tag => tag.Name).Concat(constants.Select(constant => constant.Name)).ToList();
             var twice = names.GroupBy(n => n, StringComparer.OrdinalIgnoreCase).FirstOrDefault(group => group.Count() > 1);
             if (twice != null) throw new InvalidDataException("The document names '" + twice.Key + "' twice.");
-            var taken = names.FirstOrDefault(n => TagRules.Taken(software, n, table));
+            var taken = names.FirstOrDefault(n => TagRules.Taken(software, n, existing ?? table));
             if (taken != null) throw new InvalidOperationException("The name '" + taken + "' is already used in another tag table.");
             table.tags = tags;
             table.constants = constants;
-            if (existing == null) Insert(table);
+            if (table != existing)
+            {
+                existing?.Delete();
+                Insert(table);
+            }
             foreach (var tag in tags)
             {
                 foreach (var item in tag.Comment.items) item.Text = tag.comments.TryGetValue(item.Language.Culture.Name, out var text) ? text : string.Empty;
