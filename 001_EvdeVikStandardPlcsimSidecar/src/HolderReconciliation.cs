@@ -101,6 +101,18 @@ internal static class HolderReconciler
                 continue;
             }
 
+            // A sidecar-named process whose image path or command line could not be read may be
+            // this record's holder, so its PID is no evidence that the holder is gone.
+            if (unclassified.Any(process =>
+                    process.IdentityGap is "image-path-unavailable" or "command-line-unavailable" &&
+                    session.HolderPids.Contains(process.Pid)))
+            {
+                unverifiable.Add(new UnverifiableHolderRecord(
+                    session,
+                    "A live sidecar-named process carries the recorded PID, but its identity could not be read, so the record was neither called stale nor removed."));
+                continue;
+            }
+
             // Uses the same holder filter as the process loop, so a PID now owned by an unrelated
             // non-holder process still counts as gone rather than reused.
             var reused = processes.FirstOrDefault(process =>

@@ -652,11 +652,13 @@ internal static class OfficialRuntimeCommands
     private static bool TryGetOwnedRuntimeProcess(SimulationSession session, out Process? process)
     {
         process = null;
+        Process? candidate = null;
         try
         {
             // A process that is gone throws ArgumentException. Access to another user's process
-            // can throw Win32Exception. Both mean "not owned".
-            var candidate = Process.GetProcessById(session.OfficialRuntimePid ?? session.HostPid);
+            // can throw Win32Exception. Both mean "not owned", and a candidate already opened is
+            // disposed.
+            candidate = Process.GetProcessById(session.OfficialRuntimePid ?? session.HostPid);
             var expectedPath = Environment.ProcessPath;
             var actualPath = candidate.MainModule?.FileName;
             if (candidate.HasExited
@@ -684,14 +686,17 @@ internal static class OfficialRuntimeCommands
         }
         catch (ArgumentException)
         {
+            candidate?.Dispose();
             return false;
         }
         catch (InvalidOperationException)
         {
+            candidate?.Dispose();
             return false;
         }
         catch (System.ComponentModel.Win32Exception)
         {
+            candidate?.Dispose();
             return false;
         }
     }

@@ -452,7 +452,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 name = GetStringProperty(item, "Name"),
                 typeIdentifier = SafeGet(() => Convert.ToString(GetProperty(item, "TypeIdentifier"))),
                 positionNumber = SafeGet(() => Convert.ToString(GetProperty(item, "PositionNumber"))),
-                deviceItemUsage = ReadEngineeringAttribute(item, "Address"),
+                deviceItemUsage = ReadEngineeringAttribute(item, "DeviceItemUsage"),
                 addresses = SafeDynamicEnumerable(item, "Addresses").Select(ReadIoAddress).ToArray(),
                 networkInterfaces = ReadNetworkInterfaces(item).ToArray(),
                 children = SafeDynamicEnumerable(item, "DeviceItems").Select(ReadDeviceItem).ToArray()
@@ -608,7 +608,9 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
             foreach (var option in request.Options)
             {
-                if (option.Key.StartsWith("attribute-", StringComparison.OrdinalIgnoreCase) && option.Key.Length > "attribute-".Length)
+                // attribute-assignments is the encoded list's alias, read above, not an attribute.
+                if (option.Key.StartsWith("attribute-", StringComparison.OrdinalIgnoreCase) && option.Key.Length > "attribute-".Length
+                    && !option.Key.Equals("attribute-assignments", StringComparison.OrdinalIgnoreCase))
                 {
                     assignments[option.Key.Substring("attribute-".Length).Trim()] = option.Value;
                 }

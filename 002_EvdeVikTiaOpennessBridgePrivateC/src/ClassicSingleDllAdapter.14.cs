@@ -579,14 +579,14 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic {
             return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
-        private static void TrySetProperty(object target, string propertyName, object value, IDictionary<string, object> applied, IDictionary<string, string> skipped) {
+        private static void TrySetProperty(object target, string propertyName, object value, IDictionary<string, object> applied, IDictionary<string, string> skipped, string key = null) {
             try {
                 SetProperty(target, propertyName, value);
-                applied[propertyName] = value;
+                applied[key ?? propertyName] = value;
             } catch (TargetInvocationException exception) {
-                skipped[propertyName] = exception.InnerException?.Message ?? exception.Message;
+                skipped[key ?? propertyName] = exception.InnerException?.Message ?? exception.Message;
             } catch (Exception exception) {
-                skipped[propertyName] = exception.Message;
+                skipped[key ?? propertyName] = exception.Message;
             }
         }
 
@@ -613,14 +613,14 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic {
                 string name = pair.Substring(0, equals).Trim();
                 string value = pair.Substring(equals + 1).Trim();
                 // Names are matched with PathEquals, and only the first match is set. Each item is
-                // stored in applied/skipped under the key "Value", so with several pairs only the
-                // last outcome is kept there.
+                // stored in applied/skipped under the key "DriverProperties:<name>", so every
+                // pair keeps its own outcome.
                 object item = SafeEnumerable(properties).FirstOrDefault(candidate => PathEquals(GetStringProperty(candidate, "Name"), name));
                 if (item == null) {
                     skipped["DriverProperties:" + name] = "Driver property not found.";
                     continue;
                 }
-                TrySetProperty(item, "Value", value, applied, skipped);
+                TrySetProperty(item, "Value", value, applied, skipped, "DriverProperties:" + name);
             }
         }
 

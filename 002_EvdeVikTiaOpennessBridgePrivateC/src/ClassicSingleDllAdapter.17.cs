@@ -568,6 +568,18 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 }
                 else
                 {
+                    // As for global DBs, a fixed-number request fails here rather than silently
+                    // getting the fallback's automatic number.
+                    if (!autoNumber)
+                    {
+                        return BridgeResult.Failure(
+                            "create-instance-db",
+                            "TIA_CREATE_INSTANCE_DB_FIXED_NUMBER_NOT_SUPPORTED_BY_FALLBACK",
+                            "The direct CreateInstanceDB route was unavailable or rejected, and the ExternalSource fallback cannot assign the requested fixed DB number. Use auto-number=true or a free db-number.",
+                            new { requestedNumber = number, directCreateError = directCreateError, directMethodFound = createMethod != null, fallback = "ExternalSource DATA_BLOCK <FB> + GenerateBlocksFromSource" },
+                            "failed");
+                    }
+
                     // Fall back to ExternalSources under the PLC software, which only targets the PLC root block group.
                     if (!IsRootPlcGroupPath(target.Path, target.DeviceName, "Blocks"))
                     {

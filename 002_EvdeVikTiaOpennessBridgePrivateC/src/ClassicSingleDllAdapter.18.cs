@@ -132,7 +132,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // falls to the name-collision check below.
                 if (PathEquals(ParentPath(resolved.Path), destination.Path) && deleteSource)
                 {
-                    return BridgeResult.Success(stage, new { schema = "evdevik.tia-openness-bridge.copy-move-plc-object.v1", adapter = AdapterId, apiLayout = ApiLayout, version = Version, project = context.ProjectName, mode = "move", source = SummarizeNamedObject(resolved.Object, resolved.Path, resolved.Kind), destination = destination.Path, savedProject = true, operationEvidence = "no-op; source object parent already matches target group", note = "No project mutation was performed because the resolved source object is already in the requested TIA group." }, "ok");
+                    return BridgeResult.Success(stage, new { schema = "evdevik.tia-openness-bridge.copy-move-plc-object.v1", adapter = AdapterId, apiLayout = ApiLayout, version = Version, project = context.ProjectName, mode = "move", source = SummarizeNamedObject(resolved.Object, resolved.Path, resolved.Kind), destination = destination.Path, savedProject = false, operationEvidence = "no-op; source object parent already matches target group", note = "No project mutation was performed because the resolved source object is already in the requested TIA group." }, "ok");
                 }
                 // The same-name check runs before any export, so a collision without
                 // overwrite=true leaves the project untouched. With overwrite=true the import runs

@@ -630,7 +630,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 name = GetStringProperty(source, "Name"),
                 type_name = SafeGet(() => Convert.ToString(GetProperty(source, "TypeName"))),
                 path = SafeGet(() => Convert.ToString(GetProperty(source, "Path"))),
-                device = SafeGet(() => Convert.ToString(GetProperty(source, "Device"))) ?? deviceName,
+                device = SafeGet(() => { var device = GetProperty(source, "Device"); return device == null ? null : device as string ?? GetStringProperty(device, "Name"); }) ?? deviceName,
                 address = SafeGet(() => Convert.ToString(GetProperty(source, "Address")))
             };
         }

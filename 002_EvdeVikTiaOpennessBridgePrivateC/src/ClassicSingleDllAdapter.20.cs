@@ -384,7 +384,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
             // The target directory is created before the portal is started or attached, so it
             // remains on disk even when portal startup or Create fails.
-            Directory.CreateDirectory(targetDirectory);
+            try { Directory.CreateDirectory(targetDirectory); }
+            catch (Exception ex) { return BridgeResult.Failure("create-project", "TIA_PROJECT_CREATE_FAILED", ex.Message, RuntimeDetails(request, ex), "failed"); }
             BridgeResult portalResult = _runtime.StartOrAttachPortal(request, out object portal, out int processId, out string portalMode, true, false);
             if (!portalResult.Ok || portal == null)
             {
@@ -492,7 +493,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
             // The target directory is created before the portal is started or attached, so it
             // remains on disk even if the retrieve never runs.
-            Directory.CreateDirectory(targetDirectory);
+            try { Directory.CreateDirectory(targetDirectory); }
+            catch (Exception ex) { return BridgeResult.Failure("retrieve-project", "TIA_PROJECT_RETRIEVE_FAILED", ex.Message, RuntimeDetails(request, ex), "failed"); }
             BridgeResult portalResult = _runtime.StartOrAttachPortal(request, out object portal, out int processId, out string portalMode, true, false);
             if (!portalResult.Ok || portal == null)
             {

@@ -476,7 +476,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
         private ResolvedObject ResolveTagTableTarget(
             object project,
-            ModelCommandRequest request)
+            ModelCommandRequest request,
+            bool nameIsTable = true)
         {
             string tablePath = request.Get("tag-table-path")
                 ?? request.Get("table-path")
@@ -499,7 +500,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 }
                 return tableFromPath;
             }
-            string tableName = request.Get("table-name") ?? request.Get("tag-table") ?? request.Get("name");
+            string tableName = request.Get("table-name") ?? request.Get("tag-table") ?? (nameIsTable ? request.Get("name") : null);
             TagGroupTarget groupTarget = ResolveTagTableGroupTarget(project, request);
             if (!groupTarget.Ok)
                 return ResolvedObject.Fail(groupTarget.Error);
@@ -583,8 +584,9 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             if (string.IsNullOrWhiteSpace(tagName))
                 return ResolvedObject.Fail(MissingOption(request.Command, "tag-name"));
             // Table resolution reads the same request, so table-path, table-name or the
-            // default-table rule decide which table is searched.
-            ResolvedObject table = ResolveTagTableTarget(project, request);
+            // default-table rule decide which table is searched; a name that named the tag
+            // names no table.
+            ResolvedObject table = ResolveTagTableTarget(project, request, request.Get("tag-name") != null);
             if (!table.Ok)
                 return table;
             object tag = FindTagInTable(table.Object, tagName);

@@ -496,7 +496,16 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 object tags = GetProperty(tagTable, "Tags");
 
                 // Validate the ENTIRE CSV before touching the table: a bad file must never destroy an existing table.
-                string[] lines = File.ReadAllLines(csvOption.Value, encoding);
+                // A physical line that ends inside quotes (odd quote count so far) continues on the next one.
+                var records = new List<string>();
+                foreach (string physical in File.ReadAllLines(csvOption.Value, encoding))
+                {
+                    if (records.Count > 0 && records[records.Count - 1].Count(ch => ch == '"') % 2 == 1)
+                        records[records.Count - 1] += "\n" + physical;
+                    else
+                        records.Add(physical);
+                }
+                string[] lines = records.ToArray();
                 if (lines.Length == 0)
                     return BridgeResult.Failure("import-tag-table-csv", "TIA_CSV_EMPTY", "CSV file is empty.", new { csvPath = csvOption.Value }, "failed");
 
@@ -521,13 +530,12 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // Parse & validate every row BEFORE any destructive call (header-only / all-blank CSV refused too)
                 var accepted = new List<(int Row, string Name, string DataType, string[] Cols)>();
                 var skippedRows = new List<object>();
-                // Row numbers are 1-based file line numbers, counting the header as row 1. The
-                // first data line is reported as row 2.
+                // Row numbers are 1-based record numbers, counting the header as row 1. The
+                // first data record is reported as row 2.
                 for (int i = 1; i < lines.Length; i++)
                 {
-                    // Each physical line is one record, because File.ReadAllLines has already
-                    // split the text on line breaks. Whitespace around the whole line is trimmed
-                    // before parsing.
+                    // Each entry is one record, a quoted field's line breaks kept inside it.
+                    // Whitespace around the whole line is trimmed before parsing.
                     string line = lines[i].Trim();
                     if (string.IsNullOrEmpty(line)) continue;
                     string[] lineCols = ParseCsvLine(line, separator);

@@ -425,8 +425,9 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 object existing = FindByName(SafeEnumerable(screenItems), itemName);
                 // With replace=true the existing item is deleted first, and its name is then free
                 // for the create call below. "existing" is a reference to a deleted object after
-                // this, so it is only compared with null later.
-                if (existing != null && ParseBool(request.Get("replace")))
+                // this, so it is only compared with null later. An item-type that names no screen
+                // item type deletes nothing; the create call below then fails on it.
+                if (existing != null && ParseBool(request.Get("replace")) && ResolveHmiScreenItemType(itemType) != null)
                     DeleteEngineeringObject(existing);
 
                 // This is true for both reuse and replace, because it is captured from the lookup

@@ -201,6 +201,7 @@ END_DATA_BLOCK
             var json = Ok("create-instance-db", "--db-name", "Pump_DB", "--instance-of", "Pump", "--device-name", "PLC_1", "--confirm", "true");
             Assert.Equal(new object[] { "PLC_1/Blocks/Pump_DB", "InstanceDB" }, new[] { "Path", "ObjectType" }.Select(key => ((Dictionary<string, object>)json.At("data.created"))[key]));
             Assert.Contains("'Scale' does not exist", (string)Fails("TIA_CREATE_INSTANCE_DB_INVOCATION_FAILED", "create-instance-db", "--db-name", "Scale_DB", "--instance-of", "Scale", "--device-name", "PLC_1", "--confirm", "true").At("error.message"));
+            Fails("TIA_CREATE_INSTANCE_DB_FIXED_NUMBER_NOT_SUPPORTED_BY_FALLBACK", "create-instance-db", "--db-name", "Pump_DB2", "--instance-of", "Pump", "--db-number", (string)json.At("data.created.Number"), "--device-name", "PLC_1", "--confirm", "true");
         }
 
         [Fact]
@@ -316,6 +317,7 @@ END_DATA_BLOCK
             Assert.Equal("The attribute 'IsConsistent' of FC is read-only.", Rows(json, "data.skipped").Single()["reason"]);
             Assert.Equal("FBD", Ok("export-block-xml", "--block-path", "PLC_1/Blocks/Attr2").At("data.block.ProgrammingLanguage"));
             Fails("TIA_ATTRIBUTE_ASSIGNMENTS_MISSING", "write-object-attributes", "--object-path", "PLC_1/Blocks/Attr2", "--confirm", "true");
+            Assert.Empty(Rows(Ok("write-object-attributes", "--object-path", "PLC_1/Blocks/Attr2", "--attribute-assignments", "ProgrammingLanguage=LAD", "--confirm", "true"), "data.skipped"));
         }
     }
 }

@@ -122,11 +122,11 @@ namespace EvdeVik.TiaOpennessBridge.Tests
         {
             var json = Ok("create-hmi-connection", "--connection-name", "Drive", "--driver", "S7-1200", "--initial-address", "192.168.0.1", "--driver-properties", "Rack=0;Slot=1");
             Assert.Equal("PLC_1", json.At("data.connection.Partner"));
-            Assert.Equal(new object[] { "S7-1200", "1" }, new[] { json.At("data.applied.CommunicationDriver"), json.At("data.applied.Value") });
+            Assert.Equal(new object[] { "S7-1200", "0", "1" }, new[] { json.At("data.applied.CommunicationDriver"), json.At("data.applied.DriverProperties:Rack"), json.At("data.applied.DriverProperties:Slot") });
 
             json = Ok("create-hmi-connection", "--connection-name", "Drive", "--driver", "Fieldbus", "--initial-address", "10.1.1.1", "--driver-properties", "Slot=40");
             Assert.Equal(true, json.At("data.alreadyExists"));
-            Assert.Equal(new[] { "CommunicationDriver", "InitialAddress", "Value" }, Map(json, "data.skipped").Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "CommunicationDriver", "DriverProperties:Slot", "InitialAddress" }, Map(json, "data.skipped").Keys.OrderBy(k => k));
             Assert.Equal("No device of the project has the address '10.1.1.1'.", json.At("data.skipped.InitialAddress"));
             Fails("TIA_CLASSIC_HMI_DIRECT_MUTATION_NOT_ENABLED", "create-hmi-connection", "--device-name", "HMI_C", "--connection-name", "Drive");
             Fails("BRIDGE_REQUIRED_OPTION_MISSING", "create-hmi-connection");

@@ -50,6 +50,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
             Assert.Equal("ClassicSingleDllAdapter", v18["adapterId"]);
             Assert.Contains("list-devices", Names(v18, "commands.claimable"));
             Assert.Contains("connect-ports", Names(v18, "commands.requiresLocalValidation"));
+            Assert.Contains("create-hmi-data-log", Names(v18, "commands.requiresLocalValidation"));
             Assert.DoesNotContain("connect-ports", Names(v18, "commands.claimable"));
             Assert.DoesNotContain("list-devices", Names(json, "data.publicCommands.claimable"));
             Assert.Contains("status", Names(json, "data.publicCommands.claimable"));

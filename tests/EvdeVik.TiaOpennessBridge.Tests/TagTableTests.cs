@@ -139,6 +139,8 @@ namespace EvdeVik.TiaOpennessBridge.Tests
 
             Assert.Equal(new[] { "Q2" }, Listed("PLC_1/TagTables/Outputs").Keys);
             Fails("TIA_TAG_NOT_FOUND", "delete-tag", "--table-name", "Outputs", "--tag-name", "Q1", "--confirm", "true");
+            Ok("create-tag", "--tag-name", "Q3", "--data-type", "Bool", "--logical-address", "%Q0.2", "--confirm", "true");
+            Ok("delete-tag", "--name", "Q3", "--confirm", "true");
         }
 
         [Fact]
