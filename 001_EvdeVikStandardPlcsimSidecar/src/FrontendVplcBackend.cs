@@ -12,10 +12,10 @@ internal sealed class FrontendVplcBackendException(string code, string message)
 }
 
 /// <summary>
-/// Backend-method continuation of the frontend lifecycle (X117-maa). A
+/// Backend-method continuation of the frontend lifecycle. A
 /// frontend-owned instance has an open editor but NO session file and NO
 /// listener: this backend supplies the live endpoint from the authenticated
-/// frontend process tree (port capture is only safe there, per V07) and then
+/// frontend process tree (port capture is only safe there) and then
 /// runs the exact v_backend_* protocol.
 /// </summary>
 internal static class FrontendVplcBackend
@@ -80,7 +80,7 @@ internal static class FrontendVplcBackend
     /// <param name="area">Normalised lower-case area.</param>
     /// <returns>True only for 'input'.</returns>
     /// <remarks>
-    /// Machine truth (2026-08-02, ProbeN on ALL FOUR shipped families, S7-1500
+    /// Machine truth (2026-08-02, on ALL FOUR shipped families, S7-1500
     /// and S7-1200): the VPLC gRPC server's SetProcessValue handler routes a
     /// request to the absolute-address (peripheral) writer ONLY for the INPUT
     /// image (runtime area 0x01). Memory (0x04) and output (0x02) requests go
@@ -89,7 +89,7 @@ internal static class FrontendVplcBackend
     /// instance must be restarted. Frontend-owned instances never persist a
     /// Named-Pipe endpoint, so this gRPC route is the only reachable bare-write
     /// route for them; on persisted instances the same absent routing exists in
-    /// the legacy pipe protocol too (ProbeA opcode 0x01/0x09 = memory, only
+    /// the legacy pipe protocol too (opcode 0x01/0x09 = memory, only
     /// 0x02/0x0a = input; opcode 0x09 was machine-proven to terminate the host
     /// on PLCSim 36.19.8.1).
     /// </remarks>
@@ -197,7 +197,7 @@ internal static class FrontendVplcBackend
     /// Writes arbitrary input bytes through the V21 MAIN route: one
     /// SetInputBit call per bit. The frontend UI's SIM-table Modify does NOT
     /// apply a 0x00 byte on the V21 template (machine truth 2026-08-02,
-    /// ProbeM_V21 full-byte matrix), so the frontend route - which documents
+    /// full-byte matrix), so the frontend route - which documents
     /// no SIM-interface/UI equivalence promise - uses the deterministic main
     /// route instead. Proven on PLCSim 2602 / 36.19.9.1 / S7-1500 6ES7512-1CK00.
     /// </summary>
