@@ -80,7 +80,7 @@ internal static class HolderProcessInventory
             // first filter before any handle is opened.
             if (candidate.ProcessId <= 0
                 || candidate.ProcessId == Environment.ProcessId
-                || !HasSidecarImageName(candidate.ExecutablePath))
+                || !HasSidecarImageName(candidate.ImageName))
             {
                 continue;
             }
@@ -94,7 +94,7 @@ internal static class HolderProcessInventory
                 // product process, rather than silently dropped.
                 result.Add(new HolderProcessFact(
                     candidate.ProcessId,
-                    candidate.ExecutablePath ?? string.Empty,
+                    candidate.ImageName ?? string.Empty,
                     false,
                     startedUtc,
                     null,

@@ -179,9 +179,7 @@ internal static class HolderReconciler
 
         try
         {
-            var l = Normalize(left);
-            var r = Normalize(right);
-            return l.Equals(r, StringComparison.OrdinalIgnoreCase);
+            return Normalize(left).Equals(Normalize(right), StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {

@@ -8,7 +8,7 @@ internal static class WindowsProcessInventory
     /// Every process id with its image name (untruncated off Windows, where it comes from /proc); the
     /// name is only a cheap first filter. A process that exits meanwhile keeps a null name.
     /// </summary>
-    public static (int ProcessId, string? ExecutablePath)[] Capture() =>
+    public static (int ProcessId, string? ImageName)[] Capture() =>
         Process.GetProcesses().Select(process =>
         {
             using (process)
