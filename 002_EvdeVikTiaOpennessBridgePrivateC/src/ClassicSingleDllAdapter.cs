@@ -72,8 +72,6 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     return "sha256:" + ToLowerHex(hash);
                 }
             }
-            catch (IOException) { return null; }
-            catch (UnauthorizedAccessException) { return null; }
             catch (Exception) { return null; }
         }
 
@@ -220,7 +218,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             var probe = ProbeObjectFingerprint(target);
             // Unlike FingerprintIdentity, this drops the item list and any error or reason,
             // keeping only supported and value.
-            return probe.Supported ? new { supported = true, value = probe.PrimaryValue } : (object)new { supported = false, value = (string)null };
+            return probe.Supported ? new { supported = true, value = probe.PrimaryValue } : new { supported = false, value = (string)null };
         }
 
         // Fingerprint each enumerated block while staying positionally aligned with `paths`, so a
