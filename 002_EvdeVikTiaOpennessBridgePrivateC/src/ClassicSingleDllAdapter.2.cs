@@ -392,7 +392,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 object userManagement;
                 // User management is looked up on the device items independently of the provider.
                 // Users can therefore be listed even when the provider is not exposed.
-                object device = FindDeviceItemWithService(plc.Device, OpcUaUserManagementType, out userManagement);
+                object hostItem = FindDeviceItemWithService(plc.Device, OpcUaUserManagementType, out userManagement);
 
                 return BridgeResult.Success("read-opcua-settings", new
                 {
@@ -407,7 +407,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     serverInterfaces = serverInterfaces != null
                         ? SafeEnumerable(serverInterfaces).Select(item => new { name = GetStringProperty(item, "Name"), attributes = ReadObjectAttributeInfosWithValues(item) }).ToArray()
                         : new object[0],
-                    opcUaUserManagement = device != null ? GetStringProperty(device, "Name") : null,
+                    opcUaUserManagement = hostItem != null ? GetStringProperty(hostItem, "Name") : null,
                     opcUaUsers = userManagement != null
                         ? SafeEnumerable(SafeGetObject(() => GetProperty(userManagement, "OpcUaUsers"))).Select(user => new { userName = SafeGet(() => System.Convert.ToString(GetProperty(user, "UserName"))), attributes = ReadObjectAttributeInfosWithValues(user) }).ToArray()
                         : new object[0],
@@ -619,7 +619,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 }
 
                 object management;
-                object device = FindDeviceItemWithService(plc.Device, OpcUaUserManagementType, out management);
+                object hostItem = FindDeviceItemWithService(plc.Device, OpcUaUserManagementType, out management);
                 // The check is on the service rather than the device item, because only the
                 // service is needed to create users.
                 if (management == null)
@@ -660,7 +660,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     adapter = AdapterId,
                     projectName = context.ProjectName,
                     deviceName = plc.DeviceName,
-                    opcUaUserManagement = device != null ? GetStringProperty(device, "Name") : null,
+                    opcUaUserManagement = hostItem != null ? GetStringProperty(hostItem, "Name") : null,
                     userName = created != null ? (SafeGet(() => System.Convert.ToString(GetProperty(created, "UserName"))) ?? userName) : userName,
                     saved = ParseBool(request.Get("save-project")),
                     writeMethod = "DeviceItem.GetService<OpcUaUserManagement>().OpcUaUsers.Create(name, SecureString)",
