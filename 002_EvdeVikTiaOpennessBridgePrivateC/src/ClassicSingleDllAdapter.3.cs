@@ -156,14 +156,14 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
                 // Both maps use case-insensitive keys, so two spellings of one attribute name
                 // share a single entry.
-                var before = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                var converted = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var applied = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                var skipped = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 // Writes are applied one by one in assignment order. If one throws, the writes
                 // before it stay applied in the open project, the catch below returns a failure,
                 // and the project is not saved.
                 foreach (var assignment in assignments)
                 {
-                    ApplyObjectAttribute(hostItem, assignment.Key, assignment.Value, before, converted);
+                    ApplyObjectAttribute(hostItem, assignment.Key, assignment.Value, applied, skipped);
                 }
 
                 // The save runs only after every write succeeded, and before the readback. So
@@ -173,7 +173,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     InvokeNoArg(context.Project, "Save");
                 }
 
-                // The readback walks the requested names, not the `before` keys, so each requested
+                // The readback walks the requested names, not the `applied` keys, so each requested
                 // attribute gets one readback entry.
                 var after = assignments.Keys
                     .Select(name => ReadSingleObjectAttribute(hostItem, name))
@@ -187,8 +187,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         openedProject = context.ProjectName,
                         plcDevice = target.DeviceName,
                         webserverHostDeviceItem = GetStringProperty(hostItem, "Name"),
-                        before = before.Select(pair => new { attributeName = pair.Key, value = pair.Value }).ToArray(),
-                        converted = converted.Select(pair => new { attributeName = pair.Key, valueType = pair.Value }).ToArray(),
+                        before = applied.Select(pair => new { attributeName = pair.Key, value = pair.Value }).ToArray(),
+                        converted = skipped.Select(pair => new { attributeName = pair.Key, valueType = pair.Value }).ToArray(),
                         after = after,
                         projectSaved = ParseBool(request.Get("save-project")),
                         opennessApi = "webserver host DeviceItem IEngineeringObject.SetAttribute(name,value) with readback",
