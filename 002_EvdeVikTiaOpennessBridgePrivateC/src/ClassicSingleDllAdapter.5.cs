@@ -682,11 +682,11 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             string methodName = protect ? "Protect" : "Unprotect";
             // Only an overload taking exactly one SecureString qualifies. Overloads with other
             // parameter types are ignored even if their name matches.
-            MethodInfo target = provider.GetType().GetMethods()
+            MethodInfo method = provider.GetType().GetMethods()
                 .FirstOrDefault(m => m.Name == methodName &&
                                      m.GetParameters().Length == 1 &&
                                      m.GetParameters()[0].ParameterType == typeof(SecureString));
-            if (target == null)
+            if (method == null)
             {
                 return new BlockProtectionOutcome("failed", new
                 {
@@ -701,7 +701,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             // block, so one rejected block does not stop a batch.
             try
             {
-                target.Invoke(provider, new object[] { password });
+                method.Invoke(provider, new object[] { password });
             }
             catch (TargetInvocationException invocation)
             {
