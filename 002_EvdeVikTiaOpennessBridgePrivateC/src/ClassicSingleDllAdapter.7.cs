@@ -143,7 +143,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             object project = SafeGetObject(delegate { return GetProperty(session, "Project"); });
             // No project on the session gives null rather than a failure summary, so callers can
             // tell "no project open" apart from a read error.
-            return project == null ? null : (object)ProjectSummary(project);
+            return project == null ? null : ProjectSummary(project);
         }
 
         private static IEnumerable<Type> SafeGetTypes(Assembly assembly)
@@ -157,7 +157,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // When some types in an assembly fail to load, the exception still carries the
                 // ones that did load, with null slots for the failures; those nulls are dropped so
                 // the scan can go on with the partial list instead of losing the whole assembly.
-                return ex.Types.Where(delegate(Type type) { return type != null; }).Cast<Type>();
+                return ex.Types.Where(delegate(Type type) { return type != null; });
             }
             catch
             {
@@ -652,8 +652,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
         private IEnumerable<HmiSoftwareTarget> EnumerateHmiTargets(object project)
         {
-            IEnumerable<object> devices = DynamicEnumerable(project, "Devices");
-            foreach (object device in devices)
+            foreach (object device in DynamicEnumerable(project, "Devices"))
             {
                 foreach (HmiSoftwareTarget target in EnumerateHmiTargetsInDevice(device))
                 {
@@ -795,12 +794,12 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         /// </summary>
         private IEnumerable<object> EnumerateBlocks(object blockGroup, string path)
         {
-            foreach (object block in DynamicEnumerable((object)blockGroup, "Blocks"))
+            foreach (object block in DynamicEnumerable(blockGroup, "Blocks"))
             {
                 yield return SummarizeBlock(block, CombinePath(path, GetStringProperty(block, "Name")));
             }
 
-            foreach (object group in DynamicEnumerable((object)blockGroup, "Groups"))
+            foreach (object group in DynamicEnumerable(blockGroup, "Groups"))
             {
                 string groupPath = CombinePath(path, GetStringProperty(group, "Name"));
                 yield return new
@@ -823,12 +822,12 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         /// </summary>
         private IEnumerable<BlockMatch> EnumerateBlockObjects(object blockGroup, string path)
         {
-            foreach (object block in DynamicEnumerable((object)blockGroup, "Blocks"))
+            foreach (object block in DynamicEnumerable(blockGroup, "Blocks"))
             {
                 yield return new BlockMatch(block, CombinePath(path, GetStringProperty(block, "Name")));
             }
 
-            foreach (object group in DynamicEnumerable((object)blockGroup, "Groups"))
+            foreach (object group in DynamicEnumerable(blockGroup, "Groups"))
             {
                 string groupPath = CombinePath(path, GetStringProperty(group, "Name"));
                 foreach (BlockMatch child in EnumerateBlockObjects(group, groupPath))
@@ -842,16 +841,16 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         {
             return new
             {
-                Name = GetStringProperty((object)block, "Name"),
+                Name = GetStringProperty(block, "Name"),
                 Path = path,
                 Kind = "block",
                 ObjectType = block.GetType().Name,
                 ServiceType = block.GetType().FullName,
-                ProgrammingLanguage = SafeGet(delegate { return Convert.ToString(GetProperty((object)block, "ProgrammingLanguage")); }),
-                Number = SafeGet(delegate { return Convert.ToString(GetProperty((object)block, "Number")); }),
-                IsAutoNumbered = SafeGet(delegate { return Convert.ToString(GetProperty((object)block, "IsAutoNumbered")); }),
-                IsConsistent = SafeGet(delegate { return Convert.ToString(GetProperty((object)block, "IsConsistent")); }),
-                IsKnowHowProtected = SafeGet(delegate { return Convert.ToString(GetProperty((object)block, "IsKnowHowProtected")); })
+                ProgrammingLanguage = SafeGet(delegate { return Convert.ToString(GetProperty(block, "ProgrammingLanguage")); }),
+                Number = SafeGet(delegate { return Convert.ToString(GetProperty(block, "Number")); }),
+                IsAutoNumbered = SafeGet(delegate { return Convert.ToString(GetProperty(block, "IsAutoNumbered")); }),
+                IsConsistent = SafeGet(delegate { return Convert.ToString(GetProperty(block, "IsConsistent")); }),
+                IsKnowHowProtected = SafeGet(delegate { return Convert.ToString(GetProperty(block, "IsKnowHowProtected")); })
             };
         }
 
@@ -861,7 +860,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         /// </summary>
         private IEnumerable<object> EnumerateTypes(object typeGroup, string path)
         {
-            foreach (object type in DynamicEnumerable((object)typeGroup, "Types"))
+            foreach (object type in DynamicEnumerable(typeGroup, "Types"))
             {
                 yield return new
                 {
@@ -874,7 +873,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 };
             }
 
-            foreach (object group in DynamicEnumerable((object)typeGroup, "Groups"))
+            foreach (object group in DynamicEnumerable(typeGroup, "Groups"))
             {
                 string groupPath = CombinePath(path, GetStringProperty(group, "Name"));
                 yield return new
@@ -897,7 +896,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         /// </summary>
         private IEnumerable<object> EnumerateTagTables(object tagTableGroup, string path, bool includeTags)
         {
-            foreach (object table in DynamicEnumerable((object)tagTableGroup, "TagTables"))
+            foreach (object table in DynamicEnumerable(tagTableGroup, "TagTables"))
             {
                 string tablePath = CombinePath(path, GetStringProperty(table, "Name"));
                 yield return new
@@ -911,7 +910,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 };
             }
 
-            foreach (object group in DynamicEnumerable((object)tagTableGroup, "Groups"))
+            foreach (object group in DynamicEnumerable(tagTableGroup, "Groups"))
             {
                 string groupPath = CombinePath(path, GetStringProperty(group, "Name"));
                 yield return new
