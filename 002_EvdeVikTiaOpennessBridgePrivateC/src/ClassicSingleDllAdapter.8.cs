@@ -256,8 +256,6 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         private object SummarizePlcUnit(object unit, string unitPath, string kind)
         {
             var name = GetStringProperty(unit, "Name");
-            var path = unitPath;
-            var unitKind = kind;
             var typeName = unit.GetType().FullName;
             var author = SafeGet(() => Convert.ToString(GetProperty(unit, "Author")));
             var preset = SafeGet(() => Convert.ToString(GetProperty(unit, "NamespacePreset")));
@@ -287,8 +285,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             return new
             {
                 name,
-                path,
-                kind = unitKind,
+                path = unitPath,
+                kind,
                 typeName,
                 author,
                 namespacePreset = preset,
