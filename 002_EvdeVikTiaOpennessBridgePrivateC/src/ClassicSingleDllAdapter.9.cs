@@ -475,7 +475,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // A supplied tag that ends up under one of the binding keys in "skipped" counts as
                 // not applied. hmiTagBindingApplied stays null when no tag was requested, so "not
                 // asked" is never reported as "failed".
-                bool hmiTagLanded = SuppliedBindingLandedInSkipped(requestedHmiTag, skipped, "Tag", "TagName", "ProcessTag", "ProcessValueTag");
+                bool hmiTagSkipped = SuppliedBindingLandedInSkipped(requestedHmiTag, skipped, "Tag", "TagName", "ProcessTag", "ProcessValueTag");
                 // The success result is passed through ApplyBindingSkippedDowngrade together with
                 // the requested tag and the landed flag. A requested binding that was skipped can
                 // therefore alter the final result after all other work, including any save, has
@@ -493,13 +493,13 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         replaced = existing != null && ParseBool(request.Get("replace")),
                         applied = applied,
                         skipped = skipped,
-                        hmiTagBindingApplied = string.IsNullOrWhiteSpace(requestedHmiTag) ? (bool?)null : !hmiTagLanded,
+                        hmiTagBindingApplied = string.IsNullOrWhiteSpace(requestedHmiTag) ? (bool?)null : !hmiTagSkipped,
                         showInEditor = ParseBool(request.Get("show-in-editor")),
                         savedProject = ParseBool(request.Get("save-project")),
                         method = "Unified HmiScreen.ScreenItems.Create<T>(name) with reflected item type",
                         notes = "Created or reused a real WinCC Unified HMI screen item through Siemens TIA Openness. Bindings/events are only reported if writable properties were applied."
                     },
-                    "ok"), requestedHmiTag, hmiTagLanded);
+                    "ok"), requestedHmiTag, hmiTagSkipped);
             }
             catch (TargetInvocationException exception)
             {
@@ -641,7 +641,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // This works the same way as the HMI tag binding check. If the requested PLC link
                 // appears under PlcTag, TagAddress or Address in "skipped", plcTagLinkApplied is
                 // false. It is null when no link was requested.
-                bool plcLinkLanded = SuppliedBindingLandedInSkipped(requestedPlcTag, skipped, "PlcTag", "TagAddress", "Address");
+                bool plcLinkSkipped = SuppliedBindingLandedInSkipped(requestedPlcTag, skipped, "PlcTag", "TagAddress", "Address");
                 return ApplyBindingSkippedDowngrade(BridgeResult.Success(
                     "create-hmi-tag",
                     new
@@ -654,13 +654,13 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         alreadyExists = alreadyExists,
                         applied = applied,
                         skipped = skipped,
-                        plcTagLinkApplied = string.IsNullOrWhiteSpace(requestedPlcTag) ? (bool?)null : !plcLinkLanded,
+                        plcTagLinkApplied = string.IsNullOrWhiteSpace(requestedPlcTag) ? (bool?)null : !plcLinkSkipped,
                         showInEditor = ParseBool(request.Get("show-in-editor")),
                         savedProject = ParseBool(request.Get("save-project")),
                         method = "Unified HmiTagTable.Tags.Create(name) plus writable HMI tag properties",
                         notes = "Created or reused a real WinCC Unified HMI tag through Siemens TIA Openness. PLC tag linkage is reported under applied/skipped because local TIA validates it."
                     },
-                    "ok"), requestedPlcTag, plcLinkLanded);
+                    "ok"), requestedPlcTag, plcLinkSkipped);
             }
             catch (TargetInvocationException exception)
             {
