@@ -640,7 +640,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // Any skipped row marks the result as "partial", even when it was skipped during
                 // parsing before any project change. A blank line is not counted as skipped.
                 bool partialImport = skippedRows.Count > 0;
-                BridgeResult partialResult = BridgeResult.Success("import-tag-table-csv", new
+                BridgeResult result = BridgeResult.Success("import-tag-table-csv", new
                 {
                     contractVersion = "evdevik.tia-openness-bridge.import-tag-table-csv.v1",
                     adapterId = AdapterId,
@@ -662,7 +662,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // 成功但有跳行:把跳过的行号与原因抬为结构化问题项,模型/人工一眼可见(而非埋在长回执里)
                 if (partialImport)
                 {
-                    partialResult.Issues.Add(new BridgeIssue
+                    result.Issues.Add(new BridgeIssue
                     {
                         Id = "csv_rows_skipped",
                         Severity = "warning",
@@ -671,7 +671,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         Action = "查看 skippedRows 的行号与原因;clear 模式下旧表已删除,表内现状=本次成功行。"
                     });
                 }
-                return partialResult;
+                return result;
             }
             catch (Exception exception)
             {
