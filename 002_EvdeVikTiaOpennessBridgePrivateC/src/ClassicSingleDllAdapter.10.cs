@@ -15,7 +15,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             // The file check runs before the confirmation check, so a bad xml-path is reported
             // even when confirm is missing.
             OptionValue xmlPathOption = RequireExistingFile(request, "xml-path", "TIA_HMI_XML_FILE_MISSING");
-            if (!xmlPathOption.Ok) return (Models.BridgeResult)xmlPathOption;
+            if (!xmlPathOption.Ok) return xmlPathOption;
             // Confirmation is checked before attaching, so an unconfirmed request never touches
             // the open project.
             if (!Confirmed(request)) return ConfirmationRequired("import-hmi-xml", "Importing HMI XML modifies the open TIA project and requires confirm=true.");
@@ -30,12 +30,12 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     // so a marker that appears later leaves the kind unset. Any read or search
                     // failure is swallowed, and the kind is then left for ResolveHmiImportTarget
                     // to settle without a hint.
-                    string _probe = new string(System.IO.File.ReadAllText(xmlPathOption.Value).Take(4096).ToArray());
+                    string probe = new string(File.ReadAllText(xmlPathOption.Value).Take(4096).ToArray());
                     // Tag table is tested before connection. A probe that contains both markers is
                     // imported as "tag-table".
-                    if (_probe.IndexOf("Hmi.Tag.TagTable", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (probe.IndexOf("Hmi.Tag.TagTable", StringComparison.OrdinalIgnoreCase) >= 0)
                         request.Options["kind"] = "tag-table";
-                    else if (_probe.IndexOf("Hmi.Connection", StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (probe.IndexOf("Hmi.Connection", StringComparison.OrdinalIgnoreCase) >= 0)
                         request.Options["kind"] = "connection";
                 }
                 catch { }
