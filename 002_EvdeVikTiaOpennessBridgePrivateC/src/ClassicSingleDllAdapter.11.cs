@@ -126,16 +126,16 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     hmi_runtime_behavior_guarantee = truth
                 }, "ok");
             }
-            catch (TargetInvocationException ex1)
+            catch (TargetInvocationException invocationException)
             {
                 // Members invoked through reflection wrap the real error in
                 // TargetInvocationException. The inner exception's message and details are
                 // reported, falling back to the wrapper only when there is no inner one.
-                return BridgeResult.Failure(stage, "TIA_HMI_UNIFIED_CREATE_INVOCATION_FAILED", ex1.InnerException?.Message ?? ex1.Message, RuntimeDetails(request, ex1.InnerException ?? ex1), "failed");
+                return BridgeResult.Failure(stage, "TIA_HMI_UNIFIED_CREATE_INVOCATION_FAILED", invocationException.InnerException?.Message ?? invocationException.Message, RuntimeDetails(request, invocationException.InnerException ?? invocationException), "failed");
             }
-            catch (Exception ex2)
+            catch (Exception exception)
             {
-                return BridgeResult.Failure(stage, "TIA_HMI_UNIFIED_CREATE_FAILED", ex2.Message, RuntimeDetails(request, ex2), "failed");
+                return BridgeResult.Failure(stage, "TIA_HMI_UNIFIED_CREATE_FAILED", exception.Message, RuntimeDetails(request, exception), "failed");
             }
         }
 
@@ -213,13 +213,13 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     hmi_runtime_behavior_guarantee = truth
                 }, "ok");
             }
-            catch (TargetInvocationException ex1)
+            catch (TargetInvocationException invocationException)
             {
-                return BridgeResult.Failure(stage, "TIA_HMI_UNIFIED_IMPORT_INVOCATION_FAILED", ex1.InnerException?.Message ?? ex1.Message, RuntimeDetails(request, ex1.InnerException ?? ex1), "failed");
+                return BridgeResult.Failure(stage, "TIA_HMI_UNIFIED_IMPORT_INVOCATION_FAILED", invocationException.InnerException?.Message ?? invocationException.Message, RuntimeDetails(request, invocationException.InnerException ?? invocationException), "failed");
             }
-            catch (Exception ex2)
+            catch (Exception exception)
             {
-                return BridgeResult.Failure(stage, "TIA_HMI_UNIFIED_IMPORT_FAILED", ex2.Message, RuntimeDetails(request, ex2), "failed");
+                return BridgeResult.Failure(stage, "TIA_HMI_UNIFIED_IMPORT_FAILED", exception.Message, RuntimeDetails(request, exception), "failed");
             }
         }
 
