@@ -482,19 +482,19 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 "ExternalAccessible", "ExternalVisible", "ExternalWritable", "Namespace",
                 "TypeIdentifier", "PositionNumber", "Classification"
             };
-            var ht = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var name in candidates)
             {
                 var value = SafeGet(() => StringifyEngineeringValue(GetProperty(target, name)));
                 if (value != null)
                 {
-                    ht[name] = value;
+                    properties[name] = value;
                 }
             }
 
-            ht["Kind"] = kind;
-            ht["ClrType"] = target.GetType().FullName;
-            return ht;
+            properties["Kind"] = kind;
+            properties["ClrType"] = target.GetType().FullName;
+            return properties;
         }
 
         private object[] ReadObjectAttributes(object target, string[] requestedAttributes)
@@ -547,7 +547,6 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         {
             try
             {
-                var attributeTarget = target;
                 MethodInfo method = target.GetType().GetMethod("GetAttribute", new[] { typeof(string) });
                 if (method == null)
                 {
@@ -568,7 +567,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     };
                 }
 
-                var value = method.Invoke(attributeTarget, new object[] { name });
+                var value = method.Invoke(target, new object[] { name });
                 var text = value == null ? string.Empty : StringifyEngineeringValue(value);
                 return new
                 {
