@@ -23,7 +23,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 hasProtectionGuard = deleteGuard != null,
                 protectionError = deleteGuard?.Error?.Code,
                 protectionMessage = deleteGuard?.Error?.Message,
-                canRename = nameProperty == null ? false : nameProperty.CanWrite,
+                canRename = nameProperty != null && nameProperty.CanWrite,
                 hasAttributeSetter = HasSetAttribute(target),
             };
         }
