@@ -104,9 +104,9 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             XmlNode batchNode = null;
             var position = 0;
             var truncated = false;
-            for (var id = 0; id < units.Count; id++)
+            for (var unitIndex = 0; unitIndex < units.Count; unitIndex++)
             {
-                var unit = units[id];
+                var unit = units[unitIndex];
                 // Index restarts at 1 whenever the parent ObjectList changes, so it numbers
                 // networks within their own block rather than across the document. Two blocks with
                 // three and two networks yield 1, 2, 3, 1, 2.
@@ -128,7 +128,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
                 // titlesPerUnit was filled with one entry per unit, in the same order as units, so
                 // the same index addresses both.
-                var titles = titlesPerUnit[id];
+                var titles = titlesPerUnit[unitIndex];
                 var title = PickTitle(titles, primaryCulture);
                 var source = SummarizeNetworkSource(NetworkSourceElement(unit));
                 // titleLanguage is null both when the network has no title and when the chosen
@@ -136,7 +136,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 networks.Add(new
                 {
                     index = position,
-                    blockName = includeOwner ? owners[id] : null,
+                    blockName = includeOwner ? owners[unitIndex] : null,
                     id = AttrByLocalName(unit, "ID"),
                     title = Clip(title.Value, NetworkOutlineMaxTitle),
                     titleLanguage = title.Value == null || title.Key.Length == 0 ? null : title.Key,
