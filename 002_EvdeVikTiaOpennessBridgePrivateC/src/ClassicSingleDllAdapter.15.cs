@@ -101,7 +101,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             // megabytes. networkCount still reports the uncapped total so the truncation is never silent.
             var limit = Math.Min(units.Count, NetworkOutlineMaxNetworks);
             var networks = new List<object>(limit);
-            XmlNode batchNode = null;
+            XmlNode currentObjectList = null;
             var position = 0;
             var truncated = false;
             for (var unitIndex = 0; unitIndex < units.Count; unitIndex++)
@@ -110,9 +110,9 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // Index restarts at 1 whenever the parent ObjectList changes, so it numbers
                 // networks within their own block rather than across the document. Two blocks with
                 // three and two networks yield 1, 2, 3, 1, 2.
-                if (!ReferenceEquals(unit.ParentNode, batchNode))
+                if (!ReferenceEquals(unit.ParentNode, currentObjectList))
                 {
-                    batchNode = unit.ParentNode;
+                    currentObjectList = unit.ParentNode;
                     position = 0;
                 }
                 position += 1;
