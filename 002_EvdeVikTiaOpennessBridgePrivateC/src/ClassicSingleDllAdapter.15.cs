@@ -82,20 +82,20 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             var owners = new List<string>(units.Count);
             // XmlNode equality is reference equality, so Contains counts each distinct grandparent
             // node once.
-            var distinctDocuments = new List<XmlNode>();
+            var distinctBlocks = new List<XmlNode>();
             foreach (var unit in units)
             {
                 // The grandparent of a CompileUnit is the block element that owns its ObjectList.
                 // OwningBlockName reads the name from that same node.
-                var documentNode = unit.ParentNode?.ParentNode;
-                if (documentNode != null && !distinctDocuments.Contains(documentNode))
+                var blockNode = unit.ParentNode?.ParentNode;
+                if (blockNode != null && !distinctBlocks.Contains(blockNode))
                 {
-                    distinctDocuments.Add(documentNode);
+                    distinctBlocks.Add(blockNode);
                 }
                 owners.Add(OwningBlockName(unit));
             }
             // With only one owning block, blockName is null on every network.
-            var includeOwner = distinctDocuments.Count > 1;
+            var includeOwner = distinctBlocks.Count > 1;
 
             // Pass 2 — summarise, capped so a pathological generated project cannot inflate the result to
             // megabytes. networkCount still reports the uncapped total so the truncation is never silent.
@@ -238,7 +238,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
         private static string OwningBlockName(XmlElement unit)
         {
-            return !(unit.ParentNode?.ParentNode is XmlElement document) ? null : ChildTextByLocalName(DirectChildByLocalName(document, "AttributeList"), "Name");
+            return !(unit.ParentNode?.ParentNode is XmlElement block) ? null : ChildTextByLocalName(DirectChildByLocalName(block, "AttributeList"), "Name");
         }
 
         private static XmlElement NetworkSourceElement(XmlElement unit)
