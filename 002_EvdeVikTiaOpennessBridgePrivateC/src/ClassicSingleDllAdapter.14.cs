@@ -98,12 +98,12 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic {
             return FindByName(SafeDynamicEnumerable(container, "TagTables"), tableName);
         }
 
-        private object ResolveLibraryForMasterCopyRead(object project, object portal, BridgeCommandRequest request, out string source, out bool openedLibrary) {
+        private object ResolveLibraryForMasterCopyRead(object project, object portal, BridgeCommandRequest request, out string scope, out bool openedLibrary) {
             openedLibrary = false;
             string globalPath = request.Get("global-library-path") ?? request.Get("library-path");
             // "global" is reported whenever a global path is supplied, even when the file is
             // missing and null is returned.
-            source = string.IsNullOrWhiteSpace(globalPath) ? "project" : "global";
+            scope = string.IsNullOrWhiteSpace(globalPath) ? "project" : "global";
 
             if (string.IsNullOrWhiteSpace(globalPath)) {
                 return GetProperty(project, "ProjectLibrary");
