@@ -131,8 +131,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic {
                 if (method != null) {
                     // CanCallOpenGlobalLibrary ensures parameter 1 is the OpenMode enum, so its
                     // type can be read from the method itself.
-                    Type openMode = method.GetParameters()[1].ParameterType;
-                    object parsedOpenMode = ParseOpenMode(openMode, openModeName);
+                    Type openModeType = method.GetParameters()[1].ParameterType;
+                    object parsedOpenMode = ParseOpenMode(openModeType, openModeName);
                     arguments = new object[] { file, parsedOpenMode };
                 }
             }
