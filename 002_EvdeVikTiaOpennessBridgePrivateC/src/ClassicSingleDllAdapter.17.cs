@@ -439,7 +439,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // These stay null when no prerequisite compile runs, and the result reports them
                 // as null.
                 object prerequisiteCompileOutcome = null;
-                string compilePlcBeforeInstanceDb = null;
+                string prerequisiteCompileStrategy = null;
                 // This starts equal to the "before" value, so a consistent FB skips compilation
                 // and still reports a matching after-state.
                 string consistencyAfterCompile = consistencyBeforeCompile;
@@ -468,7 +468,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                                     "failed");
                             }
 
-                            compilePlcBeforeInstanceDb = "compile owning PLC software, verify target FB consistency, then CreateInstanceDB";
+                            prerequisiteCompileStrategy = "compile owning PLC software, verify target FB consistency, then CreateInstanceDB";
                             // The whole owning PLC software is compiled, not just the FB, so
                             // dependencies of the FB are compiled too. This can take as long as a
                             // full software compile.
@@ -481,7 +481,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                                     "create-instance-db",
                                     "TIA_INSTANCE_FB_COMPILE_RESULT_MISSING",
                                     "TIA returned no compiler result while preparing FB '" + fbName + "' for its instance DB, so consistency cannot be proven.",
-                                    new { fbName = fbName, path = target.Path, strategy = compilePlcBeforeInstanceDb },
+                                    new { fbName = fbName, path = target.Path, strategy = prerequisiteCompileStrategy },
                                     "failed");
                             }
 
@@ -499,7 +499,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                                     "create-instance-db",
                                     "TIA_INSTANCE_FB_COMPILE_ERRORS",
                                     "FB '" + fbName + "' remains inconsistent after compiling its owning PLC: " + prerequisiteAssessment.FailureReason + ". Fix the FB or its already-landed dependencies; changing the instance-DB flag will not repair it.",
-                                    new { fbName = fbName, path = target.Path, compileResult = SummarizeCompileResult(prerequisiteCompileOutcome), consistencyAfterCompile = consistencyAfterCompile, strategy = compilePlcBeforeInstanceDb },
+                                    new { fbName = fbName, path = target.Path, compileResult = SummarizeCompileResult(prerequisiteCompileOutcome), consistencyAfterCompile = consistencyAfterCompile, strategy = prerequisiteCompileStrategy },
                                     "failed");
                             }
                         }
@@ -512,7 +512,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                                 "create-instance-db",
                                 "TIA_INSTANCE_FB_COMPILE_FAILED",
                                 "Compiling the PLC software that owns FB '" + fbName + "' failed: " + (compileException.InnerException == null ? compileException.Message : compileException.InnerException.Message) + ". Fix the FB or its already-landed dependencies and retry from this instance-DB step.",
-                                new { fbName = fbName, path = target.Path, strategy = compilePlcBeforeInstanceDb },
+                                new { fbName = fbName, path = target.Path, strategy = prerequisiteCompileStrategy },
                                 "failed");
                         }
                     }
@@ -529,7 +529,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                             "create-instance-db",
                             "TIA_INSTANCE_FB_INCONSISTENT",
                             guidance,
-                            new { fbName = fbName, path = target.Path, consistencyAfterCompile = consistencyAfterCompile, compileWasRequested = compileFbBeforeInstanceDb, strategy = compilePlcBeforeInstanceDb ?? "consistent FB -> CreateInstanceDB" },
+                            new { fbName = fbName, path = target.Path, consistencyAfterCompile = consistencyAfterCompile, compileWasRequested = compileFbBeforeInstanceDb, strategy = prerequisiteCompileStrategy ?? "consistent FB -> CreateInstanceDB" },
                             "failed");
                     }
                 }
@@ -660,7 +660,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     compiled = ParseBool(request.Get("compile")),
                     prerequisiteCompileAttempted = compileFbBeforeInstanceDb,
                     prerequisiteCompileResult = SummarizeCompileResult(prerequisiteCompileOutcome),
-                    prerequisiteCompileStrategy = compilePlcBeforeInstanceDb,
+                    prerequisiteCompileStrategy = prerequisiteCompileStrategy,
                     consistency = new { beforeCompile = consistencyBeforeCompile, afterCompile = consistencyAfterCompile },
                     shownInEditor = ParseBool(request.Get("show-in-editor")),
                     savedProject = ParseBool(request.Get("save-project")),
