@@ -742,8 +742,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // Empty segments are dropped. For example, "A//B/" becomes the two segments A and
                 // B, and a path that is only slashes ends up with zero segments.
                 var segments = NormalizeObjectPath(relativePath)
-                    .Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)
-                    .ToArray();
+                    .Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                 if (segments.Length == 0)
                 {
                     return MissingOption(stage, "group-path");
