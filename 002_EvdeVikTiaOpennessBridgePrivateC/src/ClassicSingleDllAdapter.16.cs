@@ -728,7 +728,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             // The XML file is checked before attaching to TIA, so a bad path fails fast without
             // touching the project.
             var xmlPath = RequireExistingFile(request, "xml-path", "TIA_WATCH_TABLE_XML_FILE_MISSING");
-            if (!xmlPath.Ok) { return (BridgeResult)xmlPath; }
+            if (!xmlPath.Ok) { return xmlPath; }
 
             ProjectContext projectContext = _runtime.AttachAndGetOpenProject(request);
             if (!projectContext.Ok) { return projectContext.ToFailure("import-watch-table-xml"); }
