@@ -82,37 +82,37 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
             var owners = new List<string>(units.Count);
             // XmlNode equality is reference equality, so Contains counts each distinct grandparent
             // node once.
-            var distinctDocuments = new List<XmlNode>();
+            var distinctBlocks = new List<XmlNode>();
             foreach (var unit in units)
             {
                 // The grandparent of a CompileUnit is the block element that owns its ObjectList.
                 // OwningBlockName reads the name from that same node.
-                var documentNode = unit.ParentNode?.ParentNode;
-                if (documentNode != null && !distinctDocuments.Contains(documentNode))
+                var blockNode = unit.ParentNode?.ParentNode;
+                if (blockNode != null && !distinctBlocks.Contains(blockNode))
                 {
-                    distinctDocuments.Add(documentNode);
+                    distinctBlocks.Add(blockNode);
                 }
                 owners.Add(OwningBlockName(unit));
             }
             // With only one owning block, blockName is null on every network.
-            var includeOwner = distinctDocuments.Count > 1;
+            var includeOwner = distinctBlocks.Count > 1;
 
             // Pass 2 — summarise, capped so a pathological generated project cannot inflate the result to
             // megabytes. networkCount still reports the uncapped total so the truncation is never silent.
             var limit = Math.Min(units.Count, NetworkOutlineMaxNetworks);
             var networks = new List<object>(limit);
-            XmlNode batchNode = null;
+            XmlNode currentObjectList = null;
             var position = 0;
             var truncated = false;
-            for (var id = 0; id < units.Count; id++)
+            for (var unitIndex = 0; unitIndex < units.Count; unitIndex++)
             {
-                var unit = units[id];
+                var unit = units[unitIndex];
                 // Index restarts at 1 whenever the parent ObjectList changes, so it numbers
                 // networks within their own block rather than across the document. Two blocks with
                 // three and two networks yield 1, 2, 3, 1, 2.
-                if (!ReferenceEquals(unit.ParentNode, batchNode))
+                if (!ReferenceEquals(unit.ParentNode, currentObjectList))
                 {
-                    batchNode = unit.ParentNode;
+                    currentObjectList = unit.ParentNode;
                     position = 0;
                 }
                 position += 1;
@@ -128,7 +128,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
                 // titlesPerUnit was filled with one entry per unit, in the same order as units, so
                 // the same index addresses both.
-                var titles = titlesPerUnit[id];
+                var titles = titlesPerUnit[unitIndex];
                 var title = PickTitle(titles, primaryCulture);
                 var source = SummarizeNetworkSource(NetworkSourceElement(unit));
                 // titleLanguage is null both when the network has no title and when the chosen
@@ -136,7 +136,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 networks.Add(new
                 {
                     index = position,
-                    blockName = includeOwner ? owners[id] : null,
+                    blockName = includeOwner ? owners[unitIndex] : null,
                     id = AttrByLocalName(unit, "ID"),
                     title = Clip(title.Value, NetworkOutlineMaxTitle),
                     titleLanguage = title.Value == null || title.Key.Length == 0 ? null : title.Key,
@@ -238,7 +238,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
         private static string OwningBlockName(XmlElement unit)
         {
-            return !(unit.ParentNode?.ParentNode is XmlElement document) ? null : ChildTextByLocalName(DirectChildByLocalName(document, "AttributeList"), "Name");
+            return !(unit.ParentNode?.ParentNode is XmlElement block) ? null : ChildTextByLocalName(DirectChildByLocalName(block, "AttributeList"), "Name");
         }
 
         private static XmlElement NetworkSourceElement(XmlElement unit)
