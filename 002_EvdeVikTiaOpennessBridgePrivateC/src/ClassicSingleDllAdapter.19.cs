@@ -37,8 +37,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
                     // A PLC target without a unit provider does not fail the command. It is listed
                     // under unavailable, so the other devices are still reported.
-                    var provider = ResolvePlcUnitGroup(target.Software, stage);
-                    if (provider == null)
+                    var unitGroup = ResolvePlcUnitGroup(target.Software, stage);
+                    if (unitGroup == null)
                     {
                         unavailable.Add(new
                         {
@@ -52,7 +52,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     // same group object.
                     var groupPropertyName = safety ? "SafetyUnits" : "Units";
                     var units = EnumeratePlcUnits(
-                        provider,
+                        unitGroup,
                         groupPropertyName,
                         CombinePath(new[] { target.DeviceName, safety ? "SafetyUnits" : "SoftwareUnits" }),
                         safety ? "safety_unit" : "software_unit").ToArray();
@@ -64,7 +64,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     {
                         device_name = target.DeviceName,
                         software_name = GetStringProperty(target.Software, "Name"),
-                        group_type = provider.GetType().FullName,
+                        group_type = unitGroup.GetType().FullName,
                         units = units
                     });
                 }
