@@ -332,7 +332,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 // The scope is trimmed and lower-cased before comparison. Several spellings map to
                 // each group kind, and a missing scope means "all". An unrecognised scope matches
                 // nothing and returns success with an empty group list.
-                var rawScope = (request.Get("scope") ?? "all").Trim().ToLowerInvariant();
+                var scope = (request.Get("scope") ?? "all").Trim().ToLowerInvariant();
                 foreach (var target in EnumeratePlcSoftwares(context.Project))
                 {
                     var deviceName = target.DeviceName;
@@ -343,17 +343,17 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
                     // The scope checks are separate ifs, so "all" collects block, type and
                     // tag-table groups for each device, in that order.
-                    if (rawScope == "all" || rawScope == "blocks" || rawScope == "block" || rawScope == "program")
+                    if (scope == "all" || scope == "blocks" || scope == "block" || scope == "program")
                     {
                         groups.AddRange(EnumerateGroups(GetProperty(target.Software, "BlockGroup"), CombinePath(new[] { deviceName, "Blocks" }), "block_group", true));
                     }
 
-                    if (rawScope == "all" || rawScope == "types" || rawScope == "type")
+                    if (scope == "all" || scope == "types" || scope == "type")
                     {
                         groups.AddRange(EnumerateGroups(GetProperty(target.Software, "TypeGroup"), CombinePath(new[] { deviceName, "Types" }), "type_group", true));
                     }
 
-                    if (rawScope == "all" || rawScope == "tags" || rawScope == "tag_tables" || rawScope == "tag-table")
+                    if (scope == "all" || scope == "tags" || scope == "tag_tables" || scope == "tag-table")
                     {
                         groups.AddRange(EnumerateGroups(GetProperty(target.Software, "TagTableGroup"), CombinePath(new[] { deviceName, "TagTables" }), "tag_table_group", true));
                     }
@@ -364,7 +364,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     schema = "evdevik.tia-openness-bridge.groups.v1",
                     adapter = AdapterId,
                     project_name = context.ProjectName,
-                    scope = rawScope,
+                    scope,
                     groups = groups,
                     api_scope = "PlcSoftware BlockGroup/TypeGroup/TagTableGroup recursive group traversal"
                 });
