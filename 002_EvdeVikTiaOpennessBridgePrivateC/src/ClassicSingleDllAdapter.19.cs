@@ -404,8 +404,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         continue;
                     }
 
-                    var entry = ReadPlcCrossReferences(target.DeviceName, target.Software, filter.ObjectValue);
-                    results.Add(entry);
+                    results.Add(ReadPlcCrossReferences(target.DeviceName, target.Software, filter.ObjectValue));
                 }
 
                 // Every matched PLC adds exactly one entry, so an empty list means the device
