@@ -74,14 +74,14 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         : "Exported project texts through Siemens TIA Openness Project.ExportProjectTexts. No project mutation was performed."
                 }, "ok");
             }
-            catch (TargetInvocationException inner)
+            catch (TargetInvocationException ex)
             {
                 // Methods called through reflection wrap their errors in
                 // TargetInvocationException. The inner exception is unwrapped so the message and
                 // details describe the real error, with a fallback to the wrapper when there is
                 // none.
                 return BridgeResult.Failure("read-project-multilingual-texts", "TIA_PROJECT_TEXT_EXPORT_INVOCATION_FAILED",
-                    inner.InnerException == null ? inner.Message : inner.InnerException.Message, RuntimeDetails(request, inner.InnerException ?? inner), "failed");
+                    ex.InnerException == null ? ex.Message : ex.InnerException.Message, RuntimeDetails(request, ex.InnerException ?? ex), "failed");
             }
             catch (Exception ex)
             {
@@ -189,12 +189,12 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     message = "Read local multiuser session/API availability through Siemens TIA Openness reflection. No project mutation was performed."
                 }, "ok");
             }
-            catch (ReflectionTypeLoadException inner)
+            catch (ReflectionTypeLoadException ex)
             {
                 // A partial type load fails the whole command instead of returning the types that
                 // did load.
-                return BridgeResult.Failure("read-multiuser-status", "TIA_MULTIUSER_TYPE_LOAD_FAILED", inner.Message,
-                    RuntimeDetails(request, inner), "failed");
+                return BridgeResult.Failure("read-multiuser-status", "TIA_MULTIUSER_TYPE_LOAD_FAILED", ex.Message,
+                    RuntimeDetails(request, ex), "failed");
             }
             catch (Exception ex)
             {
@@ -351,10 +351,10 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     message = "Project was opened through Siemens TIA Openness ProjectComposition.Open/OpenWithUpgrade."
                 }, "ok");
             }
-            catch (TargetInvocationException inner)
+            catch (TargetInvocationException ex)
             {
                 return BridgeResult.Failure("open-project", "TIA_PROJECT_OPEN_INVOCATION_FAILED",
-                    inner.InnerException == null ? inner.Message : inner.InnerException.Message, RuntimeDetails(request, inner.InnerException ?? inner), "failed");
+                    ex.InnerException == null ? ex.Message : ex.InnerException.Message, RuntimeDetails(request, ex.InnerException ?? ex), "failed");
             }
             catch (Exception ex)
             {
@@ -434,9 +434,9 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     message = "Project was created through Siemens TIA Openness ProjectComposition.Create. No PLC device is added by this command."
                 }, "ok");
             }
-            catch (TargetInvocationException inner)
+            catch (TargetInvocationException ex)
             {
-                string message = inner.InnerException == null ? inner.Message : inner.InnerException.Message;
+                string message = ex.InnerException == null ? ex.Message : ex.InnerException.Message;
                 // Detecting an open project relies on the text "already open" in the inner
                 // exception message, matched case-insensitively. Any other wording falls through
                 // to the generic invocation failure.
@@ -444,11 +444,11 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 {
                     return BridgeResult.Failure("create-project", "TIA_PROJECT_ALREADY_OPEN_IN_PORTAL",
                         message + " — the attached TIA Portal already has a project open (a Portal instance holds exactly one). Either close it first (close-project, optionally save-project), or request a fresh Portal instance: bridge CLI flag --start-new true (model-facing tool parameter: open_new_portal_if_needed=true).",
-                        RuntimeDetails(request, inner.InnerException ?? inner), "failed");
+                        RuntimeDetails(request, ex.InnerException ?? ex), "failed");
                 }
 
                 return BridgeResult.Failure("create-project", "TIA_PROJECT_CREATE_INVOCATION_FAILED", message,
-                    RuntimeDetails(request, inner.InnerException ?? inner), "failed");
+                    RuntimeDetails(request, ex.InnerException ?? ex), "failed");
             }
             catch (Exception ex)
             {
@@ -609,10 +609,10 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     message = "Archived TIA project was retrieved through Siemens TIA Openness ProjectComposition.Retrieve/RetrieveWithUpgrade."
                 }, "ok");
             }
-            catch (TargetInvocationException inner)
+            catch (TargetInvocationException ex)
             {
                 return BridgeResult.Failure("retrieve-project", "TIA_PROJECT_RETRIEVE_INVOCATION_FAILED",
-                    inner.InnerException == null ? inner.Message : inner.InnerException.Message, RuntimeDetails(request, inner.InnerException ?? inner), "failed");
+                    ex.InnerException == null ? ex.Message : ex.InnerException.Message, RuntimeDetails(request, ex.InnerException ?? ex), "failed");
             }
             catch (Exception ex)
             {
