@@ -470,7 +470,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         /// </summary>
         private OnlineDeviceItemTarget ResolveOnlineDeviceItem(object project, BridgeCommandRequest request, string requiredProviderTypeName)
         {
-            var devicePath = request.Get("device-item-path") ?? request.Get("object-path");
+            var deviceItemPath = request.Get("device-item-path") ?? request.Get("object-path");
             var deviceName = request.Get("device-name");
             var itemName = request.Get("device-item-name");
             var matches = new List<OnlineDeviceItemTarget>();
@@ -487,7 +487,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     // "device/DeviceItems/..." form or by its path relative to the device, so both
                     // forms are accepted.
                     var path = CombinePath(currentDeviceName, "DeviceItems", match.Path);
-                    if (!string.IsNullOrWhiteSpace(devicePath) && !PathEquals(path, devicePath) && !PathEquals(match.Path, devicePath))
+                    if (!string.IsNullOrWhiteSpace(deviceItemPath) && !PathEquals(path, deviceItemPath) && !PathEquals(match.Path, deviceItemPath))
                     {
                         continue;
                     }
@@ -517,12 +517,12 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 {
                     deviceName,
                     deviceItemName = itemName,
-                    deviceItemPath = devicePath,
+                    deviceItemPath,
                     requiredProvider = requiredProviderTypeName,
                     candidates = matches.Select(match => new { match.DeviceName, path = match.Path, name = GetStringProperty(match.Object, "Name") }).ToArray()
                 }));
             }
-            return OnlineDeviceItemTarget.Fail(BridgeResult.Failure(request.Command, "TIA_ONLINE_DEVICE_ITEM_NOT_FOUND", "No matching device item exposes the required online/download provider. Use list-online-targets first and pass a deterministic device-item-path.", new { deviceName, deviceItemName = itemName, deviceItemPath = devicePath, requiredProvider = requiredProviderTypeName }));
+            return OnlineDeviceItemTarget.Fail(BridgeResult.Failure(request.Command, "TIA_ONLINE_DEVICE_ITEM_NOT_FOUND", "No matching device item exposes the required online/download provider. Use list-online-targets first and pass a deterministic device-item-path.", new { deviceName, deviceItemName = itemName, deviceItemPath, requiredProvider = requiredProviderTypeName }));
         }
 
         private WatchForceGroupTarget ResolveWatchForceGroupTarget(object project, BridgeCommandRequest request)
