@@ -278,10 +278,10 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic {
         /// not.
         /// </summary>
         private static bool PathStartsWith(string path, string prefix) {
-            var leftContained = NormalizeObjectPath(path);
-            var right = NormalizeObjectPath(prefix);
-            return leftContained.Equals(right, StringComparison.OrdinalIgnoreCase) ||
-                   leftContained.StartsWith(right + "/", StringComparison.OrdinalIgnoreCase);
+            var normalizedPath = NormalizeObjectPath(path);
+            var normalizedPrefix = NormalizeObjectPath(prefix);
+            return normalizedPath.Equals(normalizedPrefix, StringComparison.OrdinalIgnoreCase) ||
+                   normalizedPath.StartsWith(normalizedPrefix + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         private object RuntimeDetails(BridgeCommandRequest request, Exception ex = null) {
