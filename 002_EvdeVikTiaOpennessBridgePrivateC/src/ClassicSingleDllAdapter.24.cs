@@ -105,9 +105,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     skipped[attributeName] = "SetAttribute method not found on the resolved node.";
                     return;
                 }
-                var parameterType = method.GetParameters()[1].ParameterType;
-                object nativeValue = parameterType == typeof(string) ? value : value;
-                method.Invoke(receiver, new[] { attributeName, nativeValue });
+                method.Invoke(receiver, new object[] { attributeName, value });
                 applied[attributeName] = value;
             }
             catch (TargetInvocationException error)
