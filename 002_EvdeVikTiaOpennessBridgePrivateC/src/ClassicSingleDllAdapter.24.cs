@@ -321,7 +321,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         /// </summary>
         private object SummarizeWatchOrForceTable(object table, string path, string kind, bool includeEntries)
         {
-            var summary = new
+            return new
             {
                 name = GetStringProperty(table, "Name"),
                 path,
@@ -344,7 +344,6 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         .ToArray()
                     : new object[0]
             };
-            return summary;
         }
 
         /// <summary>
