@@ -105,9 +105,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     skipped[attributeName] = "SetAttribute method not found on the resolved node.";
                     return;
                 }
-                var parameterType = method.GetParameters()[1].ParameterType;
-                object nativeValue = parameterType == typeof(string) ? value : value;
-                method.Invoke(receiver, new[] { attributeName, nativeValue });
+                method.Invoke(receiver, new object[] { attributeName, value });
                 applied[attributeName] = value;
             }
             catch (TargetInvocationException error)
@@ -323,7 +321,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         /// </summary>
         private object SummarizeWatchOrForceTable(object table, string path, string kind, bool includeEntries)
         {
-            var summary = new
+            return new
             {
                 name = GetStringProperty(table, "Name"),
                 path,
@@ -346,7 +344,6 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                         .ToArray()
                     : new object[0]
             };
-            return summary;
         }
 
         /// <summary>
