@@ -179,7 +179,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 string blocksPath = CombinePath(software.DeviceName, "Blocks");
                 var before = EnumerateBlockObjects(blockGroup, blocksPath).ToDictionary(match => match.Object, match => FingerprintText(match.Object));
                 GenerateExternalSource(software.Software, sourceName, sourcePath.Value, request);
-                var generated = EnumerateBlockObjects(blockGroup, blocksPath).Where(match => !before.TryGetValue(match.Object, out var print) || print != FingerprintText(match.Object)).ToList();
+                var generated = EnumerateBlockObjects(blockGroup, blocksPath).Where(match => !before.TryGetValue(match.Object, out var fingerprint) || fingerprint != FingerprintText(match.Object)).ToList();
                 var generatedObjects = generated.Select(match => match.Object).ToList();
                 object compileResult = ParseBool(request.Get("compile")) ? CompileGeneratedObjects(generatedObjects) : null;
                 if (ParseBool(request.Get("show-in-editor"))) { ShowObjectsInEditor(generatedObjects); }
