@@ -8,7 +8,7 @@ namespace EvdeVik.TiaOpennessBridge.Tests
 {
     public class BlockXmlTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "b5-blockxml-" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "blockxml-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
         {
