@@ -695,7 +695,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
 
                 // output-path may be empty. In that case the helper picks the file, and the
                 // content is returned inline.
-                FileInfo file = ExportWatchForceTableToFile(targetItem.Object, request.Get("output-path"));
+                FileInfo file = ExportTableToFile(targetItem.Object, request.Get("output-path"));
                 // With no output path the caller would otherwise have no way to reach the XML, so
                 // content is always included then.
                 bool includeContent = ParseBool(request.Get("include-content")) || string.IsNullOrWhiteSpace(request.Get("output-path"));

@@ -351,7 +351,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
         /// and any existing file is deleted first, because the export is asked to write to this
         /// path.
         /// </summary>
-        private FileInfo ExportWatchForceTableToFile(object table, string outputPath)
+        private FileInfo ExportTableToFile(object table, string outputPath)
         {
             var fileInfo = string.IsNullOrWhiteSpace(outputPath)
                 ? new FileInfo(Path.Combine(Path.GetTempPath(), "evdevik-tia-watch-force-" + Guid.NewGuid().ToString("N") + ".xml"))

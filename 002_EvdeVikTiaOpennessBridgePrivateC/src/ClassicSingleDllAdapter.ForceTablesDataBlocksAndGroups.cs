@@ -32,7 +32,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                     return target.Error;
                 }
 
-                var outputPath = ExportWatchForceTableToFile(target.Object, request.Get("output-path"));
+                var outputPath = ExportTableToFile(target.Object, request.Get("output-path"));
                 // With no output-path the caller has no file location of its own, so the XML
                 // content is always returned inline in that case. With an output-path, content is
                 // included only when include-content is true.

@@ -181,8 +181,8 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic {
                         if (tableGroup != null) matches.Add(ResolvedObject.Success(tableGroup, normalized, "tag_table_group"));
                         var table = ResolveTagTableObject(GetProperty(plc, "TagTableGroup"), StripKnownPrefix(normalized, deviceName, "TagTables"), CombinePath(deviceName, "TagTables"));
                         if (table.Ok) matches.Add(table);
-                        var varTag = ResolveTagObject(GetProperty(plc, "TagTableGroup"), StripKnownPrefix(normalized, deviceName, "TagTables"), CombinePath(deviceName, "TagTables"));
-                        if (varTag.Ok) matches.Add(varTag);
+                        var tag = ResolveTagObject(GetProperty(plc, "TagTableGroup"), StripKnownPrefix(normalized, deviceName, "TagTables"), CombinePath(deviceName, "TagTables"));
+                        if (tag.Ok) matches.Add(tag);
                         var constant = ResolveUserConstantObject(GetProperty(plc, "TagTableGroup"), StripKnownPrefix(normalized, deviceName, "TagTables"), CombinePath(deviceName, "TagTables"));
                         if (constant.Ok) matches.Add(constant);
                     } else if (parts.Length == 1) {

@@ -224,7 +224,7 @@ namespace EvdeVik.TiaOpennessBridge.Private.Classic
                 if (!target.Ok)
                     return target.Error;
                 // Without output-path the file goes to the temp folder and its content is returned inline.
-                var file = ExportWatchForceTableToFile(target.Object, request.Get("output-path"));
+                var file = ExportTableToFile(target.Object, request.Get("output-path"));
                 var includeContent = ParseBool(request.Get("include-content")) || string.IsNullOrWhiteSpace(request.Get("output-path"));
                 return TagResult(request, context, "PlcTagTable.Export(FileInfo, ExportOptions.WithDefaults)", new { path = target.Path, outputPath = file.FullName, content = includeContent && File.Exists(file.FullName) ? File.ReadAllText(file.FullName) : null });
             });
